@@ -11,7 +11,6 @@ using UI.Builder;
 using UI.CarCustomizeWindow;
 using UI.Common;
 using UnityEngine;
-using UnityEngine.InputSystem.Utilities;
 using Value = KeyValue.Runtime.Value;
 
 /// <summary>

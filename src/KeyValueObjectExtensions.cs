@@ -3,7 +3,7 @@ using KeyValue.Runtime;
 public static class KeyValueObjectExtensions
 {
     // Bool methods
-    public static bool GetBool(this KeyValueObject keyValueObject, string key, bool defaultValue)
+    public static bool GetBool(this KeyValueObject keyValueObject, string key, bool defaultValue = false)
     {
         var value = keyValueObject.Get(key);
         // A Null value returns the default directly; other types go through the converter, which
@@ -17,7 +17,7 @@ public static class KeyValueObjectExtensions
     }
 
     // Int methods
-    public static int GetInt(this KeyValueObject keyValueObject, string key, int defaultValue)
+    public static int GetInt(this KeyValueObject keyValueObject, string key, int defaultValue = 0)
     {
         var value = keyValueObject.Get(key);
         return value.Type != ValueType.Null ? value.IntValueOrDefault(defaultValue) : defaultValue;
@@ -29,7 +29,7 @@ public static class KeyValueObjectExtensions
     }
 
     // Float methods
-    public static float GetFloat(this KeyValueObject keyValueObject, string key, float defaultValue)
+    public static float GetFloat(this KeyValueObject keyValueObject, string key, float defaultValue = 0f)
     {
         var value = keyValueObject.Get(key);
         return value.Type != ValueType.Null ? value.FloatValueOrDefault(defaultValue) : defaultValue;
@@ -41,7 +41,7 @@ public static class KeyValueObjectExtensions
     }
 
     // String methods
-    public static string GetString(this KeyValueObject keyValueObject, string key, string defaultValue)
+    public static string GetString(this KeyValueObject keyValueObject, string key, string defaultValue = null)
     {
         var value = keyValueObject.Get(key);
         return value.Type != ValueType.Null ? value.StringValueOrDefault(defaultValue) : defaultValue;

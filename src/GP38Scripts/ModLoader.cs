@@ -5,13 +5,11 @@ using System.Reflection;
 using Game.Messages;
 using Model;
 using Track;
-using Track.Signals;
 using Game.State;
 using System.Reflection.Emit;
 using UnityModManagerNet;
 using UnityEngine;
 using KeyValue.Runtime;
-using Model.Definition.Data;
 
 namespace GP38Scripts
 {
@@ -254,6 +252,14 @@ namespace GP38Scripts
                 var gameObjectPrefabDebugger = new GameObject("PrintPrefabs");
                 gameObjectPrefabDebugger.AddComponent<PrefabDebugger>();
                 GameObject.DontDestroyOnLoad(gameObjectPrefabDebugger);
+            }
+
+            // Streams log lines to a viewer connected to its pipe.
+            if (logBridgeObject == null)
+            {
+                logBridgeObject = new GameObject("LogBridge");
+                logBridgeObject.AddComponent<GP38Scripts.Logger.LogBridge>();
+                GameObject.DontDestroyOnLoad(logBridgeObject);
             }
 
         }

@@ -1,5 +1,4 @@
 using System;
-using GP38Scripts.Utilities;
 using UnityEngine;
 
 #nullable enable

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using Model;
 using UI;
-using GP38Scripts.CloseCabControl;
 using GP38Scripts.RealisticPrimeMover;
 using UnityEngine;
 
@@ -557,18 +556,18 @@ namespace GP38Scripts.F11GUI
         private void DisplayBasicWheelslipInfo()
         {
             Model.CarWheelState wheelState = manager.SelectedLocomotive.WheelState;
-            // Computed up front even though only the Normal case uses it.
+            // Computed up front even though only the Tracking case uses it.
             bool anticipated = IsWheelslipAnticipated();
             
             switch (wheelState)
             {
-                case Model.CarWheelState.Slipping:
+                case Model.CarWheelState.Slip:
                     GUILayout.Label("Wheelslip: SLIPPING", new GUIStyle(GUI.skin.label) { normal = { textColor = Color.red } });
                     break;
-                case Model.CarWheelState.Locked:
+                case Model.CarWheelState.Lock:
                     GUILayout.Label("Wheelslip: LOCKED", new GUIStyle(GUI.skin.label) { normal = { textColor = Color.yellow } });
                     break;
-                case Model.CarWheelState.Normal:
+                case Model.CarWheelState.Tracking:
                     if (anticipated)
                     {
                         GUILayout.Label("Wheelslip: Anticipated", new GUIStyle(GUI.skin.label) { normal = { textColor = Color.yellow } });

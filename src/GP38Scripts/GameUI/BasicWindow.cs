@@ -11,8 +11,6 @@ using Helpers;
 using KeyValue.Runtime;
 using Model;
 using Model.Definition;
-using Model.Ops.Definition;
-using Model.Ops.Timetable;
 using RollingStock;
 using Serilog;
 using UI;
@@ -22,8 +20,6 @@ using UI.Common;
 using UI.EngineControls;
 using UI.Console.Commands;
 using UI.Map;
-using Game.Commands;
-using UnityEngine.UIElements;
 using UI.CarConfig;
 
 namespace GP38Scripts.GameUI

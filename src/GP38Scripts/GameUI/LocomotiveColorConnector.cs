@@ -30,7 +30,7 @@ namespace GP38Scripts.GameUI
     {
         public int Order { get; set; }
         public string Section { get; set; }
-        public MonoBehaviour Handler { get; set; }
+        public Component Handler { get; set; }
         public string Type { get; set; }
     }
 

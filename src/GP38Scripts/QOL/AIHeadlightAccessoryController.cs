@@ -55,7 +55,7 @@ namespace GP38Scripts.QOL
 		private IDisposable _headlightObserver;
 		private ILogger _logger;
 
-		private HeadlightToggleLogic.State _lastHeadlightState = HeadlightToggleLogic.State.OFF;
+		private HeadlightToggleLogic.State _lastHeadlightState = HeadlightToggleLogic.State.Off;
 		private int _lastAIMode = 0;
 		private bool _lastFrontAccessoryState = false;
 		private bool _lastRearAccessoryState = false;
@@ -117,9 +117,9 @@ namespace GP38Scripts.QOL
 		{
 			string headlightKey = PropertyChange.KeyForControl(PropertyChange.Control.Headlights);
 
-			// callImmediately makes the callback fire once at subscription, so the headlight state
+			// initialUpdate makes the callback fire once at subscription, so the headlight state
 			// is set before the first accessory update.
-			_headlightObserver = _keyValueObject.Observe(headlightKey, OnHeadlightStateChanged, callImmediately: true);
+			_headlightObserver = _keyValueObject.Observe(headlightKey, OnHeadlightStateChanged, initialUpdate: true);
 
 			_logger.Debug("Started observing headlight key: {HeadlightKey}", headlightKey);
 		}
@@ -189,8 +189,8 @@ namespace GP38Scripts.QOL
 				newFrontAccessoryState = frontHeadlightBright;
 				newRearAccessoryState = rearHeadlightBright;
 				// An integer key gets the AI value while its headlight is bright and 0 otherwise;
-				// for example frontIntegerValueAI 1 gives 1 with HeadlightsFront and 0 with
-				// HeadlightsRear.
+				// for example frontIntegerValueAI 1 gives 1 with FF and 0 with
+				// RR.
 				newFrontIntegerValue = frontHeadlightBright ? frontIntegerValueAI : 0;
 				newRearIntegerValue = rearHeadlightBright ? rearIntegerValueAI : 0;
 			}
@@ -261,19 +261,19 @@ namespace GP38Scripts.QOL
 		}
 
 		/// <summary>
-		/// Bright front means HeadlightsFront or HeadlightsFrontRear; every other state counts as
+		/// Bright front means FF or RFFR (front bright); every other state counts as
 		/// not bright.
 		/// </summary>
 		private bool IsFrontHeadlightBright()
 		{
-			return currentHeadlightState == HeadlightToggleLogic.State.HeadlightsFront ||
-				   currentHeadlightState == HeadlightToggleLogic.State.HeadlightsFrontRear;
+			return currentHeadlightState == HeadlightToggleLogic.State.FF ||
+				   currentHeadlightState == HeadlightToggleLogic.State.RFFR;
 		}
 
 		private bool IsRearHeadlightBright()
 		{
-			return currentHeadlightState == HeadlightToggleLogic.State.HeadlightsRear ||
-				   currentHeadlightState == HeadlightToggleLogic.State.HeadlightsFrontRear;
+			return currentHeadlightState == HeadlightToggleLogic.State.RR ||
+				   currentHeadlightState == HeadlightToggleLogic.State.RFFR;
 		}
 
 		/// <summary>

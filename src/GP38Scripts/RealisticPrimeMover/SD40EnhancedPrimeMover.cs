@@ -401,20 +401,20 @@ namespace GP38Scripts.RealisticPrimeMover
             // Observe throttle state changes - fires only when value actually changes!
             observers.Add(keyValueObject.Observe("CSGF", (KeyValue.Runtime.Value value) => {
                 CSGF = value.BoolValue;
-            }, fireNow: true));
+            }, initialUpdate: true));
             
             observers.Add(keyValueObject.Observe("CSER", (KeyValue.Runtime.Value value) => {
                 CSER = value.BoolValue;
-            }, fireNow: true));
+            }, initialUpdate: true));
             observers.Add(keyValueObject.Observe("CSCFP", (KeyValue.Runtime.Value value) => {
                 CSCFP = value.BoolValue;
-            }, fireNow: true));
+            }, initialUpdate: true));
             observers.Add(keyValueObject.Observe("isoswitchkv", (KeyValue.Runtime.Value value) => {
                 isoswitchkv = value.BoolValue;
-            }, fireNow: true));
+            }, initialUpdate: true));
             observers.Add(keyValueObject.Observe("isoswitchkv", (KeyValue.Runtime.Value value) => {
                 sandwheelslipcontrol = value.BoolValue;
-            }, fireNow: true));
+            }, initialUpdate: true));
         }
         
         #endregion

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System;
 using Game.Messages;
-using Game.Notches;
 using Game.State;
 
 namespace GP38Scripts.RealisticPrimeMover

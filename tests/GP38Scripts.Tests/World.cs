@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using GP38Scripts;
+using UnityEngine;
+using UnityModManagerNet;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GP38Scripts.Tests
+{
+    /// <summary>
+    /// Base of every test: starts from an empty engine world, and loads the mod from a fresh mod
+    /// folder (Info.json and the built assembly) through the mod-manager stand-in when asked.
+    /// </summary>
+    public abstract class World : IDisposable
+    {
+        protected UnityModManager.ModEntry Mod;
+
+        protected World()
+        {
+            Engine.Reset();
+        }
+
+        protected static string NewModFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "GP38Scripts.Tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (var file in new[] { "Info.json", "GP38Scripts.dll" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(folder, file));
+            }
+            return folder;
+        }
+
+        protected UnityModManager.ModEntry LoadMod(string folder = null)
+        {
+            Mod = UnityModManager.LoadMod(folder ?? NewModFolder());
+            return Mod;
+        }
+
+        protected UnityModManager.ModEntry EnableMod(string folder = null)
+        {
+            LoadMod(folder);
+            Assert.True(UnityModManager.SetEnabled(Mod, true));
+            return Mod;
+        }
+
+        public virtual void Dispose()
+        {
+            if (Mod != null && Mod.Enabled) UnityModManager.SetEnabled(Mod, false);
+            Engine.Reset();
+        }
+    }
+}
