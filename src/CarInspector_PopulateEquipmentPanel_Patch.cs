@@ -37,5 +37,14 @@ public static class CarInspector_PopulateEquipmentPanel_Patch
                 GP38Scripts.GameUI.BasicWindow.Show(car);
             }).Tooltip("Build Shop", "Open the Build Shop to customize locomotive parts, paint, and presets");
         }
+
+        // Each locomotive customization on the car that accepts it adds its parts UI.
+        foreach (var customization in car.GetComponentsInChildren<ILocomotiveCustomization>())
+        {
+            if (customization.CanCustomize(car))
+            {
+                customization.BuildCustomPartsUI(builder, car);
+            }
+        }
     }
 }

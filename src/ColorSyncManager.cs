@@ -171,8 +171,7 @@ public class ColorSyncManager : MonoBehaviour
                 colorizer.ApplyColor(targetColor);
                 colorizer.SetColor(car, colorHex);
 
-                // Colour and link flag are saved per part name under these keys;
-                // RestoreColorsFromPresetCoroutine reads the same keys.
+                // Colour and link flag are also saved per part name under these keys.
                 car.KeyValueObject.Set(colorKey, Value.String(colorHex));
                 car.KeyValueObject.Set(colorKey + "_sync", Value.Bool(colorizer.isLinkedToCarColor));
 
@@ -218,7 +217,8 @@ public class ColorSyncManager : MonoBehaviour
         var colorizers = car.GetComponentsInChildren<CustomColorizer>();
         foreach (var colorizer in colorizers)
         {
-            string colorKey = $"colorizer_{colorizer.colorizerName}";
+            // The preset loader stores each part's colour under the part's own name.
+            string colorKey = colorizer.colorizerName;
 
             var colorValue = car.KeyValueObject.Get(colorKey);
             // Parts with no saved colour, or one that does not parse, keep their current colour.

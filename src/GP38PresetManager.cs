@@ -203,6 +203,7 @@ public static class GP38PresetManager
                 if (colorManager == null)
                 {
                     colorManager = car.gameObject.AddComponent<ColorSyncManager>();
+                    colorManager.Initialize(car, null);
                 }
 
                 // Use a coroutine to ensure proper timing

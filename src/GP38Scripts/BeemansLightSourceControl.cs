@@ -37,9 +37,9 @@ public class BeemansLightSourceControl : MonoBehaviour
 
     void OnEnable()
     {
-        // invokeImmediately applies the current value right away, so the lights match the stored
+        // initialUpdate applies the current value right away, so the lights match the stored
         // mode before any change arrives.
-        keyValueObject.Observe(shadowControlKey, OnShadowModeChanged, invokeImmediately: true);
+        keyValueObject.Observe(shadowControlKey, OnShadowModeChanged, initialUpdate: true);
     }
 
     private void OnShadowModeChanged(Value value)

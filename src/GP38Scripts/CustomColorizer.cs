@@ -127,7 +127,6 @@ namespace GP38Scripts
                 // Writing the store triggers OnColorValueChanged, which calls ApplyColor again
                 // with the same colour.
                 keyValueObject.SetString(colorizerName, $"#{ColorUtility.ToHtmlStringRGB(color)}");
-                isLinkedToCarColor = false;
             }
             else
             {

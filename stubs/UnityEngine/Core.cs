@@ -25,6 +25,8 @@ namespace UnityEngine
 
         public static void LogError(object message) => Write(message, LogType.Error);
 
+        public static void LogError(object message, Object context) => Write(message, LogType.Error);
+
         public static void LogException(Exception exception) =>
             Emit(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? string.Empty, LogType.Exception);
 
@@ -89,6 +91,19 @@ namespace UnityEngine
         public readonly string tooltip;
 
         public TooltipAttribute(string tooltip) => this.tooltip = tooltip;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class TextAreaAttribute : Attribute
+    {
+        public readonly int minLines;
+        public readonly int maxLines;
+
+        public TextAreaAttribute(int minLines, int maxLines)
+        {
+            this.minLines = minLines;
+            this.maxLines = maxLines;
+        }
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]

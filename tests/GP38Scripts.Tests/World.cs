@@ -17,6 +17,13 @@ namespace GP38Scripts.Tests
     {
         protected UnityModManager.ModEntry Mod;
 
+        static World()
+        {
+            // Runs and tests write their game data to a folder of their own.
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH",
+                Path.Combine(Path.GetTempPath(), "GP38Scripts.Tests", Guid.NewGuid().ToString("N"), "PersistentData"));
+        }
+
         protected World()
         {
             Engine.Reset();

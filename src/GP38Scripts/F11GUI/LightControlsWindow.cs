@@ -398,7 +398,7 @@ public class LightControlsWindow {
         GUILayout.FlexibleSpace();
         // The array order gives the stored MUHLCS values 0 to 3, so reordering it changes what
         // existing saved values mean.
-        string[] muHeadlightStateNames = { "Single/Int", "SH Leading", "LH Leading", "Trailing" };
+        string[] muHeadlightStateNames = { "Single/Int", "LH Leading", "SH Leading", "Trailing" };
         GUIButtonHelpers.RenderIntegerControlButton(
             manager.KeyValueObject,
             "MU Headlight",

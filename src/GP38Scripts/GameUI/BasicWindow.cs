@@ -17,10 +17,6 @@ using UI;
 using UI.Builder;
 using UI.CarInspector;
 using UI.Common;
-using UI.EngineControls;
-using UI.Console.Commands;
-using UI.Map;
-using UI.CarConfig;
 
 namespace GP38Scripts.GameUI
 {
@@ -1037,7 +1033,7 @@ namespace GP38Scripts.GameUI
 
         private static string GetLettering(Car car)
         {
-            return car.KeyValueObject["lettering.basic"].StringValue;
+            return car.KeyValueObject["lettering.basic"].StringValueOrDefault("");
         }
 
         private static bool HasColorComponents(Car car)
