@@ -260,10 +260,28 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             var c = (Component)Activator.CreateInstance(componentType, true);
+            if (c is MonoBehaviour) EmptySerializedCollections(c);
             c._gameObject = this;
             _components.Add(c);
             c.RefreshState();
             return c;
+        }
+
+        /// <summary>As Unity's serializer does, gives a behaviour's serialized arrays and lists that are null an empty value.</summary>
+        private static void EmptySerializedCollections(Component c)
+        {
+            foreach (var field in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                if (field.GetValue(c) != null || !(field.IsPublic || field.IsDefined(typeof(SerializeField), false))) continue;
+                if (field.FieldType.IsArray)
+                {
+                    field.SetValue(c, Array.CreateInstance(field.FieldType.GetElementType(), 0));
+                }
+                else if (field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(List<>))
+                {
+                    field.SetValue(c, Activator.CreateInstance(field.FieldType));
+                }
+            }
         }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
