@@ -12,5 +12,6 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public LightShadows shadows { get; set; } = LightShadows.None;
+        public float intensity { get; set; } = 1f;
     }
 }

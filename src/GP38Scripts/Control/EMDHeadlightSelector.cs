@@ -5,7 +5,6 @@ using Game.Messages;
 using HarmonyLib;
 using KeyValue.Runtime;
 using Model;
-using Model.Physics;
 using RollingStock.Controls;
 using Serilog;
 using UnityEngine;
@@ -100,7 +99,7 @@ namespace GP38Scripts.Control
         
         private void SetupObservers()
         {
-            // fireImmediately replays the stored selector at start-up. That sets lamps and resyncs
+            // initialUpdate replays the stored selector at start-up. That sets lamps and resyncs
             // remotes before any switch moves.
             _observers.Add(
                 _keyValueObject.Observe(SELECTOR_KEY, value =>
@@ -130,7 +129,7 @@ namespace GP38Scripts.Control
                     // rather than waiting for the next switch change. It also refreshes the list
                     // that disconnect checks compare against.
                     ResyncAllControlledLocomotives();
-                }, fireImmediately: true)
+                }, initialUpdate: true)
             );
             
             _observers.Add(
@@ -148,7 +147,7 @@ namespace GP38Scripts.Control
                     {
                         _logger.Debug("Locomotive {CarId} ignoring front headlight switch change (controlled mode)", _locomotive.id);
                     }
-                }, fireImmediately: true)
+                }, initialUpdate: true)
             );
             
             _observers.Add(
@@ -164,7 +163,7 @@ namespace GP38Scripts.Control
                     {
                         _logger.Debug("Locomotive {CarId} ignoring rear headlight switch change (controlled mode)", _locomotive.id);
                     }
-                }, fireImmediately: true)
+                }, initialUpdate: true)
             );
         }
         
@@ -656,6 +655,7 @@ namespace GP38Scripts.Control
                 {
                     _logger.Information("New controlled locomotive connection established: {CarId}", newLoco.id);
                 }
+                if (newlyConnectedLocomotives.Count > 0) ResyncAllControlledLocomotives();
                 
                 // Update our tracking
                 _lastKnownControlledLocomotives = currentControlledLocomotives;

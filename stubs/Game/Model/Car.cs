@@ -75,6 +75,8 @@ namespace Model
         protected virtual void Awake()
         {
             if (air == null) air = GetComponent<CarAirSystem>();
+            // A car the game places stands in a set of its own until it is coupled.
+            set = new IntegrationSet(new[] { this });
         }
 
         public Car.End LogicalToEnd(LogicalEnd logicalEnd) => (logicalEnd == LogicalEnd.A) == FrontIsA ? End.F : End.R;
@@ -103,6 +105,23 @@ namespace Model
                 var next = car.CoupledTo(away);
                 if (next == null) break;
                 away = next.CoupledTo(LogicalEnd.A) == car ? LogicalEnd.B : LogicalEnd.A;
+                car = next;
+            }
+        }
+
+        /// <summary>
+        /// The cars reached from this one (itself first) towards logicalEnd, for as long as the air
+        /// hoses between neighbours are joined.
+        /// </summary>
+        public IEnumerable<Car> EnumerateAirOpen(LogicalEnd logicalEnd)
+        {
+            Car previous = null;
+            for (var car = this; car != null;)
+            {
+                yield return car;
+                var next = previous == null ? car.AirConnectedTo(logicalEnd)
+                    : car.AirConnectedTo(LogicalEnd.A) == previous ? car.AirConnectedTo(LogicalEnd.B) : car.AirConnectedTo(LogicalEnd.A);
+                previous = car;
                 car = next;
             }
         }
@@ -208,6 +227,48 @@ namespace Model
         public IntegrationSet(IEnumerable<Car> cars)
         {
             Cars = cars.ToList();
+        }
+
+        public enum EnumerationCondition
+        {
+            CheckAir
+        }
+
+        /// <summary>The car coupled at the given end of car, if any.</summary>
+        public bool TryGetCoupledCar(Car car, Car.End end, out Car coupled)
+        {
+            coupled = car.CoupledTo(car.EndToLogical(end));
+            return coupled != null;
+        }
+
+        /// <summary>
+        /// A cursor for <see cref="NextCarConnected"/> that starts at car and walks towards its
+        /// logicalEnd. The cursor is the car's index in <see cref="Cars"/> when the walk goes up the
+        /// list, and -(index + 2) when it goes down.
+        /// </summary>
+        public int StartIndexForConnected(Car car, Car.LogicalEnd logicalEnd, EnumerationCondition condition)
+        {
+            int index = Cars.IndexOf(car);
+            var towards = car.CoupledTo(logicalEnd);
+            bool up = index > 0 ? towards != Cars[index - 1] : towards != null;
+            return up ? index : -(index + 2);
+        }
+
+        /// <summary>
+        /// The car at the cursor, moving the cursor on; isEnd turns true at the last car whose next
+        /// neighbour is missing or not joined by air (CheckAir). Null past the end.
+        /// </summary>
+        public Car NextCarConnected(ref int index, Car.LogicalEnd logicalEnd, EnumerationCondition condition, ref bool isEnd)
+        {
+            bool up = index >= 0;
+            int position = up ? index : -index - 2;
+            if (position < 0 || position >= Cars.Count) return null;
+            var car = Cars[position];
+            int nextPosition = up ? position + 1 : position - 1;
+            var next = nextPosition >= 0 && nextPosition < Cars.Count ? Cars[nextPosition] : null;
+            if (next == null || (car.AirConnectedTo(Car.LogicalEnd.A) != next && car.AirConnectedTo(Car.LogicalEnd.B) != next)) isEnd = true;
+            index = up ? nextPosition : -(nextPosition + 2);
+            return car;
         }
     }
 }
