@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using KeyValue.Runtime;
 using Model;
-using Model.Ops;
 using Serilog;
 using UnityEngine;
 
@@ -79,6 +78,8 @@ public class EngineOverheatAlarm : MonoBehaviour
 
         SetupObservers();
         SetupAudioSource();
+        // The observers fired before the audio source existed; an alarm already on rings now.
+        UpdateAlarmAudio();
         InitializeKeyValues();
 
         // Find coupled locomotives for trainline alarms

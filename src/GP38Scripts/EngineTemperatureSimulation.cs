@@ -338,6 +338,9 @@ public class EngineTemperatureSimulation : MonoBehaviour
         {
             Logger.Warning("Overheat status changed: {Status} at {Temperature:F1}°F (Condition: {Condition:P1})",
                           Overheat ? "OVERHEATED" : "Normal", engineTemperature, locomotive?.Condition ?? 0f);
+            // Handed on as ETSOH, the key the overheat alarm bell observes.
+            if (keyValueObject != null)
+                keyValueObject["ETSOH"] = Value.Bool(Overheat);
         }
     }
 

@@ -33,7 +33,7 @@ namespace GP38Scripts
             }
 
             // Start observing EngRun
-            engRunObserver = keyValueObject.Observe(ENG_RUN_KEY, OnEngRunChanged, initial: true);
+            engRunObserver = keyValueObject.Observe(ENG_RUN_KEY, OnEngRunChanged, initialUpdate: true);
         }
 
         private void OnEngRunChanged(Value engRunValue)
@@ -57,7 +57,7 @@ namespace GP38Scripts
             // The guard keeps repeated engine-off notices from stacking subscriptions.
             if (isoSwitchObserver != null) return; // Already monitoring
 
-            isoSwitchObserver = keyValueObject.Observe(ISO_SWITCH_KEY, OnIsoSwitchChanged, initial: true);
+            isoSwitchObserver = keyValueObject.Observe(ISO_SWITCH_KEY, OnIsoSwitchChanged, initialUpdate: true);
 
             // Check current state immediately
             bool isoSwitchOn = keyValueObject[ISO_SWITCH_KEY].BoolValueOrDefault(false);

@@ -63,6 +63,10 @@ namespace UnityEngine
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
 
+        /// <summary>A flat curve of value from timeStart to timeEnd.</summary>
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
+            new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
+
         /// <summary>The curve's value at time; before the first key or after the last, that key's value.</summary>
         public float Evaluate(float time)
         {

@@ -63,6 +63,9 @@ namespace UnityEngine
         /// <summary>$UNITY_STREAMING_ASSETS_PATH, else &lt;temp&gt;/UnityStandIn/StreamingAssets; created on first use.</summary>
         public static string streamingAssetsPath => Folder("UNITY_STREAMING_ASSETS_PATH", "StreamingAssets");
 
+        /// <summary>Always true: the stand-in only runs in play mode.</summary>
+        public static bool isPlaying => true;
+
         private static string Folder(string variable, string fallback)
         {
             string path = Environment.GetEnvironmentVariable(variable);
@@ -91,6 +94,19 @@ namespace UnityEngine
         public readonly string tooltip;
 
         public TooltipAttribute(string tooltip) => this.tooltip = tooltip;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class RangeAttribute : Attribute
+    {
+        public readonly float min;
+        public readonly float max;
+
+        public RangeAttribute(float min, float max)
+        {
+            this.min = min;
+            this.max = max;
+        }
     }
 
     [AttributeUsage(AttributeTargets.Field)]

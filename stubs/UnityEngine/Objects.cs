@@ -605,6 +605,12 @@ namespace UnityEngine
         }
     }
 
+    public enum Space
+    {
+        World,
+        Self
+    }
+
     public class Transform : Component, IEnumerable
     {
         internal Transform _parent;
@@ -755,6 +761,16 @@ namespace UnityEngine
 
         /// <summary>Rotates by Euler angles in degrees about the local axes.</summary>
         public void Rotate(Vector3 eulers) => localRotation = _localRotation * Quaternion.Euler(eulers);
+
+        /// <summary>Rotates by angle degrees about axis, taken in this transform's own frame (Self) or the world's.</summary>
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+        {
+            if (relativeTo == Space.Self) localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
+            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+        }
+
+        /// <summary>World direction to local direction (rotation only).</summary>
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         internal override Object CloneObject() => throw new InvalidOperationException();
     }

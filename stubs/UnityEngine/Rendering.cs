@@ -12,6 +12,26 @@ namespace UnityEngine
 
         /// <summary>A shader of that name (the stand-in has them all).</summary>
         public static Shader Find(string name) => new Shader { name = name };
+
+        private static readonly List<string> _propertyNames = new List<string>();
+
+        /// <summary>A number standing for a property name; the same name always gives the same number.</summary>
+        public static int PropertyToID(string name)
+        {
+            int id = _propertyNames.IndexOf(name);
+            if (id >= 0) return id;
+            _propertyNames.Add(name);
+            return _propertyNames.Count - 1;
+        }
+
+        internal static string PropertyName(int id) => _propertyNames[id];
+    }
+
+    public enum MaterialGlobalIlluminationFlags
+    {
+        None,
+        RealtimeEmissive,
+        EmissiveIsBlack
     }
 
     public class Texture : Object
@@ -28,6 +48,7 @@ namespace UnityEngine
     public class Material : Object
     {
         private Dictionary<string, Color> _colors = new Dictionary<string, Color>();
+        private HashSet<string> _keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -41,19 +62,35 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
             _colors = new Dictionary<string, Color>(source._colors);
+            _keywords = new HashSet<string>(source._keywords);
+            mainTexture = source.mainTexture;
+            globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
         public Shader shader { get; set; }
 
+        public Texture mainTexture { get; set; }
+
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
+
         public void SetColor(string name, Color value) => _colors[name] = value;
+
+        public void SetColor(int nameID, Color value) => SetColor(Shader.PropertyName(nameID), value);
 
         /// <summary>The colour set under that name, or black.</summary>
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
+
+        public Color GetColor(int nameID) => GetColor(Shader.PropertyName(nameID));
+
+        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
+
+        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
 
         internal override Object CloneObject()
         {
             var copy = (Material)base.CloneObject();
             copy._colors = new Dictionary<string, Color>(_colors);
+            copy._keywords = new HashSet<string>(_keywords);
             return copy;
         }
     }
@@ -63,6 +100,8 @@ namespace UnityEngine
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
 
         public void SetColor(string name, Color value) => _colors[name] = value;
+
+        public void SetColor(int nameID, Color value) => SetColor(Shader.PropertyName(nameID), value);
 
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
 
@@ -119,6 +158,14 @@ namespace UnityEngine
                 return (Material[])_sharedMaterials.Clone();
             }
             set => sharedMaterials = value;
+        }
+
+        /// <summary>This renderer's own copy of its first material (see materials); setting it makes
+        /// value the renderer's only material.</summary>
+        public Material material
+        {
+            get => materials.Length > 0 ? materials[0] : null;
+            set => sharedMaterial = value;
         }
 
         /// <summary>Copies the renderer's property block into properties.</summary>

@@ -45,7 +45,7 @@ namespace GP38Scripts.Lights
             keyValueObject = GetComponentInParent<KeyValueObject>();
             if (keyValueObject != null)
             {
-                lightObserver = keyValueObject.Observe(lightKeyValue, OnLightKeyValueChanged, initialFire: true);
+                lightObserver = keyValueObject.Observe(lightKeyValue, OnLightKeyValueChanged, initialUpdate: true);
             }
             else
             {

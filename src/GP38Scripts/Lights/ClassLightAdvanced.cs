@@ -127,13 +127,13 @@ namespace GP38Scripts.Lights
             _colorStateObserver = keyValueObject.Observe(
                 colorKeyBase,
                 OnColorStateChange,
-                initialFire: true
+                initialUpdate: true
             );
 
             _switchStateObserver = keyValueObject.Observe(
                 switchKeyValueName,
                 OnSwitchStateChange,
-                initialFire: true
+                initialUpdate: true
             );
         }
 

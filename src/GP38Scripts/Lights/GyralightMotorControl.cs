@@ -49,12 +49,12 @@ namespace GP38Scripts.Lights
             {
                 if (!string.IsNullOrEmpty(firstKeyValueName))
                 {
-                    firstKeyValueObserver = keyValueObject.Observe(firstKeyValueName, OnFirstKeyValueChanged, initialFire: true);
+                    firstKeyValueObserver = keyValueObject.Observe(firstKeyValueName, OnFirstKeyValueChanged, initialUpdate: true);
                 }
 
                 if (!string.IsNullOrEmpty(secondKeyValueName))
                 {
-                    secondKeyValueObserver = keyValueObject.Observe(secondKeyValueName, OnSecondKeyValueChanged, initialFire: true);
+                    secondKeyValueObserver = keyValueObject.Observe(secondKeyValueName, OnSecondKeyValueChanged, initialUpdate: true);
                 }
             }
             else
