@@ -1,6 +1,6 @@
-// Stand-in for the game: things the player can point at and click in the cab (IPickable). The
-// game's picker shows an object's tooltip and calls Activate on a click; tests and the example
-// call Activate as the picker would.
+// Stand-in for the game: what the player can click in the world (IPickable). The game's picker calls
+// Activate with the modifier keys held on a click and Deactivate on release; a test or the example
+// calls them the same way.
 public interface IPickable
 {
     float MaxPickDistance { get; }
@@ -11,21 +11,30 @@ public interface IPickable
     void Deactivate();
 }
 
-/// <summary>Which clicks reach a pickable.</summary>
+/// <summary>Which clicks may activate a pickable.</summary>
 public enum PickableActivationFilter
 {
-    LeftClick
+    None,
+    Default,
+    All,
+    AnyIndependent,
+    Primary,
+    PlayArea,
+    LeftClick,
+    Mouse,
+    Directed,
+    LocalOnly
 }
 
-/// <summary>The click the picker hands on, with the modifier keys held.</summary>
+/// <summary>A click on a pickable, with the modifier keys held.</summary>
 public struct PickableActivateEvent
 {
     public bool IsShiftDown;
     public bool IsControlDown;
 }
 
-/// <summary>The tooltip shown while the player points at a pickable.</summary>
-public readonly struct TooltipInfo
+/// <summary>The title and text shown while the pointer rests on a pickable.</summary>
+public class TooltipInfo
 {
     public readonly string Title;
     public readonly string Text;
