@@ -76,7 +76,7 @@ namespace GP38Scripts{
             LoadState();
 
             // Initialize observer
-            _stateObserver = keyValueObject.Observe(KeyBase, OnStateChange, invokeImmediately: true);
+            _stateObserver = keyValueObject.Observe(KeyBase, OnStateChange, initialUpdate: true);
 
             UpdateTooltip();
             if (!warnMesDis)

@@ -47,7 +47,7 @@ namespace GP38Scripts
                 return;
             }
 
-            observer = car.KeyValueObject.Observe(keyToObserve, OnValueChanged, initial: true);
+            observer = car.KeyValueObject.Observe(keyToObserve, OnValueChanged, initialUpdate: true);
             // Applies the current state once even if the initial callback did not run.
             UpdateTexture();
         }

@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace GP38Scripts;
 
 /// <summary>

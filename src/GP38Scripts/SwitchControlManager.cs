@@ -166,7 +166,7 @@ namespace GP38Scripts
             }
             else if (initialStateSet)
             {
-                if (isSwitchOn != newValue)
+                if ((isSwitchOn || isMomentary) != newValue)
                 {
                     isSwitchOn = newValue;
                     isMomentary = false;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using RollingStock;
 using Serilog;
 
 namespace GP38Scripts

@@ -2,15 +2,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using KeyValue.Runtime;
 using Model;
 using Model.Physics;
 using Serilog;
 using UI.Console;
-using UI.EngineControls;
-using UnityEngine.UI;
 
 
 namespace GP38Scripts
@@ -263,14 +260,11 @@ namespace GP38Scripts
             {
                 // isUDEBActive is left false first so the guard in ActivateUDEB lets the
                 // activation effects run on load.
-                isUDEBActive = GetUDEBState(); // Use the centralized method
-                lastKnownUDEBState = isUDEBActive; // Initialize last known state
+                lastKnownUDEBState = GetUDEBState(); // Initialize last known state
 
                 // Enable UDEB if loaded as active
-                if (isUDEBActive)
+                if (lastKnownUDEBState)
                 {
-                    // Because isUDEBActive was just set true, the guard in ActivateUDEB skips it,
-                    // so a loaded emergency does not start the notch hold or post a message.
                     ActivateUDEB();
                 }
             }

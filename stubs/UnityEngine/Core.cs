@@ -106,6 +106,15 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>Names a component the class needs on its GameObject.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public readonly Type requiredComponent;
+
+        public RequireComponent(Type requiredComponent) => this.requiredComponent = requiredComponent;
+    }
+
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class ContextMenu : Attribute
     {

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: keyboard input (Input, KeyCode) and the new input system's InputAction
+// Stand-in for the Unity engine: keyboard and mouse-button input (Input, KeyCode) and the new input system's InputAction
 // (namespace UnityEngine.InputSystem). Keys are pressed by the caller, not by a device.
 using System;
 using System.Collections.Generic;
@@ -44,12 +44,30 @@ namespace UnityEngine
 
         public static bool GetKeyUp(KeyCode key) => !_heldThisFrame.Contains(key) && _heldLastFrame.Contains(key);
 
+        private static readonly HashSet<int> _mouseHeld = new HashSet<int>();
+        private static readonly HashSet<int> _mouseHeldLastFrame = new HashSet<int>();
+        private static readonly HashSet<int> _mouseHeldThisFrame = new HashSet<int>();
+
+        /// <summary>Presses (true) or releases (false) mouse button 0, 1, 2...; seen from the next Engine.Step on.</summary>
+        public static void SetMouseButton(int button, bool pressed)
+        {
+            if (pressed) _mouseHeld.Add(button);
+            else _mouseHeld.Remove(button);
+        }
+
+        /// <summary>True during the one Engine.Step after the button was released.</summary>
+        public static bool GetMouseButtonUp(int button) => !_mouseHeldThisFrame.Contains(button) && _mouseHeldLastFrame.Contains(button);
+
         internal static void BeginFrame()
         {
             _heldLastFrame.Clear();
             _heldLastFrame.UnionWith(_heldThisFrame);
             _heldThisFrame.Clear();
             _heldThisFrame.UnionWith(_held);
+            _mouseHeldLastFrame.Clear();
+            _mouseHeldLastFrame.UnionWith(_mouseHeldThisFrame);
+            _mouseHeldThisFrame.Clear();
+            _mouseHeldThisFrame.UnionWith(_mouseHeld);
         }
 
         internal static void Reset()
@@ -57,6 +75,9 @@ namespace UnityEngine
             _held.Clear();
             _heldLastFrame.Clear();
             _heldThisFrame.Clear();
+            _mouseHeld.Clear();
+            _mouseHeldLastFrame.Clear();
+            _mouseHeldThisFrame.Clear();
         }
     }
 }

@@ -417,6 +417,7 @@ namespace UnityEngine
 
         public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
+        public static float Floor(float f) => (float)Math.Floor(f);
     }
 
     public struct Rect

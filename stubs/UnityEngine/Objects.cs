@@ -119,6 +119,16 @@ namespace UnityEngine
             return (T)map[original];
         }
 
+        /// <summary>Instantiate(original, parent), with the copy placed at a world position and rotation.</summary>
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            T copy = Instantiate(original, parent);
+            Transform t = copy is GameObject go ? go.transform : ((Component)(Object)copy).transform;
+            t.position = position;
+            t.rotation = rotation;
+            return copy;
+        }
+
         private static GameObject CloneHierarchy(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
             var clone = new GameObject(source.name, source.transform.GetType(), false);

@@ -12,6 +12,18 @@ namespace UnityEngine
 
         /// <summary>A shader of that name (the stand-in has them all).</summary>
         public static Shader Find(string name) => new Shader { name = name };
+
+        private static readonly Dictionary<string, int> _propertyIds = new Dictionary<string, int>();
+
+        /// <summary>The id that stands for a shader property name; the same name gives the same id.</summary>
+        public static int PropertyToID(string name)
+        {
+            lock (_propertyIds)
+            {
+                if (!_propertyIds.TryGetValue(name, out int id)) _propertyIds[name] = id = _propertyIds.Count + 1;
+                return id;
+            }
+        }
     }
 
     public class Texture : Object
@@ -20,7 +32,19 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
+        private readonly Color[] _pixels;
+        private readonly int _width;
+
         public Texture2D(int width, int height)
+        {
+            _pixels = new Color[width * height];
+            _width = width;
+        }
+
+        public void SetPixel(int x, int y, Color color) => _pixels[y * _width + x] = color;
+
+        /// <summary>Uploads the pixels to the GPU; nothing to do here.</summary>
+        public void Apply()
         {
         }
     }
@@ -41,9 +65,12 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
             _colors = new Dictionary<string, Color>(source._colors);
+            mainTexture = source.mainTexture;
         }
 
         public Shader shader { get; set; }
+
+        public Texture mainTexture { get; set; }
 
         public void SetColor(string name, Color value) => _colors[name] = value;
 
@@ -66,10 +93,21 @@ namespace UnityEngine
 
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
 
+        private readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
+
+        public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
+
+        /// <summary>The texture set under that property, or null.</summary>
+        public Texture GetTexture(string name) => _textures.TryGetValue(Shader.PropertyToID(name), out Texture t) ? t : null;
+
+        /// <summary>Copies other's values; a null block clears them all.</summary>
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             _colors.Clear();
+            _textures.Clear();
+            if (other == null) return;
             foreach (KeyValuePair<string, Color> kv in other._colors) _colors[kv.Key] = kv.Value;
+            foreach (KeyValuePair<int, Texture> kv in other._textures) _textures[kv.Key] = kv.Value;
         }
     }
 
@@ -121,10 +159,26 @@ namespace UnityEngine
             set => sharedMaterials = value;
         }
 
+        /// <summary>This renderer's own first material (see materials); setting it replaces the first slot.</summary>
+        public Material material
+        {
+            get
+            {
+                Material[] own = materials;
+                return own.Length > 0 ? own[0] : null;
+            }
+            set
+            {
+                Material[] all = _sharedMaterials.Length > 0 ? sharedMaterials : new Material[1];
+                all[0] = value;
+                sharedMaterials = all;
+            }
+        }
+
         /// <summary>Copies the renderer's property block into properties.</summary>
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(_block);
 
-        /// <summary>Keeps a copy of properties as the renderer's property block.</summary>
+        /// <summary>Keeps a copy of properties as the renderer's property block; null clears it.</summary>
         public void SetPropertyBlock(MaterialPropertyBlock properties) => _block.CopyFrom(properties);
 
         internal override Object CloneObject()

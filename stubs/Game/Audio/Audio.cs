@@ -34,6 +34,12 @@ namespace Audio
         }
     }
 
+    /// <summary>The diesel engine's sound player; Notch picks the loop it plays (no sound is made here).</summary>
+    public class PrimeMoverAudioPlayer : MonoBehaviour
+    {
+        public int Notch { get; set; }
+    }
+
     /// <summary>An engine AudioSource behind the game's audio-source interface.</summary>
     public class VirtualAudioSource : MonoBehaviour, IAudioSource
     {

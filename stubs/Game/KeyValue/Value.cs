@@ -62,6 +62,7 @@ namespace KeyValue.Runtime
         public static implicit operator Value(int value) => Int(value);
         public static implicit operator Value(float value) => Float(value);
         public static implicit operator Value(string value) => String(value);
+        public static explicit operator int(Value value) => value.IntValue;
 
         public bool BoolValue => Type switch
         {

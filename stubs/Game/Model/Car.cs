@@ -162,6 +162,19 @@ namespace Model
     {
         public PrimeMover primeMover;
 
+        private Audio.PrimeMoverAudioPlayer _primeMoverAudioPlayer;
+
+        private void Start()
+        {
+            _primeMoverAudioPlayer = GetComponentInChildren<Audio.PrimeMoverAudioPlayer>();
+        }
+
+        /// <summary>The engine sound follows the prime mover's notch.</summary>
+        private void Update()
+        {
+            if (_primeMoverAudioPlayer != null && primeMover != null) _primeMoverAudioPlayer.Notch = primeMover.notch;
+        }
+
         protected override void Awake()
         {
             base.Awake();

@@ -44,6 +44,10 @@ namespace Model.Physics
     public class CarAirSystem : MonoBehaviour
     {
         public Reservoir BrakeLine = new Reservoir();
+        public Reservoir BrakeCylinder = new Reservoir();
+        /// <summary>Air flowing through the anglecock at each end (A, B), as the physics sets it.</summary>
+        public float anglecockFlowA;
+        public float anglecockFlowB;
     }
 
     public class LocomotiveAirSystem : CarAirSystem
