@@ -40,7 +40,19 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
+        private readonly Color[] _pixels;
+        private readonly int _width;
+
         public Texture2D(int width, int height)
+        {
+            _pixels = new Color[width * height];
+            _width = width;
+        }
+
+        public void SetPixel(int x, int y, Color color) => _pixels[y * _width + x] = color;
+
+        /// <summary>Uploads the pixels to the GPU; nothing to do here.</summary>
+        public void Apply()
         {
         }
     }
@@ -105,10 +117,21 @@ namespace UnityEngine
 
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
 
+        private readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
+
+        public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
+
+        /// <summary>The texture set under that property, or null.</summary>
+        public Texture GetTexture(string name) => _textures.TryGetValue(Shader.PropertyToID(name), out Texture t) ? t : null;
+
+        /// <summary>Copies other's values; a null block clears them all.</summary>
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             _colors.Clear();
+            _textures.Clear();
+            if (other == null) return;
             foreach (KeyValuePair<string, Color> kv in other._colors) _colors[kv.Key] = kv.Value;
+            foreach (KeyValuePair<int, Texture> kv in other._textures) _textures[kv.Key] = kv.Value;
         }
     }
 
@@ -171,7 +194,7 @@ namespace UnityEngine
         /// <summary>Copies the renderer's property block into properties.</summary>
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(_block);
 
-        /// <summary>Keeps a copy of properties as the renderer's property block.</summary>
+        /// <summary>Keeps a copy of properties as the renderer's property block; null clears it.</summary>
         public void SetPropertyBlock(MaterialPropertyBlock properties) => _block.CopyFrom(properties);
 
         internal override Object CloneObject()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using GP38Scripts.Control;
 using GP38Scripts.QOL;
 using KeyValue.Runtime;
@@ -116,10 +117,10 @@ namespace GP38Scripts.Tests
             Press(KeyCode.J);
             Press(KeyCode.J);
             Assert.Equal(2, Headlight(keys));
-            Assert.Equal("Front Headlight: Full", Toast.Message);
+            Assert.Equal("Front Headlight: Full", UnityEngine.Object.FindObjectsOfType<Toast>().Last().message);
             Press(KeyCode.LeftShift, KeyCode.J);
             Assert.Equal(2 | 1 << 2, Headlight(keys));
-            Assert.Equal("Rear Headlight: Dim", Toast.Message);
+            Assert.Equal("Rear Headlight: Dim", UnityEngine.Object.FindObjectsOfType<Toast>().Last().message);
             Assert.Equal(0, otherKeys["HLCS_F"].IntValue);
 
             keys["MUHLCS"] = 3;

@@ -1,21 +1,29 @@
-// Stand-in for the game's UI: Toast, the short message shown over the game for a moment.
+// Stand-in for the game: the short on-screen message (UI.Common.Toast). Each toast is an object in
+// the world holding its text until it is dismissed a few seconds later.
+using UnityEngine;
+
 namespace UI.Common
 {
     public enum ToastPosition
     {
+        Middle,
         Bottom
     }
 
-    public static class Toast
+    public class Toast : MonoBehaviour
     {
-        /// <summary>For tests: the last message presented, and where.</summary>
-        public static string Message { get; private set; }
-        public static ToastPosition Position { get; private set; }
+        public string message;
+        public ToastPosition position;
 
-        public static void Present(string message, ToastPosition position)
+        /// <summary>Shows message at position for three seconds.</summary>
+        public static void Present(string message, ToastPosition position = ToastPosition.Middle)
         {
-            Message = message;
-            Position = position;
+            var toast = new GameObject("Toast").AddComponent<Toast>();
+            toast.message = message;
+            toast.position = position;
+            toast.Invoke(nameof(Dismiss), 3f);
         }
+
+        private void Dismiss() => Destroy(gameObject);
     }
 }
