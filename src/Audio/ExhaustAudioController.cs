@@ -261,6 +261,7 @@ namespace Audio
              *   S1 => S1 Constant notch sound 
             */
             PlayNext(notchLoops[Notch], true, 0f);
+            yield return CrossfadeThenSwap(0.25f);
 
             var lastNotch = Notch;
             while (true)

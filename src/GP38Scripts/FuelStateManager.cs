@@ -21,6 +21,7 @@ namespace GP38Scripts
         {
             locomotive = loco;
             primeMover = loco.GetComponentInChildren<PrimeMover>();
+            activePrimeMoverAudioPlayer = primeMover?.GetComponentInChildren<PrimeMoverAudioPlayer>();
             // The handler is never unsubscribed, so the subscription lasts as long as the
             // locomotive keeps this event.
             locomotive.OnHasFuelDidChange += HandleFuelStateChange;
@@ -65,8 +66,6 @@ namespace GP38Scripts
 
         private void StopActivePrimeMoverAudioPlayer()
         {
-            // Does nothing until fuel has returned once, because only
-            // ReapplyPrimeMoverAudioPlayerBehavior sets the active player.
             if (activePrimeMoverAudioPlayer != null)
             {
                 PrimeMoverAudioPlayerPatches.StopAllAudioSources(activePrimeMoverAudioPlayer);

@@ -34,20 +34,21 @@ namespace GP38Scripts
             // the player is enabled.
             pitchHolder.Pitch = randomPitch;
 
-            // Existing sources are stopped before the profile changes so the old clips do not keep
-            // playing.
-            StopAllAudioSources(__instance);
-
             // Every player gets a random pitch, but only those under SpecialPrimeMoverModifier get
             // the custom profile and fuel handling.
             var specialModifier = __instance.GetComponentInParent<SpecialPrimeMoverModifier>();
             if (specialModifier != null)
             {
+                // Existing sources are stopped before the profile changes so the old clips do not keep
+                // playing.
+                StopAllAudioSources(__instance);
+
                 var specialProfile = __instance.GetComponentInParent<CustomPrimeMoverAudioProfile>();
                 if (specialProfile != null)
                 {
                     __instance.profile = specialProfile;
                     SetupInitialAudioState(__instance, specialProfile);
+                    StartPlaying(__instance);
                 }
                 else
                 {

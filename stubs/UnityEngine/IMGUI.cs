@@ -161,6 +161,8 @@ namespace UnityEngine
         {
         }
 
+        public static void Label(Rect position, string text) => GUIRecorder.Record(GUIEntry.Label, text, null, skin.label);
+
         internal static void ResetState()
         {
             color = Color.white;

@@ -51,6 +51,8 @@ namespace UnityEngine
 
         public override int GetHashCode() => _instanceId;
 
+        public int GetInstanceID() => _instanceId;
+
         public override string ToString() => $"{name} ({GetType().FullName})";
 
         /// <summary>Destroys the object at once: OnDisable/OnDestroy run, it leaves the world and then

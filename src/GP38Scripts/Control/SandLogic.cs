@@ -297,7 +297,7 @@ namespace GP38Scripts.Control
             // at that moment. Turning sand on while already active does not re-arm it.
             if (newSandActive && !isSandActive)
             {
-                if (locomotive.WheelState == CarWheelState.Slipping)
+                if (locomotive.WheelState == CarWheelState.Slip)
                 {
                     wasSlippingWhenSandApplied = true;
                     slipBoostTimer = SLIP_BOOST_DURATION;

@@ -4,25 +4,13 @@ using HarmonyLib;
 using KeyValue.Runtime;
 using Model;
 using Model.Definition;
-using Model.Ops;
-using Model.Ops.Timetable;
-using Network;
 using Serilog;
 using System;
 using System.Linq;
-using UI.AssetManager;
 using UI.Builder;
 using UI.CarInspector;
-using UI.CarInspector.CLIntegration;
-using UI.CommsRadio.Customization;
 using UI.Common;
-using UI.ControlSchemeEditor;
-using UI.EngineControls;
-using UI.Map;
-using UI.Tags;
 using UnityEngine;
-using UnityEngine.Rendering;
-using UnityEngine.Scripting;
 using Object = UnityEngine.Object;
 
 namespace GP38Scripts.RealisticPrimeMover {

@@ -1098,8 +1098,9 @@ namespace GP38Scripts.RealisticPrimeMover
                 {
                     // When the override exists, TE is written through it and the override is
                     // switched on if off. PrimeMover.tractiveEffort is written only as the
-                    // fallback.
-                    tractiveEffortOverride.SetTractiveEffort(currentTractiveEffort);
+                    // fallback. The override's patch scales by notch / 8, which the table TE
+                    // already holds, so it is divided out here.
+                    tractiveEffortOverride.SetTractiveEffort(currentTractiveEffort * 8f / Mathf.Max(1, originalPrimeMover.notch));
                     if (!tractiveEffortOverride.enableOverride)
                     {
                         tractiveEffortOverride.SetOverrideEnabled(true);

@@ -1,13 +1,9 @@
 using Game.Events;
 using Game.Messages;
-using Game.Notches;
 using Game.State;
 using HarmonyLib;
 using Model;
 using Model.Definition;
-using Model.Definition.Data;
-using Model.Ops;
-using Model.Ops.Timetable;
 using RollingStock;
 using Serilog;
 using System;

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Audio;
 using KeyValue.Runtime;
 using Model.Definition;
 using Model.Physics;
@@ -124,9 +125,31 @@ namespace Model
         /// <summary>The latest tractive effort the physics applied, in pounds.</summary>
         public float appliedTractiveEffort;
 
+        /// <summary>Weight on the driving wheels in pounds; while it is 0 the physics leaves WheelState as set.</summary>
+        public float weightOnDrivers;
+
         private float _wheelVelocity;
+        private bool _hasFuel = true;
 
         public override bool IsLocomotive => true;
+
+        /// <summary>The locomotive's controls: what its control stand acts on.</summary>
+        public LocomotiveControl locomotiveControl => new LocomotiveControl { air = air as LocomotiveAirSystem };
+
+        /// <summary>Raised when HasFuel changes.</summary>
+        public event Action OnHasFuelDidChange;
+
+        /// <summary>Whether the locomotive has fuel to run on; the physics step publishes it.</summary>
+        public bool HasFuel
+        {
+            get => _hasFuel;
+            protected set
+            {
+                if (_hasFuel == value) return;
+                _hasFuel = value;
+                OnHasFuelDidChange?.Invoke();
+            }
+        }
 
         protected abstract float CalculateTractiveEffortForPhysics(float signedVelocityMph);
 
@@ -135,6 +158,15 @@ namespace Model
         {
             _wheelVelocity = velocity;
             appliedTractiveEffort = CalculateTractiveEffortForPhysics(velocity * 2.23694f);
+            if (weightOnDrivers > 0f) UpdateTractiveEffortWheelState(appliedTractiveEffort);
+        }
+
+        /// <summary>The wheels slip while the effort is more than the rail's friction can hold on the weight on drivers.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        protected void UpdateTractiveEffortWheelState(float tractiveEffort)
+        {
+            float adhesion = TrainMath.TrackCoefficientOfFriction(VelocityMphAbs) * weightOnDrivers;
+            WheelState = Math.Abs(tractiveEffort) > adhesion ? CarWheelState.Slip : CarWheelState.Tracking;
         }
 
         /// <summary>
@@ -162,10 +194,22 @@ namespace Model
     {
         public PrimeMover primeMover;
 
+        private PrimeMoverAudioPlayer _primeMoverAudioPlayer;
+
         protected override void Awake()
         {
             base.Awake();
             if (primeMover == null) primeMover = GetComponent<PrimeMover>();
+            _primeMoverAudioPlayer = GetComponentInChildren<PrimeMoverAudioPlayer>(true);
+        }
+
+        /// <summary>Also publishes the prime mover's fuel state and hands its notch to the engine sound.</summary>
+        protected override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (primeMover == null) return;
+            HasFuel = primeMover.HasFuel;
+            if (_primeMoverAudioPlayer != null && _primeMoverAudioPlayer.Notch != primeMover.notch) _primeMoverAudioPlayer.Notch = primeMover.notch;
         }
 
         protected override float CalculateTractiveEffortForPhysics(float signedVelocityMph) => CalculateTractiveEffort(signedVelocityMph);
@@ -198,6 +242,12 @@ namespace Model
             if (engine == null) return 0f;
             return Math.Sign(engine.reverser) * engine.tractiveEffort;
         }
+    }
+
+    /// <summary>A locomotive's control stand.</summary>
+    public class LocomotiveControl
+    {
+        public LocomotiveAirSystem air;
     }
 
     /// <summary>The cars coupled together, in order from one end.</summary>
