@@ -363,13 +363,13 @@ namespace GP38Scripts.Tests
         public void Isolation_SwitchesDecideThePowerAndATrailingUnitRejoinsAtTheLeadsNotch()
         {
             var lead = new Gp38Prefab("3000", false);
-            var trail = new Gp38Prefab("3001", false);
+            var trail = new Gp38Prefab("3001", false, engineSound: true);
             Car.Couple(lead.Loco, Car.LogicalEnd.B, trail.Loco, Car.LogicalEnd.A);
             ((LocomotiveAirSystem)trail.Loco.air).IsMuEnabled = true;
             lead.Loco.primeMover.notch = 6;
             var engine = trail.Loco.primeMover;
             engine.notch = 3;
-            var sound = Part<PrimeMoverAudioPlayer>(trail.Loco);
+            var sound = trail.EngineSound;
             // The keys as the F11 window and the LocomotiveInitializer write them.
             trail.Keys["CSER"] = true;
             trail.Keys["isoswitchkv"] = false;

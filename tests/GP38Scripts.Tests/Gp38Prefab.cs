@@ -14,8 +14,9 @@ namespace GP38Scripts.Tests
         public KeyValueObject Keys;
         public GameObject Plow, HornA, HornB, Bell;
         public CustomColorizer Cab, Hood;
+        public Audio.PrimeMoverAudioPlayer EngineSound;
 
-        public Gp38Prefab(string roadNumber = "3000", bool customizable = true)
+        public Gp38Prefab(string roadNumber = "3000", bool customizable = true, bool engineSound = false)
         {
             var go = new GameObject("GP38-" + roadNumber);
             go.SetActive(false);
@@ -59,6 +60,7 @@ namespace GP38Scripts.Tests
 
             Cab = Colorizer(go, "a1 Cab");
             Hood = Colorizer(go, "a2 Hood");
+            if (engineSound) EngineSound = Child(go, "EngineSound").AddComponent<Audio.PrimeMoverAudioPlayer>();
             go.SetActive(true);
         }
 
