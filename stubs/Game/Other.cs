@@ -30,6 +30,9 @@ namespace Track
         {
             _shared = this;
         }
+
+        /// <summary>The grade in percent of the segment under the location; level off the track.</summary>
+        public float GradeAtLocation(Location location) => location.segment?.grade ?? 0f;
     }
 
     public class TrackNode
@@ -38,5 +41,18 @@ namespace Track
 
     public class TrackSegment
     {
+        public enum End { A, B }
+
+        public string id;
+        /// <summary>The segment's grade in percent, rising from end A to end B.</summary>
+        public float grade;
+    }
+
+    /// <summary>A point on the track: a distance from one end of a segment.</summary>
+    public struct Location
+    {
+        public TrackSegment segment;
+        public float Distance;
+        public TrackSegment.End end;
     }
 }

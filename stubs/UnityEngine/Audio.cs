@@ -27,6 +27,8 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
+        /// <summary>0 plays the source flat (2D), 1 places it in the world (3D).</summary>
+        public float spatialBlend { get; set; }
 
         /// <summary>Playback position in seconds.</summary>
         public float time { get; set; }

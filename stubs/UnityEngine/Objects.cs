@@ -119,10 +119,21 @@ namespace UnityEngine
             return (T)map[original];
         }
 
+        /// <summary>Copies the object as above, with the copy's root placed at position and rotation.</summary>
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            T copy = Instantiate(original, null);
+            Transform root = copy is GameObject g ? g.transform : ((Component)(Object)copy).transform;
+            root.position = position;
+            root.rotation = rotation;
+            return copy;
+        }
+
         private static GameObject CloneHierarchy(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
             var clone = new GameObject(source.name, source.transform.GetType(), false);
             clone._activeSelf = source._activeSelf;
+            clone.tag = source.tag;
             map[source] = clone;
             Transform st = source.transform;
             Transform ct = clone.transform;
@@ -226,6 +237,8 @@ namespace UnityEngine
         public GameObject gameObject => this;
 
         public bool activeSelf => _activeSelf;
+
+        public string tag { get; set; } = "Untagged";
 
         public bool activeInHierarchy
         {
@@ -402,6 +415,8 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
 
         public Transform transform => _gameObject?.transform;
+
+        public bool CompareTag(string tag) => _gameObject.tag == tag;
 
         internal override string GetName() => _gameObject != null ? _gameObject.name : base.GetName();
 

@@ -12,6 +12,18 @@ namespace UnityEngine
 
         /// <summary>A shader of that name (the stand-in has them all).</summary>
         public static Shader Find(string name) => new Shader { name = name };
+
+        private static readonly Dictionary<string, int> _propertyIds = new Dictionary<string, int>();
+
+        /// <summary>The same number for the same property name.</summary>
+        public static int PropertyToID(string name)
+        {
+            lock (_propertyIds)
+            {
+                if (!_propertyIds.TryGetValue(name, out int id)) _propertyIds[name] = id = _propertyIds.Count + 1;
+                return id;
+            }
+        }
     }
 
     public class Texture : Object
@@ -23,11 +35,21 @@ namespace UnityEngine
         public Texture2D(int width, int height)
         {
         }
+
+        private readonly Dictionary<(int, int), Color> _pixels = new Dictionary<(int, int), Color>();
+
+        public void SetPixel(int x, int y, Color color) => _pixels[(x, y)] = color;
+
+        /// <summary>Uploads the set pixels (nothing to do here).</summary>
+        public void Apply()
+        {
+        }
     }
 
     public class Material : Object
     {
         private Dictionary<string, Color> _colors = new Dictionary<string, Color>();
+        private Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
 
         public Material(Shader shader)
         {
@@ -41,6 +63,7 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
             _colors = new Dictionary<string, Color>(source._colors);
+            _textures = new Dictionary<string, Texture>(source._textures);
         }
 
         public Shader shader { get; set; }
@@ -50,10 +73,22 @@ namespace UnityEngine
         /// <summary>The colour set under that name, or black.</summary>
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
 
+        public void SetTexture(string name, Texture value) => _textures[name] = value;
+
+        public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture t) ? t : null;
+
+        /// <summary>The texture under "_MainTex".</summary>
+        public Texture mainTexture
+        {
+            get => GetTexture("_MainTex");
+            set => SetTexture("_MainTex", value);
+        }
+
         internal override Object CloneObject()
         {
             var copy = (Material)base.CloneObject();
             copy._colors = new Dictionary<string, Color>(_colors);
+            copy._textures = new Dictionary<string, Texture>(_textures);
             return copy;
         }
     }
@@ -66,10 +101,18 @@ namespace UnityEngine
 
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
 
+        private readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
+
+        public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
+
+        public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out Texture t) ? t : null;
+
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             _colors.Clear();
             foreach (KeyValuePair<string, Color> kv in other._colors) _colors[kv.Key] = kv.Value;
+            _textures.Clear();
+            foreach (KeyValuePair<int, Texture> kv in other._textures) _textures[kv.Key] = kv.Value;
         }
     }
 
@@ -121,11 +164,18 @@ namespace UnityEngine
             set => sharedMaterials = value;
         }
 
+        /// <summary>This renderer's own first material (see materials).</summary>
+        public Material material
+        {
+            get => materials.Length > 0 ? materials[0] : null;
+            set => materials = new[] { value };
+        }
+
         /// <summary>Copies the renderer's property block into properties.</summary>
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(_block);
 
-        /// <summary>Keeps a copy of properties as the renderer's property block.</summary>
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => _block.CopyFrom(properties);
+        /// <summary>Keeps a copy of properties as the renderer's property block; null clears it.</summary>
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => _block.CopyFrom(properties ?? new MaterialPropertyBlock());
 
         internal override Object CloneObject()
         {
@@ -139,6 +189,10 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer
+    {
+    }
+
+    public class SkinnedMeshRenderer : Renderer
     {
     }
 

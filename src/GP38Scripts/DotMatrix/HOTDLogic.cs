@@ -224,9 +224,9 @@ namespace GP38Scripts.DotMatrix
             AttachDeviceToRearCoupler();
             
             var emergencytoggleValue = keyValueObject["hotdemergsw"];
-            if (!emergencytoggleValue.IsNull)
+            if (!emergencytoggleValue.IsNull || !keyValueObject["hotdemergOR"].IsNull)
             {
-                HandleEmergencyToggle(emergencytoggleValue.BoolValue);
+                HandleEmergencyToggle(GetEmergencyState());
             }
         }
 
@@ -729,6 +729,8 @@ namespace GP38Scripts.DotMatrix
 
         private IEnumerator ShowTestData(int testIndex)
         {
+            // The first readout lets "DIS TEST" finish its 2 s before the title clears it.
+            if (testIndex == 0) yield return new WaitForSeconds(2f);
             display.EnqueueMessage(testNames[testIndex] + ":", true, false, 1f, false, true, -1f, 1, false, 1f);
             // Waits long enough for the title to scroll past before data replaces it. The width is
             // estimated at 6 columns per character plus the display width, divided by the scroll

@@ -62,6 +62,25 @@ namespace Model
         public bool FrontIsA = true;
         public CarAirSystem air;
         public IntegrationSet set;
+        /// <summary>Length over the couplers, in metres.</summary>
+        public float carLength = 15f;
+        /// <summary>Distance run, in miles.</summary>
+        public float OdometerActual;
+        /// <summary>Curvature of the track under the car, in degrees.</summary>
+        public float CurrentTrackCurvature;
+        /// <summary>1 when the car's A end points along the track, -1 when it points against it.</summary>
+        public float Orientation = 1f;
+        /// <summary>Where the car's front is on the track.</summary>
+        public Track.Location LocationF;
+        /// <summary>Where the car's A-end wheels are on the track.</summary>
+        public Track.Location WheelBoundsA;
+
+        private bool _visible = true;
+        private EndGear _endGearA;
+        private EndGear _endGearB;
+
+        /// <summary>Raised with the new state when the game's culling shows or hides the car.</summary>
+        public event Action<bool> OnVisibleDidChange;
 
         private readonly Car[] _coupled = new Car[2];
         private readonly bool[] _airOpen = new bool[2];
@@ -71,6 +90,26 @@ namespace Model
         public string DisplayName => Ident.ReportingMark == null ? name : Ident.ToString();
         public float VelocityMphAbs => Mathf.Abs(velocity * 2.23694f);
         public virtual bool IsLocomotive => false;
+        /// <summary>The car's kind, by which car lists sort it.</summary>
+        public string SortName => Archetype.ToString();
+        /// <summary>The tractive effort the car applies, in pounds; none for a car without power.</summary>
+        public virtual float TractiveEffort => 0f;
+        public bool IsVisible => _visible;
+        public EndGear EndGearA => _endGearA ??= new EndGear(this, LogicalEnd.A);
+        public EndGear EndGearB => _endGearB ??= new EndGear(this, LogicalEnd.B);
+
+        /// <summary>The game's culling shows or hides the car; a hidden car's couplers are taken down.</summary>
+        public void SetVisible(bool visible)
+        {
+            if (_visible == visible) return;
+            _visible = visible;
+            if (!visible)
+            {
+                EndGearA.TakeDown();
+                EndGearB.TakeDown();
+            }
+            OnVisibleDidChange?.Invoke(visible);
+        }
 
         protected virtual void Awake()
         {
@@ -127,6 +166,7 @@ namespace Model
         private float _wheelVelocity;
 
         public override bool IsLocomotive => true;
+        public override float TractiveEffort => appliedTractiveEffort;
 
         protected abstract float CalculateTractiveEffortForPhysics(float signedVelocityMph);
 
@@ -197,6 +237,45 @@ namespace Model
         {
             if (engine == null) return 0f;
             return Math.Sign(engine.reverser) * engine.tractiveEffort;
+        }
+    }
+
+    /// <summary>The gear at one end of a car: whether that end is coupled, and its coupler while the car is shown.</summary>
+    public class EndGear
+    {
+        private readonly Car _car;
+        private readonly Car.LogicalEnd _end;
+        private RollingStock.Coupler _coupler;
+
+        internal EndGear(Car car, Car.LogicalEnd end)
+        {
+            _car = car;
+            _end = end;
+        }
+
+        public bool IsCoupled => _car.CoupledTo(_end) != null;
+
+        /// <summary>The coupler at this end, at the end of the car's length; built when first asked for
+        /// while the car is shown, none while it is hidden.</summary>
+        public RollingStock.Coupler Coupler
+        {
+            get
+            {
+                if (_coupler == null && _car.IsVisible)
+                {
+                    var go = new GameObject("Coupler " + _end);
+                    go.transform.SetParent(_car.transform, false);
+                    go.transform.localPosition = new Vector3(0f, 0f, (_end == Car.LogicalEnd.A ? 0.5f : -0.5f) * _car.carLength);
+                    _coupler = go.AddComponent<RollingStock.Coupler>();
+                }
+                return _coupler;
+            }
+        }
+
+        internal void TakeDown()
+        {
+            if (_coupler != null) UnityEngine.Object.Destroy(_coupler.gameObject);
+            _coupler = null;
         }
     }
 
