@@ -131,10 +131,14 @@ namespace UnityEngine
             return copy;
         }
 
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            Instantiate(original, position, rotation, null);
+
         private static GameObject CloneHierarchy(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
             var clone = new GameObject(source.name, source.transform.GetType(), false);
             clone._activeSelf = source._activeSelf;
+            clone.tag = source.tag;
             map[source] = clone;
             Transform st = source.transform;
             Transform ct = clone.transform;
@@ -238,6 +242,8 @@ namespace UnityEngine
         public GameObject gameObject => this;
 
         public bool activeSelf => _activeSelf;
+
+        public string tag { get; set; } = "Untagged";
 
         public bool activeInHierarchy
         {
@@ -432,6 +438,8 @@ namespace UnityEngine
         public GameObject gameObject => _gameObject;
 
         public Transform transform => _gameObject?.transform;
+
+        public bool CompareTag(string tag) => _gameObject.tag == tag;
 
         internal override string GetName() => _gameObject != null ? _gameObject.name : base.GetName();
 

@@ -61,6 +61,7 @@ namespace UnityEngine
     {
         private Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         private HashSet<string> _keywords = new HashSet<string>();
+        private Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
 
         public Material(Shader shader)
         {
@@ -75,13 +76,22 @@ namespace UnityEngine
             name = source.name;
             _colors = new Dictionary<string, Color>(source._colors);
             _keywords = new HashSet<string>(source._keywords);
-            mainTexture = source.mainTexture;
+            _textures = new Dictionary<string, Texture>(source._textures);
             globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
         public Shader shader { get; set; }
 
-        public Texture mainTexture { get; set; }
+        public void SetTexture(string name, Texture value) => _textures[name] = value;
+
+        public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture t) ? t : null;
+
+        /// <summary>The texture under "_MainTex".</summary>
+        public Texture mainTexture
+        {
+            get => GetTexture("_MainTex");
+            set => SetTexture("_MainTex", value);
+        }
 
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
 
@@ -103,6 +113,7 @@ namespace UnityEngine
             var copy = (Material)base.CloneObject();
             copy._colors = new Dictionary<string, Color>(_colors);
             copy._keywords = new HashSet<string>(_keywords);
+            copy._textures = new Dictionary<string, Texture>(_textures);
             return copy;
         }
     }
@@ -123,6 +134,8 @@ namespace UnityEngine
 
         /// <summary>The texture set under that property, or null.</summary>
         public Texture GetTexture(string name) => _textures.TryGetValue(Shader.PropertyToID(name), out Texture t) ? t : null;
+
+        public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out Texture t) ? t : null;
 
         /// <summary>Copies other's values; a null block clears them all.</summary>
         internal void CopyFrom(MaterialPropertyBlock other)
@@ -209,6 +222,10 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer
+    {
+    }
+
+    public class SkinnedMeshRenderer : Renderer
     {
     }
 

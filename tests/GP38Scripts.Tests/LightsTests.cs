@@ -1,5 +1,6 @@
 using System.Reflection;
 using Effects;
+using Game;
 using GP38Scripts.Lights;
 using KeyValue.Runtime;
 using Model;
@@ -52,8 +53,8 @@ namespace GP38Scripts.Tests
         [Fact]
         public void TimedLightShow_FlashesFromSixPmForSixHoursWithTurbineFollowingBrakePipe()
         {
-            var clock = new GameObject("Clock").AddComponent<ClockDriver>();
-            clock.hours = 17f;
+            new GameObject("Clock").AddComponent<ClockDriver>();
+            TimeWeather.Now = new GameDateTime(17f);
             var keys = Loco("3000");
             keys.GetComponent<LocomotiveAirSystem>().BrakeLine.Pressure = 65f;
             var light = Part<Light>(keys, "Beacon");
@@ -78,7 +79,7 @@ namespace GP38Scripts.Tests
             Assert.Equal(1f, turbine.volume);
             Assert.Equal(0.625f, turbine.pitch, 3);
 
-            clock.hours = 18.5f;
+            TimeWeather.Now = new GameDateTime(18.5f);
             Engine.Step(0.1f, 12);
             Assert.Equal(3f, light.intensity);
             Assert.True(flare.enabled);
@@ -88,7 +89,7 @@ namespace GP38Scripts.Tests
             Assert.Equal(0.625f, turbine.pitch, 3);
 
             // Past midnight the six hours are over: the light stays dark.
-            clock.hours = 0.5f;
+            TimeWeather.Now = new GameDateTime(0.5f);
             for (int i = 0; i < 40; i++)
             {
                 Engine.Step(0.1f);

@@ -1,72 +1,72 @@
-// Stand-in for the game: the game clock (Effects.ClockDriver). Game time is hours of the day; it runs
-// on from each frame at timeScale game seconds per real second, and a test or the example may set it.
-// A schedule is told true when game time enters its window and false when it leaves.
+// Stand-in for the game: the clock driver (Effects.ClockDriver), which tells scheduled actions when
+// the game's time of day (Game.TimeWeather.Now, set by tests and the example as the game's clock
+// would) enters or leaves the hours they asked for.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Game;
 using UnityEngine;
 
 namespace Effects
 {
     public class ClockDriver : MonoBehaviour
     {
-        private sealed class Entry
-        {
-            public float Start;
-            public float Duration;
-            public Action<bool> Action;
-            public bool On;
-        }
+        private static ClockDriver _instance;
+
+        public static ClockDriver Instance => _instance;
 
         private readonly List<Entry> _entries = new List<Entry>();
 
-        public static ClockDriver Instance { get; private set; }
-
-        /// <summary>Game time of day, in hours from midnight.</summary>
-        public float hours = 12f;
-
-        /// <summary>Game seconds that pass in one real second.</summary>
-        public float timeScale = 1f;
-
-        private void Awake() => Instance = this;
-
-        private void OnDestroy()
+        private void Awake()
         {
-            if (Instance == this) Instance = null;
+            _instance = this;
+        }
+
+        /// <summary>
+        /// Calls action with true while the time of day is within durationHours from startHour (the
+        /// window may pass midnight) and with false otherwise: once at once, then each time that
+        /// changes. Disposing the handle ends the schedule.
+        /// </summary>
+        public IDisposable Schedule(float startHour, float durationHours, Action<bool> action)
+        {
+            var entry = new Entry(this, startHour, durationHours, action);
+            _entries.Add(entry);
+            entry.Check();
+            return entry;
         }
 
         private void Update()
         {
-            hours = (hours + Time.deltaTime * timeScale / 3600f) % 24f;
-            foreach (Entry entry in _entries.ToArray()) Check(entry);
+            foreach (var entry in _entries.ToList()) entry.Check();
         }
 
-        /// <summary>Calls action(true) while game time is in the window of durationHours from
-        /// startHour (it may pass midnight) and action(false) on leaving it; at once when already in
-        /// it. Disposing the handle ends the schedule.</summary>
-        public IDisposable Schedule(float startHour, float durationHours, Action<bool> action)
+        private sealed class Entry : IDisposable
         {
-            var entry = new Entry { Start = startHour, Duration = durationHours, Action = action };
-            _entries.Add(entry);
-            Check(entry);
-            return new Handle(() => _entries.Remove(entry));
-        }
+            private readonly ClockDriver _driver;
+            private readonly float _startHour;
+            private readonly float _durationHours;
+            private readonly Action<bool> _action;
+            private bool? _state;
 
-        private void Check(Entry entry)
-        {
-            bool on = ((hours - entry.Start) % 24f + 24f) % 24f < entry.Duration;
-            if (on == entry.On) return;
-            entry.On = on;
-            entry.Action(on);
-        }
+            public Entry(ClockDriver driver, float startHour, float durationHours, Action<bool> action)
+            {
+                _driver = driver;
+                _startHour = startHour;
+                _durationHours = durationHours;
+                _action = action;
+            }
 
-        private sealed class Handle : IDisposable
-        {
-            private Action _end;
-            public Handle(Action end) => _end = end;
+            public void Check()
+            {
+                bool on = ((TimeWeather.Now.Hours - _startHour) % 24f + 24f) % 24f < _durationHours;
+                if (_state == on) return;
+                _state = on;
+                _action(on);
+            }
+
             public void Dispose()
             {
-                _end?.Invoke();
-                _end = null;
+                _driver._entries.Remove(this);
             }
         }
     }
