@@ -65,7 +65,7 @@ namespace GP38Scripts {
                     // This could just be a floating point precision error
                     float leakPerSecond = leakageRate / 60f;
                     // Clamped so the leak never drives the pressure below zero.
-                    mainReservoir.Pressure = Mathf.Max(0f, mainReservoir.Pressure - leakPerSecond);
+                    mainReservoir.Pressure = Mathf.Max(0f, mainReservoir.Pressure - leakPerSecond * 0.15f);
                 }
 
                 yield return new WaitForSeconds(0.15f);

@@ -70,8 +70,8 @@ namespace GP38Scripts{
                 LoadState();
 
                 // Initialize observers
-                _trackObserver = keyValueObject.Observe(TrackIndexKey, OnTrackIndexChange, invokeImmediately: true);
-                _timeObserver = keyValueObject.Observe(TimeKey, OnTimeChange, invokeImmediately: true);
+                _trackObserver = keyValueObject.Observe(TrackIndexKey, OnTrackIndexChange, initialUpdate: true);
+                _timeObserver = keyValueObject.Observe(TimeKey, OnTimeChange, initialUpdate: true);
 
                 // Update track names in KeyValue
                 UpdateTrackNamesInKeyValue();
@@ -367,7 +367,6 @@ namespace GP38Scripts{
                 keyValueObject[TrackOrderKey] = Value.Array(shuffledPlaylist.Select(i => Value.Int(i)).ToArray());
                 keyValueObject[TrackIndexKey] = Value.Int(currentTrackIndex);
                 keyValueObject[TimeKey] = Value.Float(audioSource.time);
-                keyValueObject.Set(PlayStateKey, Value.Bool(!isPaused));
 
                 // Update track names
                 UpdateTrackNamesInKeyValue();
@@ -398,6 +397,7 @@ namespace GP38Scripts{
                 else
                 {
                     _logger.Warning("Boombox: Saved track index out of range. Playback will start from the beginning.");
+                    currentTrackIndex = 0;
                     ShuffleMusicFiles();
                     PlayCurrentTrack(0f); // If index is invalid, start from the beginning
                 }

@@ -3,7 +3,6 @@ using Audio;
 using Game.Events;
 using RollingStock;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 namespace GP38Scripts
 {

@@ -48,10 +48,9 @@ public class KeyValueAudioEmitterEnhanced : MonoBehaviour
 
         SetupAudioSources();
 
-        keyValueObserver = keyValueObject.Observe(keyValue, OnKeyValueChanged, true);
-        // Set after subscribing. Any immediate callback fired during Observe is ignored, and
-        // currentState stays false even if the stored value is true.
+        // Set before subscribing, so the immediate callback starts the sound for a stored true.
         isInitialized = true;
+        keyValueObserver = keyValueObject.Observe(keyValue, OnKeyValueChanged, true);
     }
 
     void SetupAudioSources()

@@ -19,6 +19,7 @@ namespace GP38Scripts
         private LocomotiveAirSystem _locomotiveAirSystem;
         private bool _isAudioPlaying = false;
         private Coroutine fadeCoroutine;
+        private bool _isFadingOut = false;
         void Start()
         {
             _audioSource = GetComponent<AudioSource>();
@@ -64,10 +65,11 @@ namespace GP38Scripts
 
         public void StopBrakeSound()
         {
-            if (_audioSource != null && _isAudioPlaying)
+            if (_audioSource != null && _isAudioPlaying && !_isFadingOut)
             {
                 // Cancelling the fade-in lets the fade-out start from the volume it had reached.
                 if (fadeCoroutine != null) StopCoroutine(fadeCoroutine);
+                _isFadingOut = true;
                 fadeCoroutine = StartCoroutine(FadeAudioSource(_audioSource, fadeOutDuration, 0f));
             }
         }
@@ -94,6 +96,7 @@ namespace GP38Scripts
             {
                 audioSource.Stop();
                 _isAudioPlaying = false;
+                _isFadingOut = false;
             }
         }
 

@@ -51,7 +51,7 @@ namespace GP38Scripts
 
             if (keyValueObject != null)
             {
-                keyValueObserver = keyValueObject.Observe("reverser", OnReverserValueChanged, initial: true);
+                keyValueObserver = keyValueObject.Observe("reverser", OnReverserValueChanged, initialUpdate: true);
             }
             else
             {
@@ -66,10 +66,8 @@ namespace GP38Scripts
             // comparisons, so only exact -1, 0 and 1 match their branches.
             if (!Mathf.Approximately(newPosition, currentPosition))
             {
-                PlaySoundBasedOnMovement(newPosition);
-                // lastPosition is updated after selection, so selection sees the position before
-                // the previous one, not the one being left.
                 lastPosition = currentPosition;
+                PlaySoundBasedOnMovement(newPosition);
                 currentPosition = newPosition;
             }
         }

@@ -114,11 +114,10 @@ namespace GP38Scripts
             
             foreach (var limit in _amperageTimeLimits)
             {
-                if (amperage <= limit.Key)
+                if (amperage >= limit.Key)
                 {
-                    // Exactly at 1500 A, the first entry, the value is 300 s; any current above
-                    // 1500 A falls through and also gets 300 s.
-                    if (previousAmperage == 1500f)
+                    // At or above 1500 A, the first entry, the value is 300 s.
+                    if (limit.Key == 1500f)
                         return limit.Value;
 
                     // Linear between bands: at 1325 A, t = (1325-1150)/(1500-1150) = 0.5, so the

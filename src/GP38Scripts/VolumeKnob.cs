@@ -1,7 +1,6 @@
 using UnityEngine;
 using KeyValue.Runtime;
 using System;
-using UnityEngine.Assertions;
 using UI;
 
 namespace GP38Scripts

@@ -21,6 +21,12 @@ namespace UnityEngine
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt
     }
 
+    /// <summary>The game window: a fixed 1080 pixels high here.</summary>
+    public static class Screen
+    {
+        public static int height => 1080;
+    }
+
     /// <summary>
     /// Keys held as the caller sets them with <see cref="SetKey"/> (the stand-in's own setter).
     /// GetKeyDown/GetKeyUp are true during the one Engine.Step after the key changed.
@@ -44,6 +50,12 @@ namespace UnityEngine
 
         public static bool GetKeyUp(KeyCode key) => !_heldThisFrame.Contains(key) && _heldLastFrame.Contains(key);
 
+        /// <summary>The pointer in screen pixels, from the bottom-left corner; set by the caller
+        /// through <see cref="SetMousePosition"/> (the stand-in's own setter).</summary>
+        public static Vector3 mousePosition { get; private set; }
+
+        public static void SetMousePosition(Vector3 position) => mousePosition = position;
+
         internal static void BeginFrame()
         {
             _heldLastFrame.Clear();
@@ -54,6 +66,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
+            mousePosition = Vector3.zero;
             _held.Clear();
             _heldLastFrame.Clear();
             _heldThisFrame.Clear();

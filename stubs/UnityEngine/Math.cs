@@ -417,6 +417,12 @@ namespace UnityEngine
 
         public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
+        public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
+
+        /// <summary>True when a and b differ by less than a millionth of the larger, or by a few
+        /// float epsilons near zero.</summary>
+        public static bool Approximately(float a, float b) =>
+            Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
     }
 
     public struct Rect

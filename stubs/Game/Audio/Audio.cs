@@ -2,6 +2,7 @@
 // sources; here each checkout is an engine AudioSource on a new object under the given parent.
 using System.Collections;
 using UnityEngine;
+using UnityEngine.Audio;
 
 namespace Audio
 {
@@ -31,6 +32,19 @@ namespace Audio
             Locomotive,
             AirPop,
             Environment
+        }
+
+        private static AudioController _shared;
+
+        /// <summary>The game's one audio controller, once it has woken.</summary>
+        public static AudioController Shared => _shared;
+
+        /// <summary>The game's mixer; its groups carry the game's volume settings.</summary>
+        public AudioMixer mixer;
+
+        private void Awake()
+        {
+            _shared = this;
         }
     }
 

@@ -44,6 +44,9 @@ namespace Model.Physics
     public class CarAirSystem : MonoBehaviour
     {
         public Reservoir BrakeLine = new Reservoir();
+        /// <summary>Air flowing through the A and B end anglecocks (signed, by direction).</summary>
+        public float anglecockFlowA;
+        public float anglecockFlowB;
     }
 
     public class LocomotiveAirSystem : CarAirSystem
@@ -52,6 +55,8 @@ namespace Model.Physics
         public float brakeFeedValvePressure = 90f;
         public float locomotiveBrakePressure;
         public bool compressorRunning;
+        /// <summary>How fast the compressor fills the main reservoir, as a factor of its base rate.</summary>
+        public float compressorRate = 1f;
         public bool IsCutOut;
         public bool IsMuEnabled;
 
