@@ -21,6 +21,12 @@ namespace UnityEngine
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt
     }
 
+    /// <summary>The game window: a fixed 1080 pixels high here.</summary>
+    public static class Screen
+    {
+        public static int height => 1080;
+    }
+
     /// <summary>
     /// Keys held as the caller sets them with <see cref="SetKey"/> (the stand-in's own setter).
     /// GetKeyDown/GetKeyUp are true during the one Engine.Step after the key changed.
@@ -58,6 +64,12 @@ namespace UnityEngine
         /// <summary>True during the one Engine.Step after the button was released.</summary>
         public static bool GetMouseButtonUp(int button) => !_mouseHeldThisFrame.Contains(button) && _mouseHeldLastFrame.Contains(button);
 
+        /// <summary>The pointer in screen pixels, from the bottom-left corner; set by the caller
+        /// through <see cref="SetMousePosition"/> (the stand-in's own setter).</summary>
+        public static Vector3 mousePosition { get; private set; }
+
+        public static void SetMousePosition(Vector3 position) => mousePosition = position;
+
         internal static void BeginFrame()
         {
             _heldLastFrame.Clear();
@@ -72,6 +84,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
+            mousePosition = Vector3.zero;
             _held.Clear();
             _heldLastFrame.Clear();
             _heldThisFrame.Clear();

@@ -12,7 +12,12 @@ namespace Audio
         public AudioClip loop;
     }
 
-    public class PrimeMoverAudioPlayer : MonoBehaviour
+    /// <summary>Whatever plays a prime mover's sound.</summary>
+    public interface IPrimeMoverAudioPlayer
+    {
+    }
+
+    public class PrimeMoverAudioPlayer : MonoBehaviour, IPrimeMoverAudioPlayer
     {
         public PrimeMoverAudioProfile profile;
 

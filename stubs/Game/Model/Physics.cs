@@ -93,6 +93,8 @@ namespace Model.Physics
         public float brakeFeedValvePressure = 90f;
         public float locomotiveBrakePressure;
         public bool compressorRunning;
+        /// <summary>How fast the compressor fills the main reservoir, as a factor of its base rate.</summary>
+        public float compressorRate = 1f;
         public bool IsCutOut;
         public bool IsMuEnabled;
 
