@@ -1,8 +1,6 @@
 using Model;
-using Model.AI;
 using Model.Definition;
 using Model.Physics;
-using Model.Ops;
 using System.Collections.Generic;
 using UnityEngine;
 using KeyValue.Runtime;

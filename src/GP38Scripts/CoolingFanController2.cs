@@ -288,7 +288,7 @@ namespace GP38Scripts
 
         private void OnFanStatusChange(KeyValue.Runtime.Value value)
         {
-            isCoolingFan2On = value.BoolValueOrDefault(false);
+            isCoolingFan2On = _CoolingFan2 = value.BoolValueOrDefault(false);
             InitializeAudio();
             UpdateFanState();
         }

@@ -222,7 +222,7 @@ public class EngineTemperatureSimulation : MonoBehaviour
         // condition 0.2 gives 1.25.
         if (condition >= ConditionThresholdGood)
         {
-            conditionMultiplier = Mathf.Lerp(0.75f, 1.0f,
+            conditionMultiplier = Mathf.Lerp(1.0f, 0.75f,
                                           Mathf.InverseLerp(ConditionThresholdGood, 1.0f, condition));
         }
         else if (condition >= ConditionThresholdPoor)

@@ -13,7 +13,7 @@ namespace GP38Scripts;
 public class ExhaustParticleCloner : MonoBehaviour
 {
     // Logger
-    private static readonly Serilog.ILogger _logger = Logger.ForContext<ExhaustParticleCloner>();
+    private static readonly Serilog.ILogger _logger = Log.ForContext<ExhaustParticleCloner>();
 
     // Parent car reference
     private Car parentCar;

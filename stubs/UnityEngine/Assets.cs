@@ -1,7 +1,8 @@
-// Stand-in for the Unity engine: data assets (ScriptableObject) and AnimationCurve, evaluated as Unity
-// does, by cubic Hermite interpolation between keyframes with their tangents.
+// Stand-in for the Unity engine: data assets (ScriptableObject), Resources, AnimationCurve, evaluated as
+// Unity does, by cubic Hermite interpolation between keyframes with their tangents, and Gradient.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -84,6 +85,50 @@ namespace UnityEngine
             float h01 = -2f * s3 + 3f * s2;
             float h11 = s3 - s2;
             return h00 * k0.value + h10 * k0.outTangent * dt + h01 * k1.value + h11 * k1.inTangent * dt;
+        }
+    }
+
+    public static class Resources
+    {
+        /// <summary>Every loaded object of type T: GameObjects and components, active or not, and assets.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Loaded().OfType<T>().ToArray();
+    }
+
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+
+        public GradientColorKey(Color col, float time)
+        {
+            color = col;
+            this.time = time;
+        }
+    }
+
+    /// <summary>Colours along 0..1, blended linearly between keys; before the first key or after the last,
+    /// that key's colour (white when there are none).</summary>
+    public class Gradient
+    {
+        private GradientColorKey[] _colorKeys = new GradientColorKey[0];
+
+        public GradientColorKey[] colorKeys
+        {
+            get => (GradientColorKey[])_colorKeys.Clone();
+            set => _colorKeys = (value ?? new GradientColorKey[0]).OrderBy(k => k.time).ToArray();
+        }
+
+        public Color Evaluate(float time)
+        {
+            if (_colorKeys.Length == 0) return Color.white;
+            if (time <= _colorKeys[0].time) return _colorKeys[0].color;
+            for (int i = 1; i < _colorKeys.Length; i++)
+            {
+                GradientColorKey a = _colorKeys[i - 1];
+                GradientColorKey b = _colorKeys[i];
+                if (time <= b.time) return Color.Lerp(a.color, b.color, Mathf.InverseLerp(a.time, b.time, time));
+            }
+            return _colorKeys[_colorKeys.Length - 1].color;
         }
     }
 }

@@ -94,6 +94,28 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)]
+    public class RangeAttribute : Attribute
+    {
+        public readonly float min;
+        public readonly float max;
+
+        public RangeAttribute(float min, float max)
+        {
+            this.min = min;
+            this.max = max;
+        }
+    }
+
+    /// <summary>Names a component the editor adds alongside this one; nothing is added at run time.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public readonly Type requiredComponent;
+
+        public RequireComponent(Type requiredComponent) => this.requiredComponent = requiredComponent;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
     public class TextAreaAttribute : Attribute
     {
         public readonly int minLines;

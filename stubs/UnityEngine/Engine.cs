@@ -83,6 +83,7 @@ namespace UnityEngine
         public static void Reset()
         {
             GameObject.DestroyAll();
+            Object.ForgetLoaded();
             _coroutines.Clear();
             _invokes.Clear();
             GUIRecorder.Clear();
@@ -401,6 +402,8 @@ namespace UnityEngine
         public static float time => (float)_time;
         public static float deltaTime { get; private set; }
         public static float unscaledTime => (float)_time;
+        /// <summary>The stand-in's one scene is loaded at time zero.</summary>
+        public static float timeSinceLevelLoad => (float)_time;
         public static float realtimeSinceStartup => (float)_time;
         public static int frameCount { get; private set; }
 

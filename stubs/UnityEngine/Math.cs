@@ -369,6 +369,8 @@ namespace UnityEngine
             Math.Abs(a.r - b.r) < 1e-5f && Math.Abs(a.g - b.g) < 1e-5f && Math.Abs(a.b - b.b) < 1e-5f && Math.Abs(a.a - b.a) < 1e-5f;
         public static bool operator !=(Color a, Color b) => !(a == b);
 
+        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
+
         public override bool Equals(object other) => other is Color c && r == c.r && g == c.g && b == c.b && a == c.a;
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public override string ToString() =>
@@ -417,6 +419,23 @@ namespace UnityEngine
 
         public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
+
+        /// <summary>True when a and b differ by no more than a few float steps of their size.</summary>
+        public static bool Approximately(float a, float b) =>
+            Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-35f);
+
+        /// <summary>Moves current toward target as a critically damped spring that takes about
+        /// smoothTime seconds, over this frame's Time.deltaTime; velocity carries over between calls.</summary>
+        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
+        {
+            float dt = Time.deltaTime;
+            float omega = 2f / Math.Max(0.0001f, smoothTime);
+            float offset = current - target;
+            float decay = (float)Math.Exp(-omega * dt);
+            float k = currentVelocity + omega * offset;
+            currentVelocity = (currentVelocity - omega * k * dt) * decay;
+            return target + (offset + k * dt) * decay;
+        }
     }
 
     public struct Rect

@@ -18,6 +18,7 @@ namespace UnityEngine
     public class Object
     {
         private static int _nextInstanceId = 1;
+        private static readonly List<Object> _loaded = new List<Object>();
 
         private int _instanceId = _nextInstanceId++;
         private string _name = string.Empty;
@@ -31,6 +32,13 @@ namespace UnityEngine
 
         internal virtual string GetName() => _name;
         internal virtual void SetName(string value) => _name = value;
+
+        protected Object() => _loaded.Add(this);
+
+        /// <summary>Every object made since the last Engine.Reset that is not destroyed, assets included.</summary>
+        internal static IEnumerable<Object> Loaded() => _loaded.FindAll(o => !o._destroyed);
+
+        internal static void ForgetLoaded() => _loaded.Clear();
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o._destroyed;
 
@@ -93,6 +101,21 @@ namespace UnityEngine
         }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
+
+        /// <summary>As Instantiate(original, parent); with instantiateInWorldSpace the copy keeps the
+        /// original's world position and rotation instead of its local ones.</summary>
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        {
+            GameObject sourceGo = original is GameObject g ? g : original is Component c ? c.gameObject : null;
+            T copy = Instantiate(original, parent);
+            if (instantiateInWorldSpace && sourceGo != null)
+            {
+                GameObject copyGo = copy is GameObject cg ? cg : ((Component)(Object)copy).gameObject;
+                copyGo.transform.position = sourceGo.transform.position;
+                copyGo.transform.rotation = sourceGo.transform.rotation;
+            }
+            return copy;
+        }
 
         /// <summary>Copies the object. A GameObject (or a component's GameObject) is copied with its whole
         /// hierarchy and components; component fields are copied shallowly, with references to objects
@@ -179,6 +202,7 @@ namespace UnityEngine
             var copy = (Object)MemberwiseClone();
             copy._destroyed = false;
             copy._instanceId = _nextInstanceId++;
+            _loaded.Add(copy);
             return copy;
         }
     }
@@ -741,6 +765,13 @@ namespace UnityEngine
         {
             Vector3 p = _localPosition + _localRotation * Vector3.Scale(_localScale, point);
             return _parent != null ? _parent.TransformPoint(p) : p;
+        }
+
+        /// <summary>Local direction to world direction, rotated and scaled but not moved.</summary>
+        public Vector3 TransformVector(Vector3 vector)
+        {
+            Vector3 v = _localRotation * Vector3.Scale(_localScale, vector);
+            return _parent != null ? _parent.TransformVector(v) : v;
         }
 
         /// <summary>World point to local point.</summary>

@@ -82,8 +82,8 @@ namespace GP38Scripts.AnimationControl
             _targetNormalizedPosition = MapNotchToNormalizedTime(_lastNotch);
             _currentNormalizedPosition = _targetNormalizedPosition;
 
-            UpdateAnimation();
             _initialized = true;
+            UpdateAnimation();
         }
 
         private void Update()

@@ -174,6 +174,7 @@ namespace GP38Scripts.MUHose
 
         public void Configure(Vector3 airHosePosition)
         {
+            SetupPressureFunction();
             if (profile == null)
             {
                 _logger.Error("MUHose: Cannot configure MUHose - HoseProfile is missing");

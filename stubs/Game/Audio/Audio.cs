@@ -34,6 +34,11 @@ namespace Audio
         }
     }
 
+    /// <summary>Plays the prime mover's engine sounds.</summary>
+    public class PrimeMoverAudioPlayer : MonoBehaviour
+    {
+    }
+
     /// <summary>An engine AudioSource behind the game's audio-source interface.</summary>
     public class VirtualAudioSource : MonoBehaviour, IAudioSource
     {

@@ -8,6 +8,7 @@ using System.Runtime.CompilerServices;
 using KeyValue.Runtime;
 using Model.Definition;
 using Model.Physics;
+using RollingStock;
 using UnityEngine;
 
 namespace Model
@@ -65,6 +66,10 @@ namespace Model
 
         private readonly Car[] _coupled = new Car[2];
         private readonly bool[] _airOpen = new bool[2];
+        private Wheelset _truckA;
+        private Wheelset _truckB;
+        private readonly List<Renderer> _truckRenderers = new List<Renderer>();
+        private bool _loaded;
 
         public CarDefinition Definition => DefinitionInfo.Definition;
         public KeyValueObject KeyValueObject => GetComponent<KeyValueObject>();
@@ -72,9 +77,40 @@ namespace Model
         public float VelocityMphAbs => Mathf.Abs(velocity * 2.23694f);
         public virtual bool IsLocomotive => false;
 
+        /// <summary>The transform the car's body parts and trucks hang under.</summary>
+        public Transform BodyTransform => transform;
+
+        private List<IBrakeAnimator> BrakeAnimators { get; } = new List<IBrakeAnimator>();
+
         protected virtual void Awake()
         {
             if (air == null) air = GetComponent<CarAirSystem>();
+        }
+
+        /// <summary>The game's load of the car, done on its first frame: the first two trucks under the
+        /// body become truck A and truck B, are configured, and join the brake animators.</summary>
+        private void Start()
+        {
+            var trucks = BodyTransform.GetComponentsInChildren<Wheelset>();
+            if (trucks.Length > 0) _truckA = trucks[0];
+            if (trucks.Length > 1) _truckB = trucks[1];
+            foreach (var truck in new[] { _truckA, _truckB })
+            {
+                if (truck == null) continue;
+                truck.Configure(TrainController.Shared != null ? TrainController.Shared.wheelClackProfile : null, this);
+                BrakeAnimators.Add(truck);
+                _truckRenderers.AddRange(truck.GetComponentsInChildren<Renderer>());
+            }
+            _loaded = true;
+        }
+
+        /// <summary>Yield it to wait until the car has loaded.</summary>
+        public WaitUntil WaitForLoaded() => new WaitUntil(() => _loaded);
+
+        /// <summary>Gives each renderer its own copies of its materials.</summary>
+        private void MakeMaterialsUnique(GameObject root, Renderer[] renderers)
+        {
+            foreach (var renderer in renderers) renderer.sharedMaterials = renderer.materials;
         }
 
         public Car.End LogicalToEnd(LogicalEnd logicalEnd) => (logicalEnd == LogicalEnd.A) == FrontIsA ? End.F : End.R;
@@ -125,8 +161,40 @@ namespace Model
         public float appliedTractiveEffort;
 
         private float _wheelVelocity;
+        private bool _isIdle = true;
+        private bool _hasFuel = true;
 
         public override bool IsLocomotive => true;
+
+        public event Action OnIdleDidChange;
+        public event Action OnHasFuelDidChange;
+
+        /// <summary>Whether the engine is idling, as the game sets it; a change raises OnIdleDidChange.</summary>
+        public bool IsIdle
+        {
+            get => _isIdle;
+            set
+            {
+                if (_isIdle == value) return;
+                _isIdle = value;
+                OnIdleDidChange?.Invoke();
+            }
+        }
+
+        /// <summary>Whether there is fuel aboard, as the game sets it; a change raises OnHasFuelDidChange.</summary>
+        public bool HasFuel
+        {
+            get => _hasFuel;
+            set
+            {
+                if (_hasFuel == value) return;
+                _hasFuel = value;
+                OnHasFuelDidChange?.Invoke();
+            }
+        }
+
+        /// <summary>The locomotive's controls as the game's control code reaches them.</summary>
+        public LocomotiveControl locomotiveControl => new LocomotiveControl(this);
 
         protected abstract float CalculateTractiveEffortForPhysics(float signedVelocityMph);
 
@@ -198,6 +266,16 @@ namespace Model
             if (engine == null) return 0f;
             return Math.Sign(engine.reverser) * engine.tractiveEffort;
         }
+    }
+
+    public class LocomotiveControl
+    {
+        private readonly BaseLocomotive _locomotive;
+
+        public LocomotiveControl(BaseLocomotive locomotive) => _locomotive = locomotive;
+
+        /// <summary>The locomotive's air system: the same object as locomotive.air.</summary>
+        public LocomotiveAirSystem air => _locomotive.air as LocomotiveAirSystem;
     }
 
     /// <summary>The cars coupled together, in order from one end.</summary>

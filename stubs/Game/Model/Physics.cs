@@ -44,6 +44,7 @@ namespace Model.Physics
     public class CarAirSystem : MonoBehaviour
     {
         public Reservoir BrakeLine = new Reservoir();
+        public Reservoir BrakeCylinder = new Reservoir();
     }
 
     public class LocomotiveAirSystem : CarAirSystem
@@ -52,6 +53,9 @@ namespace Model.Physics
         public float brakeFeedValvePressure = 90f;
         public float locomotiveBrakePressure;
         public bool compressorRunning;
+        /// <summary>Main reservoir pressures at which the compressor starts and stops.</summary>
+        public float compressorLimitLower;
+        public float compressorLimitUpper;
         public bool IsCutOut;
         public bool IsMuEnabled;
 

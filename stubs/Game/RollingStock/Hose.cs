@@ -32,6 +32,12 @@ namespace RollingStock
         public MeshRenderer meshRenderer;
     }
 
+    /// <summary>The angle cock at a car end, with the brake hose it opens to.</summary>
+    public class Anglecock : MonoBehaviour
+    {
+        public Hose hose;
+    }
+
     /// <summary>Builds a tube mesh along a line of points.</summary>
     public class TubeMeshBuilder
     {
