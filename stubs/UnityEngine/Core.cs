@@ -109,6 +109,15 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>Names a component the editor adds alongside this one; nothing is added at run time.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public readonly Type requiredComponent;
+
+        public RequireComponent(Type requiredComponent) => this.requiredComponent = requiredComponent;
+    }
+
     [AttributeUsage(AttributeTargets.Field)]
     public class TextAreaAttribute : Attribute
     {
@@ -120,15 +129,6 @@ namespace UnityEngine
             this.minLines = minLines;
             this.maxLines = maxLines;
         }
-    }
-
-    /// <summary>Names a component the class needs on its GameObject.</summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public readonly Type requiredComponent;
-
-        public RequireComponent(Type requiredComponent) => this.requiredComponent = requiredComponent;
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]

@@ -95,6 +95,9 @@ namespace Model.Physics
         public bool compressorRunning;
         /// <summary>How fast the compressor fills the main reservoir, as a factor of its base rate.</summary>
         public float compressorRate = 1f;
+        /// <summary>Main reservoir pressures at which the compressor starts and stops.</summary>
+        public float compressorLimitLower;
+        public float compressorLimitUpper;
         public bool IsCutOut;
         public bool IsMuEnabled;
 
