@@ -1,6 +1,7 @@
 using KeyValue.Runtime;
 using Model;
 using Model.Physics;
+using Serilog;
 using System.Collections.Generic;
 using System.Linq;
 using Track;

@@ -1,4 +1,5 @@
 using UnityEngine;
+using RollingStock;
 using Serilog;
 
 namespace GP38Scripts

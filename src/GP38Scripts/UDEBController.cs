@@ -2,12 +2,14 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 using KeyValue.Runtime;
 using Model;
 using Model.Physics;
 using Serilog;
 using UI.Console;
+using UnityEngine.UI;
 
 
 namespace GP38Scripts

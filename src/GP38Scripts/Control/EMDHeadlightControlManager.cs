@@ -1,4 +1,4 @@
-using HarmonyLib; using RollingStock.Controls; using KeyValue.Runtime; using Model; using System; using UnityEngine; using Serilog;
+using HarmonyLib; using RollingStock; using RollingStock.Controls; using KeyValue.Runtime; using Model; using System; using UnityEngine; using Serilog; using System.Linq; using System.Reflection;
 
 namespace GP38Scripts.Control {
     [HarmonyPatch(typeof(HeadlightToggleLogic), "SetHeadlightStateOffset")]

@@ -5,6 +5,7 @@ using Game.Messages;
 using HarmonyLib;
 using KeyValue.Runtime;
 using Model;
+using Model.Physics;
 using RollingStock.Controls;
 using Serilog;
 using UnityEngine;

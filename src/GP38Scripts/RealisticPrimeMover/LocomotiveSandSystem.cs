@@ -11,6 +11,7 @@ using UI.Builder;
 using UI.CarInspector;
 using UI.Common;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 
 namespace GP38Scripts.RealisticPrimeMover {
