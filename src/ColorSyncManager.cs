@@ -217,7 +217,8 @@ public class ColorSyncManager : MonoBehaviour
         var colorizers = car.GetComponentsInChildren<CustomColorizer>();
         foreach (var colorizer in colorizers)
         {
-            // The preset loader stores each part's colour under the part's own name.
+            // The preset loader stores each part's colour under the part's own name, and sets its
+            // link flag on the part itself.
             string colorKey = colorizer.colorizerName;
 
             var colorValue = car.KeyValueObject.Get(colorKey);
@@ -229,13 +230,6 @@ public class ColorSyncManager : MonoBehaviour
                     colorizer.ApplyColor(color);
                     colorizer.SetColor(car, colorValue.StringValue);
                 }
-            }
-
-            var syncValue = car.KeyValueObject.Get(colorKey + "_sync");
-            if (!syncValue.IsNull)
-            {
-                // The link flag is restored even when no colour was saved.
-                colorizer.isLinkedToCarColor = syncValue.BoolValue;
             }
 
             yield return null;

@@ -285,18 +285,9 @@ namespace Model
         /// </summary>
         protected BaseLocomotive FindMuSourceLocomotive()
         {
-            foreach (var logicalEnd in new[] { LogicalEnd.A, LogicalEnd.B })
-            {
-                Car previous = this;
-                for (var car = AirConnectedTo(logicalEnd); car != null;)
-                {
-                    if (car is BaseLocomotive loco && loco.air is LocomotiveAirSystem air && !air.IsMuEnabled) return loco;
-                    var next = car.AirConnectedTo(LogicalEnd.A) == previous ? car.AirConnectedTo(LogicalEnd.B) : car.AirConnectedTo(LogicalEnd.A);
-                    previous = car;
-                    car = next;
-                }
-            }
-            return null;
+            return EnumerateAirOpen(LogicalEnd.A).Skip(1).Concat(EnumerateAirOpen(LogicalEnd.B).Skip(1))
+                .OfType<BaseLocomotive>()
+                .FirstOrDefault(loco => loco.air is LocomotiveAirSystem air && !air.IsMuEnabled);
         }
     }
 
