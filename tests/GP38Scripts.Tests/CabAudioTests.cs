@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Audio;
 using KeyValue.Runtime;
 using Model;
@@ -57,13 +56,6 @@ namespace GP38Scripts.Tests
             return loco;
         }
 
-        private static GameObject Child(GameObject parent, string name)
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform);
-            return child;
-        }
-
         private static AudioSource Source(GameObject go, AudioClip clip = null, bool loop = false)
         {
             var source = go.AddComponent<AudioSource>();
@@ -74,9 +66,6 @@ namespace GP38Scripts.Tests
         }
 
         /// <summary>Sets a serialized field as the prefab holds it.</summary>
-        private static void Serialized(object component, string field, object value) =>
-            component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(component, value);
-
         private static bool Plays(AudioSource source, AudioClip clip) => source.isPlaying && source.clip == clip;
 
         /// <summary>A Music folder under a fresh streaming-assets folder with 3-second mp3 files

@@ -33,15 +33,6 @@ namespace GP38Scripts.Tests
             return loco;
         }
 
-        private static Transform Child(GameObject parent, string name)
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform);
-            return child.transform;
-        }
-
-        private static T Part<T>(GameObject parent, string name) where T : Component => Child(parent, name).gameObject.AddComponent<T>();
-
         private static AudioClip Clip(string name) => AudioClip.Create(name, 5 * 44100, 1, 44100, false);
 
         private static AudioSource Playing(AudioClip clip) =>
@@ -93,7 +84,7 @@ namespace GP38Scripts.Tests
                 var source = f.gameObject.AddComponent<AudioSource>();
                 source.playOnAwake = false;
                 source.clip = Clip("fan");
-                return (source, Child(f.gameObject, "Blades"));
+                return (source, Child(f.gameObject, "Blades").transform);
             }
             var loco = Diesel("GP38", out var keys, go =>
             {
@@ -276,7 +267,7 @@ namespace GP38Scripts.Tests
 
             DieselLocomotive Gp38(string name) => Diesel(name, out _, go =>
             {
-                var anchor = Child(go, "MR Left");
+                var anchor = Child(go, "MR Left").transform;
                 anchor.localPosition = new Vector3(0.6f, 1f, -9f);
                 anchorA ??= anchor;
                 go.AddComponent<MUHoseManager>();

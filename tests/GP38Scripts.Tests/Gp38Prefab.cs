@@ -30,19 +30,19 @@ namespace GP38Scripts.Tests
             Loco.DefinitionInfo.Definition.ModelIdentifier = "GP38-2";
             Loco.DefinitionInfo.Definition.Components.Add(new ColorizerComponent());
             Loco.DefinitionInfo.Definition.Components.Add(new DecalComponent { Content = DecalContent.Reportingmark });
-            if (customizable) Child(go, "Base").AddComponent<CustomizableGP38Base>();
+            if (customizable) World.Child(go, "Base").AddComponent<CustomizableGP38Base>();
 
-            var plowHandler = Child(go, "PlowHandler").AddComponent<KeyValueObjectHandler>();
-            Plow = Child(plowHandler.gameObject, "Plow");
+            var plowHandler = World.Child(go, "PlowHandler").AddComponent<KeyValueObjectHandler>();
+            Plow = World.Child(plowHandler.gameObject, "Plow");
             plowHandler.keyValue = "plowfkv";
             plowHandler.objectsWhenFalse = new GameObject[0];
             plowHandler.objectsWhenTrue = new[] { Plow };
             plowHandler.toggleTitle = "Front Plow";
             plowHandler.sectionHeader = "Pilot";
 
-            var hornHandler = Child(go, "HornHandler").AddComponent<KeyValueIntObjectHandler>();
-            HornA = Child(hornHandler.gameObject, "HornA");
-            HornB = Child(hornHandler.gameObject, "HornB");
+            var hornHandler = World.Child(go, "HornHandler").AddComponent<KeyValueIntObjectHandler>();
+            HornA = World.Child(hornHandler.gameObject, "HornA");
+            HornB = World.Child(hornHandler.gameObject, "HornB");
             hornHandler.keyValue = "horntype";
             hornHandler.dropdownTitle = "Horn";
             hornHandler.sectionHeader = "Roof";
@@ -51,7 +51,7 @@ namespace GP38Scripts.Tests
             hornHandler.objectsForZero = new[] { HornA };
             hornHandler.objectsForTwo = new[] { HornB };
 
-            Bell = Child(go, "Bell");
+            Bell = World.Child(go, "Bell");
             var bell = Bell.AddComponent<KeyValuePositionHandler>();
             bell.keyXValue = "stbcx";
             bell.keyZValue = "stbcz";
@@ -60,20 +60,13 @@ namespace GP38Scripts.Tests
 
             Cab = Colorizer(go, "a1 Cab");
             Hood = Colorizer(go, "a2 Hood");
-            if (engineSound) EngineSound = Child(go, "EngineSound").AddComponent<Audio.PrimeMoverAudioPlayer>();
+            if (engineSound) EngineSound = World.Child(go, "EngineSound").AddComponent<Audio.PrimeMoverAudioPlayer>();
             go.SetActive(true);
-        }
-
-        private static GameObject Child(GameObject parent, string name)
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform);
-            return child;
         }
 
         private static CustomColorizer Colorizer(GameObject parent, string name)
         {
-            var part = Child(parent, name);
+            var part = World.Child(parent, name);
             part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             var colorizer = part.AddComponent<CustomColorizer>();
             colorizer.colorizerName = name;

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Effects;
 using Game;
 using GP38Scripts.Lights;
@@ -26,19 +25,11 @@ namespace GP38Scripts.Tests
             return keys;
         }
 
-        private static T Part<T>(Component loco, string name) where T : Component
-        {
-            var part = new GameObject(name);
-            part.transform.SetParent(loco.transform);
-            return part.AddComponent<T>();
-        }
+        private static T Part<T>(Component loco, string name) where T : Component => Part<T>(loco.gameObject, name);
 
         private static void Spawn(Component loco) => loco.gameObject.SetActive(true);
 
         /// <summary>Sets a private [SerializeField] as the prefab's saved value would.</summary>
-        private static void Serialized(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
-
         private static Material Mat(string name) => new Material(Shader.Find("Standard")) { name = name };
 
         private static AudioClip Clip(string name) => AudioClip.Create(name, 44100, 1, 44100, false);

@@ -32,13 +32,6 @@ namespace GP38Scripts.Tests
             return loco;
         }
 
-        private static T Part<T>(GameObject parent, string name) where T : Component
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform);
-            return child.AddComponent<T>();
-        }
-
         /// <summary>The game's engine sound on a child, with its own one-clip profile.</summary>
         private static PrimeMoverAudioPlayer Player(GameObject loco)
         {
@@ -49,8 +42,6 @@ namespace GP38Scripts.Tests
         }
 
         private static AudioSource LoopA(PrimeMoverAudioPlayer player) => player.GetComponentsInChildren<AudioSource>()[0];
-
-        private static void Set(object target, string field, object value) => AccessTools.Field(target.GetType(), field).SetValue(target, value);
 
         private static AudioClip Clip(string name) => AudioClip.Create(name, 1000, 1, 1000, false);
 
@@ -106,8 +97,8 @@ namespace GP38Scripts.Tests
                 go.AddComponent<WheelStateToKey>();
                 go.AddComponent<SD40EnhancedPrimeMover>();
                 transitionAudio = Part<SD40SpeedTransitionAudio>(go, "TransitionAudio");
-                Set(transitionAudio, "speedTransitionUpClip", up);
-                Set(transitionAudio, "speedTransitionDownClip", down);
+                Serialized(transitionAudio, "speedTransitionUpClip", up);
+                Serialized(transitionAudio, "speedTransitionDownClip", down);
                 player = Player(go);
             });
             var keys = loco.KeyValueObject;
@@ -261,8 +252,8 @@ namespace GP38Scripts.Tests
                 exhaust.notchLoops = loops;
                 exhaust.transitionsUp = ups;
                 exhaust.transitionsDown = Clips("Down", 8);
-                Set(exhaust, "sourceA", a = Part<AudioSource>(exhaust.gameObject, "A"));
-                Set(exhaust, "sourceB", b = Part<AudioSource>(exhaust.gameObject, "B"));
+                Serialized(exhaust, "sourceA", a = Part<AudioSource>(exhaust.gameObject, "A"));
+                Serialized(exhaust, "sourceB", b = Part<AudioSource>(exhaust.gameObject, "B"));
             });
             AudioSource Audible() => new[] { a, b }.Single(s => s.isPlaying && s.volume > 0f);
             // 750 of 1500 A is half way to the top volume of 0.75.

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using GP38Scripts;
+using HarmonyLib;
 using UnityEngine;
 using UnityModManagerNet;
 using Xunit;
@@ -52,6 +53,21 @@ namespace GP38Scripts.Tests
             Assert.True(UnityModManager.SetEnabled(Mod, true));
             return Mod;
         }
+
+        /// <summary>A new empty object under parent, as a prefab's child.</summary>
+        protected internal static GameObject Child(GameObject parent, string name)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform);
+            return child;
+        }
+
+        /// <summary>A T on a new child of parent.</summary>
+        protected static T Part<T>(GameObject parent, string name) where T : Component => Child(parent, name).AddComponent<T>();
+
+        /// <summary>Sets a serialized field, public or private, as the prefab would.</summary>
+        protected static void Serialized(object target, string field, object value) =>
+            AccessTools.Field(target.GetType(), field).SetValue(target, value);
 
         public virtual void Dispose()
         {
