@@ -202,7 +202,7 @@ public class ColorSyncManager : MonoBehaviour
             renderer.enabled = true;
         }
 
-        partsBuilder.Rebuild();
+        partsBuilder?.Rebuild();
     }
 
     public void RestoreFromPreset()

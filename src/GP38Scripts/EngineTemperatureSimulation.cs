@@ -338,10 +338,12 @@ public class EngineTemperatureSimulation : MonoBehaviour
         {
             Logger.Warning("Overheat status changed: {Status} at {Temperature:F1}°F (Condition: {Condition:P1})",
                           Overheat ? "OVERHEATED" : "Normal", engineTemperature, locomotive?.Condition ?? 0f);
-            // Handed on as ETSOH, the key the overheat alarm bell observes.
-            if (keyValueObject != null)
-                keyValueObject["ETSOH"] = Value.Bool(Overheat);
         }
+
+        // Handed on as ETSOH, the key the overheat alarm bell observes, whenever the two differ:
+        // ETSOH is saved with the car and Overheat is not.
+        if (keyValueObject != null && keyValueObject["ETSOH"].BoolValueOrDefault(false) != Overheat)
+            keyValueObject["ETSOH"] = Value.Bool(Overheat);
     }
 
     private void HandleOverheatThrottleControl()

@@ -127,9 +127,9 @@ public class HornAudioManager : MonoBehaviour
             if (TryInitializeComponents())
             {
                 CreateCustomProfile();
+                isInitialized = true;
                 InitializeKeyValues();
                 
-                isInitialized = true;
                 yield break;
             }
             

@@ -233,7 +233,7 @@ namespace GP38Scripts.Tests
         }
 
         [Fact]
-        public void PresetLoad_WithoutTheShopOpenStillRestoresColours()
+        public void PresetLoad_WithoutTheShopOpenStillRestoresColours_AndALaterSyncPaints()
         {
             var gp38 = new Gp38Prefab();
             Engine.Step(0.02f);
@@ -247,6 +247,13 @@ namespace GP38Scripts.Tests
             Engine.Step(0.1f, 15);
             Assert.Equal(0, errors);
             Assert.Equal("#FF0000", gp38.Keys["a1 Cab"].StringValue);
+
+            // The shop keeps the sync manager the preset load added.
+            gp38.Keys["_colorScheme"] = new CarColorScheme("#0000FF", "#FFFFFF").ToValue();
+            ShowTab(OpenBuildShop(gp38.Loco), "paint", "SyncOptions").Find("Sync All Parts to Base Color").Click();
+            Engine.Step(0.1f, 10);
+            Assert.Equal(0, errors);
+            Assert.Equal(Color.blue, Gp38Prefab.BaseColor(gp38.Cab));
         }
 
         [Fact]

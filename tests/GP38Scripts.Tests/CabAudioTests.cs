@@ -224,10 +224,18 @@ namespace GP38Scripts.Tests
             Assert.Equal(0.8f, sources[1].volume, 3);
 
             keys["customhornenabled"] = true;
+            keys["horntype"] = 1;
             horn.value = 1f;
             Engine.Step(0.1f);
             Assert.True(Plays(sources[0], stockLow));
             Assert.True(Plays(sources[1], stockHigh));
+
+            // Turned back off, the chosen horn returns.
+            keys["customhornenabled"] = false;
+            horn.value = 1f;
+            Engine.Step(0.1f);
+            Assert.True(Plays(sources[0], low[1]));
+            Assert.True(Plays(sources[1], high[1]));
         }
 
         [Fact]

@@ -135,6 +135,10 @@ namespace GP38Scripts.Tests
             // Once the consist is set up the trailing unit follows the lead.
             Engine.Step(0.1f, 15);
             Assert.True(unitKeys["CSGF"].BoolValue && unit.primeMover.running);
+            // Turning the trailing unit's own switch off is undone by the lead.
+            unitKeys["CSGFSwitch"] = true;
+            unitKeys["CSGFSwitch"] = false;
+            Assert.True(unitKeys["CSGF"].BoolValue && unit.primeMover.running);
             leadKeys["CSGFSwitch"] = false;
             Assert.False(lead.primeMover.running);
             Assert.False(unit.primeMover.running);

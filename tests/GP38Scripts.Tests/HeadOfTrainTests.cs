@@ -319,6 +319,12 @@ namespace GP38Scripts.Tests
             Press(keys, "DispTest");
             Engine.Step(0.125f, 32);
             Assert.Equal(Centred("BCR 3000"), Screen(matrix));
+
+            // The rear-car readouts show N/A with no rear car linked, its '/' lit between N and A.
+            for (int i = 0; i < 7; i++) Press(keys, "DispTest");
+            Engine.Step(0.125f, 80);
+            Assert.Equal(Centred("N/A"), Screen(matrix));
+            Assert.Equal(new[] { ".....", "....#", "...#.", "..#..", ".#...", "#....", "....." }, Screen(matrix).Select(row => row.Substring(22, 5)));
         }
 
         [Fact]

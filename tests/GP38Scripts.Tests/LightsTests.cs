@@ -409,6 +409,18 @@ namespace GP38Scripts.Tests
             Assert.True(bell.isPlaying);
             b["MILGSD"] = false;
             Assert.False(bell.isPlaying);
+
+            // Reloaded with ETSOH saved on at 204 °F, between the thresholds: cooled, the bell is silent.
+            var c = Loco("3002");
+            c["CSER"] = true;
+            c["ETSOH"] = true;
+            c["EngTempSim"] = 204f;
+            Bell(c);
+            Engine.Step(0.1f);
+            c["EngTempSim"] = 160f;
+            Engine.Step(0.1f);
+            Assert.False(c["ETSOH"].BoolValue);
+            Assert.False(c.GetComponentInChildren<AudioSource>().isPlaying);
         }
     }
 }

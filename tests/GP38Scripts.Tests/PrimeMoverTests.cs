@@ -162,6 +162,7 @@ namespace GP38Scripts.Tests
             var trailing = Diesel("Trailing", 8);
             trailing.KeyValueObject["mu"] = true;
             trailing.GetComponent<LocomotiveAirSystem>().IsCutOut = true;
+            trailing.GetComponent<LocomotiveAirSystem>().IsMuEnabled = true;
             Car.Couple(lead, Car.LogicalEnd.B, trailing, Car.LogicalEnd.A);
             new GameObject("TrainController").AddComponent<TrainController>().SelectedCar = lead;
             var keys = lead.KeyValueObject;
@@ -182,6 +183,9 @@ namespace GP38Scripts.Tests
             Assert.False(keys["sand"].BoolValue);
             Engine.DrawGUI();
             Assert.NotNull(GUIRecorder.Find("Sand System: inactive"));
+            // An empty box gives dry rail again, and the wheels slip.
+            Engine.Step(0.1f);
+            Assert.True(keys["wheelSlip"].BoolValue);
         }
 
         [Fact]

@@ -323,14 +323,16 @@ namespace GP38Scripts.Control
         }
         
         /// <summary>
-        /// Returns 1.0, meaning no change, for an unknown or empty id or when sand is off.
+        /// Returns 1.0, meaning no change, for an unknown or empty id, when sand is off or when the
+        /// box has run empty.
         /// </summary>
         public static float GetSandMultiplier(string locomotiveId)
         {
             if (string.IsNullOrEmpty(locomotiveId) || !sandSystems.TryGetValue(locomotiveId, out var sandLogic))
                 return 1.0f;
             
-            if (!sandLogic.isSandActive)
+            // The sand system cuts the "sand" key when the box runs empty.
+            if (!sandLogic.isSandActive || !sandLogic.locomotive.KeyValueObject["sand"].BoolValueOrDefault(false))
                 return 1.0f;
             
             float multiplier = SAND_COEFFICIENT_MULTIPLIER;

@@ -280,12 +280,12 @@ namespace Model
         }
 
         /// <summary>
-        /// For a unit in multiple-unit mode, the air-connected locomotive that is not, whose
-        /// controls this one follows; null when there is none.
+        /// The locomotive whose controls this one follows: itself when its multiple-unit mode is
+        /// off, else the first air-connected locomotive whose mode is off; null when there is none.
         /// </summary>
         protected BaseLocomotive FindMuSourceLocomotive()
         {
-            return EnumerateAirOpen(LogicalEnd.A).Skip(1).Concat(EnumerateAirOpen(LogicalEnd.B).Skip(1))
+            return EnumerateAirOpen(LogicalEnd.A).Concat(EnumerateAirOpen(LogicalEnd.B).Skip(1))
                 .OfType<BaseLocomotive>()
                 .FirstOrDefault(loco => loco.air is LocomotiveAirSystem air && !air.IsMuEnabled);
         }
