@@ -30,7 +30,7 @@ namespace GP38Scripts {
 
             // Sources added after Start are not rerouted.
             foreach (AudioSource audioSource in audioSources) {
-                audioSource.outputAudioMixerGroup = AudioController.Shared.mixer.FindMatchingGroups("Locomotive")[0];
+                audioSource.outputAudioMixerGroup = AudioController.Group.Locomotive;
             }
             
             Log.Debug("Set {count} AudioSource components to Locomotive mixer group", audioSources.Length);

@@ -117,7 +117,6 @@ namespace UnityEngine
         public const string Slider = "slider";
         public const string Box = "box";
         public const string Window = "window";
-        public const string TextField = "textfield";
         public const string Toolbar = "toolbar";
         public const string SelectionGrid = "selectiongrid";
 
@@ -228,15 +227,6 @@ namespace UnityEngine
             return value;
         }
 
-        /// <summary>The text queued with GUIRecorder.SetValue(text, string), else text.</summary>
-        public static string TextField(string text, params GUILayoutOption[] options)
-        {
-            string original = text;
-            if (GUIRecorder.TakeValue(original, out object queued)) text = Convert.ToString(queued);
-            GUIRecorder.Record(GUIEntry.TextField, original, text, GUI.skin.textField);
-            return text;
-        }
-
         /// <summary>The index of an option clicked with GUIRecorder.Click(option text), else selected.</summary>
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) =>
             Choose(GUIEntry.Toolbar, selected, texts, GUI.skin.button);
@@ -315,12 +305,6 @@ namespace UnityEngine
         {
         }
 
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-
-        public static void EndScrollView()
-        {
-        }
-
         public static void FlexibleSpace()
         {
         }
@@ -331,10 +315,6 @@ namespace UnityEngine
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("MinWidth", minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption("MaxWidth", maxWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("MinHeight", minHeight);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption("MaxHeight", maxHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand);
         public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("ExpandHeight", expand);
     }
@@ -405,9 +385,7 @@ namespace UnityEngine
         public FontStyle fontStyle;
         public TextAnchor alignment;
         public bool richText;
-        public bool wordWrap;
         public GUIStyleState normal = new GUIStyleState();
-        public RectOffset padding = new RectOffset();
         public RectOffset margin = new RectOffset();
 
         public GUIStyle()
@@ -422,21 +400,18 @@ namespace UnityEngine
             fontStyle = other.fontStyle;
             alignment = other.alignment;
             richText = other.richText;
-            wordWrap = other.wordWrap;
             normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
-            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
             margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
         }
     }
 
     public class GUISkin
     {
-        public GUIStyle label = new GUIStyle { name = "label", richText = true, wordWrap = true };
+        public GUIStyle label = new GUIStyle { name = "label", richText = true };
         public GUIStyle button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
         public GUIStyle box = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
         public GUIStyle window = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter };
         public GUIStyle toggle = new GUIStyle { name = "toggle" };
-        public GUIStyle textField = new GUIStyle { name = "textfield" };
         public GUIStyle horizontalSlider = new GUIStyle { name = "horizontalslider" };
     }
 }

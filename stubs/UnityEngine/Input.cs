@@ -29,7 +29,7 @@ namespace UnityEngine
 
     /// <summary>
     /// Keys held as the caller sets them with <see cref="SetKey"/> (the stand-in's own setter).
-    /// GetKeyDown/GetKeyUp are true during the one Engine.Step after the key changed.
+    /// GetKeyDown is true during the one Engine.Step after the key was pressed.
     /// </summary>
     public static class Input
     {
@@ -47,8 +47,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => _heldThisFrame.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => _heldThisFrame.Contains(key) && !_heldLastFrame.Contains(key);
-
-        public static bool GetKeyUp(KeyCode key) => !_heldThisFrame.Contains(key) && _heldLastFrame.Contains(key);
 
         private static readonly HashSet<int> _mouseHeld = new HashSet<int>();
         private static readonly HashSet<int> _mouseHeldLastFrame = new HashSet<int>();
@@ -99,13 +97,11 @@ namespace UnityEngine.InputSystem
 {
     /// <summary>
     /// An action bound to control paths such as "&lt;Keyboard&gt;/f11". While enabled, pressing one of
-    /// its bindings through <see cref="InputSystem.Press"/> raises <see cref="performed"/> at once and
-    /// makes <see cref="triggered"/> and <see cref="WasPressedThisFrame"/> true until the next Engine.Step.
+    /// its bindings through <see cref="InputSystem.Press"/> raises <see cref="performed"/> at once.
     /// </summary>
     public class InputAction
     {
         private readonly List<string> _bindings = new List<string>();
-        private int _pressedFrame = -1;
 
         public InputAction(string name = null, string binding = null)
         {
@@ -118,8 +114,6 @@ namespace UnityEngine.InputSystem
         public bool enabled { get; private set; }
 
         public event Action<CallbackContext> performed;
-
-        public void AddBinding(string path) => _bindings.Add(path);
 
         public void Enable()
         {
@@ -135,16 +129,11 @@ namespace UnityEngine.InputSystem
             InputSystem.Unregister(this);
         }
 
-        public bool triggered => WasPressedThisFrame();
-
-        public bool WasPressedThisFrame() => enabled && _pressedFrame == Time.frameCount;
-
         internal bool IsBoundTo(string path) =>
             _bindings.Exists(b => string.Equals(b, path, StringComparison.OrdinalIgnoreCase));
 
         internal void Fire()
         {
-            _pressedFrame = Time.frameCount;
             performed?.Invoke(new CallbackContext(this));
         }
 

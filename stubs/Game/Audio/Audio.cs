@@ -1,6 +1,7 @@
 // Stand-in for the game: its audio layer (Audio). The game plays sounds through pooled virtual
 // sources; here each checkout is an engine AudioSource on a new object under the given parent.
 using System.Collections;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Audio;
 
@@ -9,7 +10,6 @@ namespace Audio
     public enum AudioDistance
     {
         Near,
-        Medium,
         Far
     }
 
@@ -27,11 +27,13 @@ namespace Audio
 
     public class AudioController : MonoBehaviour
     {
-        public enum Group
+        /// <summary>The game's mixer groups, taken from the shared controller's mixer; null without one.</summary>
+        public static class Group
         {
-            Locomotive,
-            AirPop,
-            Environment
+            public static AudioMixerGroup Locomotive => Find("Locomotive");
+            public static AudioMixerGroup AirPop => Find("AirPop");
+
+            private static AudioMixerGroup Find(string name) => Shared?.mixer?.FindMatchingGroups(name).FirstOrDefault();
         }
 
         private static AudioController _shared;
@@ -48,7 +50,6 @@ namespace Audio
         }
     }
 
-    /// <summary>The diesel engine's sound player; Notch picks the loop it plays (no sound is made here).</summary>
     /// <summary>An engine AudioSource behind the game's audio-source interface.</summary>
     public class VirtualAudioSource : MonoBehaviour, IAudioSource
     {
@@ -65,13 +66,14 @@ namespace Audio
 
     public static class VirtualAudioSourcePool
     {
-        public static IAudioSource Checkout(string name, AudioClip clip, bool loop, AudioController.Group group, int priority, Transform parent, AudioDistance distance)
+        public static IAudioSource Checkout(string name, AudioClip clip, bool loop, AudioMixerGroup group, int priority, Transform parent, AudioDistance distance)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
             var source = go.AddComponent<VirtualAudioSource>();
             source.Source = go.AddComponent<AudioSource>();
             source.Source.playOnAwake = false;
+            source.Source.outputAudioMixerGroup = group;
             source.clip = clip;
             source.loop = loop;
             return source;

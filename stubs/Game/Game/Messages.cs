@@ -14,8 +14,6 @@ namespace Game.Messages
     {
         public enum Control
         {
-            Throttle,
-            Reverser,
             Headlights,
             MultipleUnit,
             carCondition
@@ -23,8 +21,6 @@ namespace Game.Messages
 
         public static string KeyForControl(Control control) => control switch
         {
-            Control.Throttle => "throttle",
-            Control.Reverser => "reverser",
             Control.Headlights => "headlight",
             Control.MultipleUnit => "mu",
             _ => "condition"

@@ -45,7 +45,6 @@ namespace RollingStock
     {
         public List<Color> palette = new List<Color>();
         public event Action<CarColorScheme> ColorSchemeChanged;
-        public CarColorScheme Current { get; private set; }
 
         private IDisposable _observer;
 
@@ -65,8 +64,7 @@ namespace RollingStock
 
         private void UpdateForColorScheme(Value value)
         {
-            Current = CarColorScheme.From(value);
-            ColorSchemeChanged?.Invoke(Current);
+            ColorSchemeChanged?.Invoke(CarColorScheme.From(value));
         }
     }
 }
