@@ -30,6 +30,7 @@ public class KeyValueLightController : MonoBehaviour
     private bool isLightOn = false;
     private KeyValueObject keyValueObject;
     private Coroutine fadeCoroutine;
+    private Coroutine dipCoroutine;
     private bool wasEngineStarting = false;
     private bool isInitial = true;
     private IDisposable lightObserver;
@@ -95,7 +96,7 @@ public class KeyValueLightController : MonoBehaviour
         // only when light controller is on
         if (isEngineStarting && !wasEngineStarting && isLightOn)
         {
-            StartCoroutine(EngineStartSequence());
+            dipCoroutine = StartCoroutine(EngineStartSequence());
         }
 
         wasEngineStarting = isEngineStarting;
@@ -153,6 +154,10 @@ public class KeyValueLightController : MonoBehaviour
             StopCoroutine(fadeCoroutine);
             fadeCoroutine = null;
         }
+
+        // A running engine-start dip is stopped too, or it would override the fade and finally
+        // restore the intensity it captured.
+        if (dipCoroutine != null) StopCoroutine(dipCoroutine);
 
         // Start a new fade coroutine
         fadeCoroutine = StartCoroutine(FadeLight(newState));

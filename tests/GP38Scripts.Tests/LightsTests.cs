@@ -145,6 +145,10 @@ namespace GP38Scripts.Tests
             Engine.Step(0.1f, 26);
             Assert.Equal(10f, cab.intensity);
 
+            // Switched off during the dip of a second start, it still fades to dark.
+            keys["EngStart"] = false;
+            keys["EngStart"] = true;
+            Engine.Step(0.1f);
             keys["lights"] = false;
             Engine.Step(0.1f, 11);
             Assert.Equal(0f, aux.intensity);
