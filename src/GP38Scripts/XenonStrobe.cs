@@ -43,6 +43,18 @@ namespace GP38Scripts
             }
         }
 
+        private void OnEnable()
+        {
+            // Deactivating the object stops the loop but leaves its handle set; with the strobe
+            // still on, the loop starts again here (stopped first, so a loop that kept running
+            // while only this component was disabled is not doubled).
+            if (strobeCoroutine != null)
+            {
+                StopCoroutine(strobeCoroutine);
+                strobeCoroutine = StartCoroutine(StrobeLoop());
+            }
+        }
+
         private void OnStrobeKeyValueChanged(Value value)
         {
             var isStrobeOn = value.BoolValueOrDefault(false);

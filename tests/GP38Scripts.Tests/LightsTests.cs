@@ -317,19 +317,28 @@ namespace GP38Scripts.Tests
             Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(30f, 0f, 0f), mars.transform.localRotation), 1);
 
             keys["strobe"] = true;
-            int flashes = 0;
-            bool wasLit = false;
-            for (int i = 0; i < 34; i++)
+            int Flashes()
             {
-                Engine.Step(0.05f);
-                if (xenon.enabled && !wasLit)
+                int flashes = 0;
+                bool wasLit = false;
+                for (int i = 0; i < 34; i++)
                 {
-                    flashes++;
-                    Assert.Equal("Flash", lens.sharedMaterial.name);
+                    Engine.Step(0.05f);
+                    if (xenon.enabled && !wasLit)
+                    {
+                        flashes++;
+                        Assert.Equal("Flash", lens.sharedMaterial.name);
+                    }
+                    wasLit = xenon.enabled;
                 }
-                wasLit = xenon.enabled;
+                return flashes;
             }
-            Assert.Equal(2, flashes);
+            Assert.Equal(2, Flashes());
+
+            // Deactivated and activated again while on, it goes on flashing.
+            xenon.gameObject.SetActive(false);
+            xenon.gameObject.SetActive(true);
+            Assert.Equal(2, Flashes());
 
             keys["strobe"] = false;
             Assert.False(xenon.enabled);
