@@ -234,6 +234,17 @@ namespace GP38Scripts.Tests
             keys["aiOrders"] = Orders(2);
             Engine.Step(0.02f, 2);
             Assert.False(keys["ditchr"].BoolValue);
+
+            // Back in road mode, then the engineer switched off: what it lit goes off again and the
+            // integer key takes its non-AI value.
+            keys["aiOrders"] = Orders(1);
+            keys["headlight"] = 2;
+            Engine.Step(0.02f, 2);
+            Assert.True(keys["ditchf"].BoolValue);
+            keys["aiOrders"] = Orders(0);
+            Engine.Step(0.02f, 2);
+            Assert.False(keys["ditchf"].BoolValue);
+            Assert.Equal(0, keys["GyraState"].IntValue);
         }
 
         [Fact]

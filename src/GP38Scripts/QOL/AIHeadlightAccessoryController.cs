@@ -61,8 +61,8 @@ namespace GP38Scripts.QOL
 		private bool _lastRearAccessoryState = false;
 
 		/// <summary>
-		/// Starts at -1 so the first evaluation always writes the integer keys, even when the new
-		/// value is 0.
+		/// Starts at -1 so the first evaluation with the engineer on always writes the integer
+		/// keys, even when the new value is 0.
 		/// </summary>
 		private int _currentFrontIntegerValue = -1;
 		private int _currentRearIntegerValue = -1;
@@ -161,18 +161,23 @@ namespace GP38Scripts.QOL
 
 			bool rearHeadlightBright = IsRearHeadlightBright();
 
-			// When the engineer is off the accessories are left exactly as they were; nothing is
-			// reset here.
-			if (!isAIActive) return;
-
 			bool newFrontAccessoryState;
 			bool newRearAccessoryState;
 			int newFrontIntegerValue;
 			int newRearIntegerValue;
 
+			// When the engineer is off, what it switched on goes off and the integer keys it wrote
+			// take their non-AI values; keys it never wrote (still -1) are left as they are.
+			if (!isAIActive)
+			{
+				newFrontAccessoryState = false;
+				newRearAccessoryState = false;
+				newFrontIntegerValue = _currentFrontIntegerValue == -1 ? -1 : frontIntegerValueNonAI;
+				newRearIntegerValue = _currentRearIntegerValue == -1 ? -1 : rearIntegerValueNonAI;
+			}
 			// Engineer active but this mode switched off: everything is forced to off and integer
 			// keys to 0.
-			if (!shouldControlAccessories)
+			else if (!shouldControlAccessories)
 			{
 				newFrontAccessoryState = false;
 				newRearAccessoryState = false;
