@@ -77,6 +77,12 @@ namespace GP38Scripts.Tests
             Engine.Step(0.25f, 4);
             Assert.Equal(0, Headlight(cKeys));
             Assert.Equal(1 << 2, Headlight(bKeys));
+
+            // Turned to single, a unit lights from its own switches and keeps them.
+            bKeys["HLCS_F"] = 1;
+            bKeys["MUHLCS"] = 0;
+            Engine.Step(0.25f, 4);
+            Assert.Equal(1, Headlight(bKeys));
         }
 
         [Fact]

@@ -607,9 +607,10 @@ namespace GP38Scripts.Control
         
         /// <summary>
         /// Runs about once a second from Update. Any unit in the last known list that no longer
-        /// shows up as a controlled unit has its lamps set to 0. This includes units whose selector
-        /// was turned away from controlled mode, and every remote when this unit stops leading,
-        /// since the current list is then empty.
+        /// shows up as a controlled unit, and is still in controlled mode, has its lamps set to 0.
+        /// This includes every remote when this unit stops leading, since the current list is then
+        /// empty. A unit whose selector was turned away from controlled mode is left alone: it now
+        /// sets its own lamps.
         /// </summary>
         private void CheckForDisconnectedLocomotives()
         {
@@ -633,7 +634,7 @@ namespace GP38Scripts.Control
                 
                 // Find locomotives that were previously controlled but are no longer connected
                 var disconnectedLocomotives = _lastKnownControlledLocomotives
-                    .Where(loco => loco != null && !currentControlledLocomotives.Contains(loco))
+                    .Where(loco => loco != null && !currentControlledLocomotives.Contains(loco) && IsLocomotiveInControlledMode(loco))
                     .ToList();
                 
                 // Turn off headlights on disconnected locomotives
