@@ -98,11 +98,12 @@ public class KeyValueDitchLightEmission : MonoBehaviour
         emissionObserver = keyValueObject.Observe(keyValueName, OnEmissionStateChanged, true);
 
         // The current value is read directly so the lamp starts at full on or full off, with no
-        // fade on spawn.
+        // fade on spawn. A lit lamp needs the camera; without one yet, Update lights it later.
         bool initial = GetKeyValueState();
         targetState = initial;
         currentParameter = initial ? 1f : 0f;
-        UpdateEmission();
+        mainCamera = Camera.main;
+        if (mainCamera != null || !initial) UpdateEmission();
     }
 
     private void Update()
