@@ -92,7 +92,9 @@ public class KeyValueDitchLightEmission : MonoBehaviour
         // non-uniform starting scale is lost once the first rescale runs.
         if (reflector != null) { reflectorScale0 = reflector.localScale.x; }
 
-        keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>();
+        keyValueObject = GetComponent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
         if (keyValueObject == null) { Debug.LogError("KeyValueObject not found."); return; }
 
         emissionObserver = keyValueObject.Observe(keyValueName, OnEmissionStateChanged, true);

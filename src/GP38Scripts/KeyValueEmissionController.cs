@@ -54,7 +54,9 @@ public class KeyValueEmissionController : MonoBehaviour
         originalEmissionColor = materialInstance.GetColor(EmissionColorProperty);
 
         // Get the KeyValueObject component (attached, parent, or child)
-        keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>();
+        keyValueObject = GetComponent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
 
         if (keyValueObject == null)
         {

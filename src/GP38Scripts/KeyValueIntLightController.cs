@@ -52,9 +52,9 @@ public class KeyValueIntLightController : MonoBehaviour
         }
 
         // Get KeyValueObject
-        keyValueObject = GetComponent<KeyValueObject>() ??
-                         GetComponentInParent<KeyValueObject>() ??
-                         GetComponentInChildren<KeyValueObject>();
+        keyValueObject = GetComponent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
 
         if (keyValueObject == null)
         {

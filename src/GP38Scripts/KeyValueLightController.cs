@@ -48,9 +48,9 @@ public class KeyValueLightController : MonoBehaviour
         }
 
         // Get KeyValueObject
-        keyValueObject = GetComponent<KeyValueObject>() ??
-                         GetComponentInParent<KeyValueObject>() ??
-                         GetComponentInChildren<KeyValueObject>();
+        keyValueObject = GetComponent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
 
         if (keyValueObject == null)
         {

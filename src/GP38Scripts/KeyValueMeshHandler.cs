@@ -23,7 +23,9 @@ namespace GP38Scripts
         {
             // Looks on this object first, then its children, then its parents, and the first match
             // wins.
-            keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>();
+            keyValueObject = GetComponent<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
             
             if (keyValueObject != null)
             {

@@ -30,7 +30,9 @@ namespace GP38Scripts
 
         private void Start()
         {
-            keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>();
+            keyValueObject = GetComponent<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
             if (keyValueObject != null)
             {
                 // The observer fires at once with the current value, so a saved "on" state starts
