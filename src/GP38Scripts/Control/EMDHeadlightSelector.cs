@@ -270,21 +270,21 @@ namespace GP38Scripts.Control
                 // Reads the other unit's stored switches straight from its key store, not from its
                 // component.
                 var theirSelector = (SelectorPosition)controllingKvObject.Get(SELECTOR_KEY).IntValue;
+                // The command goes on out of the end away from the lead.
+                var passthroughEnd = DetermineConnectionEnd(controllingLoco) == Car.End.F ? Car.End.R : Car.End.F;
                 
                 // Only pass through if the controlling locomotive is actually in control mode
                 if (theirSelector == SelectorPosition.ControllingLongHoodEnd)
                 {
                     // Their rear switch should control us
                     var theirRearSetting = controllingKvObject.Get(REAR_HEADLIGHT_KEY).IntValue;
-                    // The end is taken from the coupler that touches the lead. If the lead is not
-                    // directly coupled, the F fallback is used.
-                    PassThroughCommand(theirRearSetting, DetermineConnectionEnd(controllingLoco));
+                    PassThroughCommand(theirRearSetting, passthroughEnd);
                 }
                 else if (theirSelector == SelectorPosition.ControllingShortHoodEnd)
                 {
                     // Their front switch should control us
                     var theirFrontSetting = controllingKvObject.Get(FRONT_HEADLIGHT_KEY).IntValue;
-                    PassThroughCommand(theirFrontSetting, DetermineConnectionEnd(controllingLoco));
+                    PassThroughCommand(theirFrontSetting, passthroughEnd);
                 }
                 // If they're SingleOrIntermediate or ControlledFromAnotherUnit, don't pass through
             }
@@ -453,14 +453,16 @@ namespace GP38Scripts.Control
                 if (_locomotive.set.TryGetCoupledCar(_locomotive, Car.End.F, out connectedCar) && connectedCar == controllingLoco)
                     return Car.End.F;
                 
-                if (_locomotive.set.TryGetCoupledCar(_locomotive, Car.End.R, out connectedCar) && connectedCar == controllingLoco)
+                // The lead may be several units away, so the rear side is walked as far as air
+                // reaches.
+                if (_locomotive.EnumerateAirOpen(_locomotive.EndToLogical(Car.End.R)).Contains(controllingLoco))
                     return Car.End.R;
             }
             catch (Exception ex) {
                 _logger.Error(ex, "Error determining connection end between {ThisLoco} and {ControllingLoco}", _locomotive.id, controllingLoco.id);
             }
             
-            // Returned when neither coupler holds the given unit, or when the lookup throws.
+            // Returned when the unit is not on the rear side, or when the lookup throws.
             return Car.End.F; // Default fallback
         }
         
