@@ -21,6 +21,7 @@ namespace GP38Scripts
         private KeyValueObject keyValueObject; // Reference to KeyValueObject for multiplayer synchronization
         private string keyBase; // Base key for state saving
         private System.IDisposable _stateObserver; // Observer for KeyValueObject state
+        private Material _displayMaterial; // This renderer's copy made for the shown texture
 
 
         public float MaxPickDistance => 100;
@@ -95,8 +96,8 @@ namespace GP38Scripts
             if (keyValueObject == null)
             {
                 _logger.Error("ClassLightToggle2: No KeyValueObject found in parent hierarchy - Multiplayer synchronization will not work");
-                // Without a KeyValueObject, keyBase stays unset and SaveState fails on the first
-                // click.
+                // Without a KeyValueObject, clicks still change this light but nothing is saved or
+                // shared.
                 return;
             }
 
@@ -149,6 +150,9 @@ namespace GP38Scripts
                 return;
             }
 
+            // Reading material below copies it each time, so the last copy is destroyed first.
+            if (_displayMaterial != null) Destroy(_displayMaterial);
+
             // Apply the correct texture and material based on the current texture index
             if (currentTextureIndex == 0)
             {
@@ -161,11 +165,13 @@ namespace GP38Scripts
             // The texture is set after the material is swapped so it lands on the new material
             // instance.
             renderer.material.mainTexture = textures[currentTextureIndex];
+            _displayMaterial = renderer.sharedMaterial;
         }
 
         private void SaveState()
         {
             // Save the current texture index to KeyValueObject for multiplayer synchronization
+            if (keyValueObject == null) return;
             keyValueObject.Set(keyBase, Value.Int(currentTextureIndex));
             _logger.Verbose("ClassLightToggle2: State saved - {KeyBase} = {TextureIndex}", keyBase, currentTextureIndex);
         }
@@ -202,7 +208,8 @@ namespace GP38Scripts
             // Observer callback for KeyValueObject state changes
             int receivedTextureIndex = value.IntValue; // Extract int value from KeyValue.Runtime.Value
 
-            // Unlike LoadState, a received index is not range checked before it indexes textures.
+            // As in LoadState, an index outside the texture array is taken as off.
+            if (receivedTextureIndex < 0 || receivedTextureIndex >= textures.Length) receivedTextureIndex = 0;
             if (receivedTextureIndex != currentTextureIndex)
             {
                 ApplyState(receivedTextureIndex);

@@ -23,11 +23,11 @@ public class GaugePanelChanger : MonoBehaviour
     {
         if (_renderer != null)
         {
-            // Reading or assigning Renderer.material gives this renderer its own material
-            // instance, so switching here never touches other objects sharing the panel material.
+            // Assigning Renderer.material changes only this renderer. The name is read from
+            // sharedMaterial, since reading material would copy it on every call.
             _renderer.material = isLit ? litMaterial : defaultMaterial;
             _logger.Verbose("GaugePanelChanger: Gauge panel '{GameObjectName}' material changed to '{MaterialName}'",
-                gameObject.name, _renderer.material.name);
+                gameObject.name, _renderer.sharedMaterial.name);
         }
     }
 }

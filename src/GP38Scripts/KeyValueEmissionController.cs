@@ -47,7 +47,7 @@ public class KeyValueEmissionController : MonoBehaviour
         }
 
         // Create a material instance and store original emission color
-        materialInstance = new Material(rendererComponent.material);
+        materialInstance = new Material(rendererComponent.sharedMaterial);
         rendererComponent.material = materialInstance;
         // The authored emission colour is captured before any fading, and it serves as the full-on
         // reference. Fading changes only the copy, not this stored value.

@@ -28,6 +28,7 @@ namespace GP38Scripts.Lights
 
         private IDisposable _colorStateObserver;
         private IDisposable _switchStateObserver;
+        private Material _displayMaterial;
 
         public float MaxPickDistance => 100;
         public int Priority => 1;
@@ -166,11 +167,15 @@ namespace GP38Scripts.Lights
             // selected colour.
             int displayIndex = switchState ? selectedColorIndex : 0;
 
+            // Reading material below copies it each time, so the last copy is destroyed first.
+            if (_displayMaterial != null) Destroy(_displayMaterial);
+
             // First set the material based on state
             renderer.material = (displayIndex == 0) ? offMaterial : coloredMaterial;
 
             // Then set the texture
             renderer.material.mainTexture = textures[displayIndex];
+            _displayMaterial = renderer.sharedMaterial;
         }
 
         private void SaveColorState()
