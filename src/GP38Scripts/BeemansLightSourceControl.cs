@@ -14,6 +14,7 @@ public class BeemansLightSourceControl : MonoBehaviour
     [SerializeField] private int defaultShadowMode = 0; // 0: None
 
     private KeyValueObject keyValueObject;
+    private System.IDisposable shadowObserver;
 
     private void Awake()
     {
@@ -39,7 +40,13 @@ public class BeemansLightSourceControl : MonoBehaviour
     {
         // initialUpdate applies the current value right away, so the lights match the stored
         // mode before any change arrives.
-        keyValueObject.Observe(shadowControlKey, OnShadowModeChanged, initialUpdate: true);
+        shadowObserver = keyValueObject.Observe(shadowControlKey, OnShadowModeChanged, initialUpdate: true);
+    }
+
+    void OnDisable()
+    {
+        // Ends the subscription OnEnable made, so enabling again or destroying leaves none behind.
+        shadowObserver?.Dispose();
     }
 
     private void OnShadowModeChanged(Value value)
