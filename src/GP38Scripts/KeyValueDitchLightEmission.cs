@@ -92,17 +92,20 @@ public class KeyValueDitchLightEmission : MonoBehaviour
         // non-uniform starting scale is lost once the first rescale runs.
         if (reflector != null) { reflectorScale0 = reflector.localScale.x; }
 
-        keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>();
+        keyValueObject = GetComponent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
         if (keyValueObject == null) { Debug.LogError("KeyValueObject not found."); return; }
 
         emissionObserver = keyValueObject.Observe(keyValueName, OnEmissionStateChanged, true);
 
         // The current value is read directly so the lamp starts at full on or full off, with no
-        // fade on spawn.
+        // fade on spawn. A lit lamp needs the camera; without one yet, Update lights it later.
         bool initial = GetKeyValueState();
         targetState = initial;
         currentParameter = initial ? 1f : 0f;
-        UpdateEmission();
+        mainCamera = Camera.main;
+        if (mainCamera != null || !initial) UpdateEmission();
     }
 
     private void Update()

@@ -47,14 +47,16 @@ public class KeyValueEmissionController : MonoBehaviour
         }
 
         // Create a material instance and store original emission color
-        materialInstance = new Material(rendererComponent.material);
+        materialInstance = new Material(rendererComponent.sharedMaterial);
         rendererComponent.material = materialInstance;
         // The authored emission colour is captured before any fading, and it serves as the full-on
         // reference. Fading changes only the copy, not this stored value.
         originalEmissionColor = materialInstance.GetColor(EmissionColorProperty);
 
         // Get the KeyValueObject component (attached, parent, or child)
-        keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>();
+        keyValueObject = GetComponent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
 
         if (keyValueObject == null)
         {

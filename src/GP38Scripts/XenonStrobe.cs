@@ -30,7 +30,9 @@ namespace GP38Scripts
 
         private void Start()
         {
-            keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>();
+            keyValueObject = GetComponent<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>();
+            if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
             if (keyValueObject != null)
             {
                 // The observer fires at once with the current value, so a saved "on" state starts
@@ -40,6 +42,18 @@ namespace GP38Scripts
             else
             {
                 Debug.LogError("KeyValueObject not found on the GameObject or its hierarchy.");
+            }
+        }
+
+        private void OnEnable()
+        {
+            // Deactivating the object stops the loop but leaves its handle set; with the strobe
+            // still on, the loop starts again here (stopped first, so a loop that kept running
+            // while only this component was disabled is not doubled).
+            if (strobeCoroutine != null)
+            {
+                StopCoroutine(strobeCoroutine);
+                strobeCoroutine = StartCoroutine(StrobeLoop());
             }
         }
 

@@ -128,6 +128,20 @@ namespace GP38Scripts.Tests
             // Straight on at 50 m: the distance curve gives 0.5, so 1 + 57 * 0.5.
             Assert.Equal(29.5f, Emission(bulb), 3);
 
+            // A bulb that starts with its key already on lights from its start, with no error.
+            int errors = 0;
+            Application.LogCallback onLog = (text, trace, type) => { if (type == LogType.Exception) errors++; };
+            Application.logMessageReceived += onLog;
+            var lateBulb = Part<MeshRenderer>(keys, "DitchBulb2");
+            lateBulb.sharedMaterial = Mat("Bulb");
+            var late = lateBulb.gameObject.AddComponent<KeyValueDitchLightEmission>();
+            late.keyValueName = "lights";
+            late.intensityCurve = ditch.intensityCurve;
+            Engine.Step(0.1f);
+            Application.logMessageReceived -= onLog;
+            Assert.Equal(0, errors);
+            Assert.Equal(29.5f, Emission(lateBulb), 3);
+
             // Zooming in (field of view 20) halves the distance; from 45 degrees off the beam only
             // the minimum multiplier 0.1 is left.
             camera.fieldOfView = 20f;
@@ -145,6 +159,10 @@ namespace GP38Scripts.Tests
             Engine.Step(0.1f, 26);
             Assert.Equal(10f, cab.intensity);
 
+            // Switched off during the dip of a second start, it still fades to dark.
+            keys["EngStart"] = false;
+            keys["EngStart"] = true;
+            Engine.Step(0.1f);
             keys["lights"] = false;
             Engine.Step(0.1f, 11);
             Assert.Equal(0f, aux.intensity);
@@ -313,19 +331,28 @@ namespace GP38Scripts.Tests
             Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(30f, 0f, 0f), mars.transform.localRotation), 1);
 
             keys["strobe"] = true;
-            int flashes = 0;
-            bool wasLit = false;
-            for (int i = 0; i < 34; i++)
+            int Flashes()
             {
-                Engine.Step(0.05f);
-                if (xenon.enabled && !wasLit)
+                int flashes = 0;
+                bool wasLit = false;
+                for (int i = 0; i < 34; i++)
                 {
-                    flashes++;
-                    Assert.Equal("Flash", lens.sharedMaterial.name);
+                    Engine.Step(0.05f);
+                    if (xenon.enabled && !wasLit)
+                    {
+                        flashes++;
+                        Assert.Equal("Flash", lens.sharedMaterial.name);
+                    }
+                    wasLit = xenon.enabled;
                 }
-                wasLit = xenon.enabled;
+                return flashes;
             }
-            Assert.Equal(2, flashes);
+            Assert.Equal(2, Flashes());
+
+            // Deactivated and activated again while on, it goes on flashing.
+            xenon.gameObject.SetActive(false);
+            xenon.gameObject.SetActive(true);
+            Assert.Equal(2, Flashes());
 
             keys["strobe"] = false;
             Assert.False(xenon.enabled);
