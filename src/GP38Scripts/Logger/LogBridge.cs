@@ -46,6 +46,9 @@ namespace GP38Scripts.Logger
                     Debug.LogError("Pipe server error: " + e.Message);
                 }
             });
+            // A background thread, so one still waiting for a viewer does not keep the game's
+            // process alive after it quits.
+            pipeThread.IsBackground = true;
             pipeThread.Start();
         }
 
