@@ -111,6 +111,8 @@ namespace GP38Scripts.GameUI
             if (Shared._window == null)
             {
                 Shared.CreateWindow();
+                // Still null while the UI cannot create windows; nothing is shown then.
+                if (Shared._window == null) return;
             }
             // Reference comparison: the panel is rebuilt only when a different car is selected, or
             // when no panel exists yet.
@@ -132,9 +134,8 @@ namespace GP38Scripts.GameUI
 
         public static void Toggle(Car car)
         {
-            // This assumes the window already exists; unlike Show, Toggle does not create it
-            // first.
-            if (Shared._window.IsShown)
+            // With no window yet, Show creates it first.
+            if (Shared._window != null && Shared._window.IsShown)
             {
                 Shared._window.CloseWindow();
             }
@@ -1066,8 +1067,8 @@ namespace GP38Scripts.GameUI
 
         public void CreateWindow()
         {
-            // Returns without doing anything while the UI cannot create windows; Show then goes on
-            // with a null _window.
+            // Returns without doing anything while the UI cannot create windows; Show then returns
+            // without showing anything.
             if (!UIHelper.CanCreateWindow) return;
             if (_window != null) return;
             _window = UIHelper.Shared.CreateWindow(800, 600, Window.Position.Center);
