@@ -223,18 +223,21 @@ namespace GP38Scripts
 
         /// <summary>
         /// Creates the persistent UI objects; the name checks keep a second enable from adding
-        /// duplicate menu objects, though the UI holder is created on every call.
+        /// duplicate UI and menu objects.
         /// </summary>
         private static void ApplyPatches()
         {
             
             // Initialize our single component
-            var gameObject = new GameObject("{[GP38UI]}");
-            // Kept across scene loads so the UI survives map changes.
-            GameObject.DontDestroyOnLoad(gameObject);
-            
-            // Add our single controller component
-            gameObject.AddComponent<GP38Scripts.GameUI.BasicWindow>();
+            if (GameObject.Find("{[GP38UI]}") == null)
+            {
+                var gameObject = new GameObject("{[GP38UI]}");
+                // Kept across scene loads so the UI survives map changes.
+                GameObject.DontDestroyOnLoad(gameObject);
+
+                // Add our single controller component
+                gameObject.AddComponent<GP38Scripts.GameUI.BasicWindow>();
+            }
             
             _logger.Information("ModLoader: TestInterface initialized");
 

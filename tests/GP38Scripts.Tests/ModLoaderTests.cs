@@ -78,6 +78,7 @@ namespace GP38Scripts.Tests
             Assert.Equal(25000f, loco.CalculateTractiveEffort(10f));
             var method = AccessTools.Method(typeof(DieselLocomotive), "CalculateTractiveEffort");
             Assert.Single(Harmony.GetPatchInfo(method).Postfixes);
+            Assert.Single(Object.FindObjectsOfType<BasicWindow>());
             Assert.Single(Object.FindObjectsOfType<F11MenuMain>());
             Assert.Single(Object.FindObjectsOfType<PrefabDebugger>());
         }
