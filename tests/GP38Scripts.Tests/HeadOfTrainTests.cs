@@ -187,6 +187,12 @@ namespace GP38Scripts.Tests
             Assert.Equal(Centred("NO COMMS"), Screen(display));
             Engine.Step(0.125f, 5);
             Assert.Equal(Centred("READY"), Screen(display));
+
+            // An urgent message that clears the queue drops the interrupted one as well.
+            display.EnqueueMessage("emerg", isUrgent: true);
+            display.EnqueueMessage("linked", isUrgent: true, clearsQueue: true, displayTime: 0.5f, clearBeforeNext: true, clearTime: 0.25f);
+            Engine.Step(0.125f, 8);
+            Assert.Equal(Blank, Screen(display));
         }
 
         [Fact]

@@ -54,11 +54,12 @@ public class DotMatrixDisplay : MonoBehaviour
         
             // Clearing happens before the urgent check, so an urgent message that also clears the
             // queue still sets previousMessage only if a current message survived. Here none does,
-            // so nothing resumes.
+            // and the interrupted message is dropped too, so nothing resumes.
             if (clearsQueue)
             {
                 messageQueue.Clear();
                 currentMessage = null;
+                previousMessage = null;
             }
         
             if (isUrgent)
