@@ -64,11 +64,15 @@ namespace GP38Scripts
             string initialColorHex = keyValueObject.GetString(colorizerName);
             if (string.IsNullOrEmpty(initialColorHex))
             {
-                Color defaultColor = new Color(0.5f, 0.5f, 0.5f);
+                // An empty or missing value takes the car's base colour, so the part goes on
+                // following it; mid grey stands in when the car has no readable base colour.
+                if (!ColorUtility.TryParseHtmlString(CarColorScheme.From(keyValueObject["_colorScheme"]).BaseHex, out Color defaultColor))
+                {
+                    defaultColor = new Color(0.5f, 0.5f, 0.5f);
+                }
                 ApplyColor(defaultColor);
-                // An empty or missing value is replaced with mid grey, which is also written back
-                // to the store.
-                keyValueObject.SetString(colorizerName, "#808080");
+                // The colour is also written back to the store.
+                keyValueObject.SetString(colorizerName, $"#{ColorUtility.ToHtmlStringRGB(defaultColor)}");
             }
             else
             {

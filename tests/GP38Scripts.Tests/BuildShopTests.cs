@@ -283,7 +283,10 @@ namespace GP38Scripts.Tests
         public void PartColour_FollowsTheBaseColourUntilGivenItsOwn()
         {
             var gp38 = new Gp38Prefab();
+            // Parts with no colour of their own start on the car's base colour.
+            gp38.Keys["_colorScheme"] = new CarColorScheme("#00FF00", "#FFFFFF").ToValue();
             Engine.Step(0.02f);
+            Assert.Equal(Color.green, Gp38Prefab.BaseColor(gp38.Cab));
             gp38.Keys["a2 Hood"] = Value.String("#FF0000");
 
             gp38.Keys["_colorScheme"] = new CarColorScheme("#0000FF", "#FFFFFF").ToValue();
