@@ -141,6 +141,8 @@ namespace GP38Scripts
         public void LinkToCarColor()
         {
             isLinkedToCarColor = true;
+            // The car's base colour replaces the stored one, so it is what ApplyInitialColor applies.
+            keyValueObject.SetString(colorizerName, CarColorScheme.From(keyValueObject["_colorScheme"]).BaseHex);
             ApplyInitialColor();
         }
     }

@@ -292,6 +292,10 @@ namespace GP38Scripts.Tests
             gp38.Keys["_colorScheme"] = new CarColorScheme("#0000FF", "#FFFFFF").ToValue();
             Assert.Equal(Color.blue, Gp38Prefab.BaseColor(gp38.Cab));
             Assert.Equal(Color.red, Gp38Prefab.BaseColor(gp38.Hood));
+
+            // Linked to the car colour again, it takes the base colour.
+            gp38.Hood.LinkToCarColor();
+            Assert.Equal(Color.blue, Gp38Prefab.BaseColor(gp38.Hood));
         }
 
         [Fact]
