@@ -55,10 +55,6 @@ namespace GP38Scripts
             toggleMenuAction.Enable();
             
             
-            markerLightButtonStyle = new GUIStyle(GUI.skin.button);
-            markerLightButtonStyle.normal.textColor = Color.white;
-            markerLightButtonStyle.fontSize = 12;
-
             StartCoroutine(UpdateKeyValuesPeriodically());
         }
 
@@ -231,6 +227,14 @@ namespace GP38Scripts
 
         void OnGUI()
         {
+            // GUI.skin can be read only inside OnGUI, so the style is made on the first pass.
+            if (markerLightButtonStyle == null)
+            {
+                markerLightButtonStyle = new GUIStyle(GUI.skin.button);
+                markerLightButtonStyle.normal.textColor = Color.white;
+                markerLightButtonStyle.fontSize = 12;
+            }
+
             // Nothing is drawn while the menu is closed, even if a sub-window flag is still set.
             if (!showMenu) return;
 

@@ -39,20 +39,30 @@ namespace UnityEngine
         /// <summary>The first entry drawn with this text, or null.</summary>
         public static GUIEntry Find(string text) => _drawn.Find(e => e.Text == text);
 
+        /// <summary>Whether a pass is running, from BeginPass to the end of Engine.DrawGUI's pass;
+        /// outside one GUI.skin throws, as Unity's GUI does outside OnGUI.</summary>
+        internal static bool InPass { get; private set; }
+
         /// <summary>Starts a new pass: forgets what was drawn (queued clicks and values stay).</summary>
         public static void BeginPass()
         {
             _drawn.Clear();
             _lastLabel = null;
             _window = null;
+            InPass = true;
         }
 
-        internal static void EndPass() => _window = null;
+        internal static void EndPass()
+        {
+            _window = null;
+            InPass = false;
+        }
 
         /// <summary>Forgets what was drawn and everything queued.</summary>
         public static void Clear()
         {
             BeginPass();
+            InPass = false;
             _clicks.Clear();
             _values.Clear();
         }
@@ -152,7 +162,7 @@ namespace UnityEngine
 
         public static GUISkin skin
         {
-            get => _skin;
+            get => GUIRecorder.InPass ? _skin : throw new ArgumentException("You can only call GUI functions from inside OnGUI.");
             set => _skin = value ?? new GUISkin();
         }
 

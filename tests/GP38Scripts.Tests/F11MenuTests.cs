@@ -96,6 +96,27 @@ namespace GP38Scripts.Tests
         }
 
         [Fact]
+        public void EarlierMenu_PicksUpKeyValuesAddedAfterTheSelection()
+        {
+            new GameObject("F11MENU").AddComponent<F11MENU>();
+            train = new GameObject("TrainController").AddComponent<TrainController>();
+            var go = new GameObject("GP38");
+            go.SetActive(false);
+            go.AddComponent<PrimeMover>();
+            go.AddComponent<LocomotiveAirSystem>();
+            var loco = go.AddComponent<DieselLocomotive>();
+            go.SetActive(true);
+            Select(loco);
+
+            // The menu looks for the key values again every half second.
+            go.AddComponent<KeyValueObject>();
+            Engine.Step(0.5f, 2);
+            InputSystem.Press("<Keyboard>/f11");
+            Draw();
+            Assert.True(ToolbarDrawn);
+        }
+
+        [Fact]
         public void LightControls_ButtonsWriteTheirKeysAndOnlyFittedOptionsAreDrawn()
         {
             var loco = SpawnDiesel("GP38", true, out var keyValues);
