@@ -47,6 +47,7 @@ namespace GP38Scripts
         
         // Used Onenable & OnDisable for the new input system
         private InputAction toggleMenuAction;
+        private Coroutine updateKeyValuesCoroutine;
 
         void OnEnable()
         {
@@ -55,14 +56,16 @@ namespace GP38Scripts
             toggleMenuAction.Enable();
             
             
-            StartCoroutine(UpdateKeyValuesPeriodically());
+            // The handle is kept so OnDisable stops exactly this loop.
+            updateKeyValuesCoroutine = StartCoroutine(UpdateKeyValuesPeriodically());
         }
 
         void OnDisable()
         {
             toggleMenuAction.Disable();
-            // StopCoroutine with a fresh enumerator does not match the one started in OnEnable.
-            StopCoroutine(UpdateKeyValuesPeriodically());
+            // OnEnable makes a new action each time, so this one is released.
+            toggleMenuAction.Dispose();
+            StopCoroutine(updateKeyValuesCoroutine);
         }
 
         void Update()

@@ -99,7 +99,7 @@ namespace UnityEngine.InputSystem
     /// An action bound to control paths such as "&lt;Keyboard&gt;/f11". While enabled, pressing one of
     /// its bindings through <see cref="InputSystem.Press"/> raises <see cref="performed"/> at once.
     /// </summary>
-    public class InputAction
+    public class InputAction : IDisposable
     {
         private readonly List<string> _bindings = new List<string>();
 
@@ -128,6 +128,9 @@ namespace UnityEngine.InputSystem
             enabled = false;
             InputSystem.Unregister(this);
         }
+
+        /// <summary>Releases the action; a disposed action is no longer performed.</summary>
+        public void Dispose() => Disable();
 
         internal bool IsBoundTo(string path) =>
             _bindings.Exists(b => string.Equals(b, path, StringComparison.OrdinalIgnoreCase));

@@ -37,7 +37,7 @@ namespace GP38Scripts.F11GUI
         private void OnGUI()
         {
             // The draw order sets the stacking: the toolbar first, then the windows.
-            menuManager.OnGUI();
+            menuManager.DrawToolbar();
             lightControlsWindow.OnGUI();
             locomotiveControlsWindow.OnGUI();
             advancedControlsWindow.OnGUI();

@@ -66,6 +66,8 @@ namespace GP38Scripts.F11GUI
         private void OnDisable()
         {
             toggleMenuAction.Disable();
+            // OnEnable makes a new action each time, so this one is released.
+            toggleMenuAction.Dispose();
             if (updateKeyValuesCoroutine != null)
             {
                 StopCoroutine(updateKeyValuesCoroutine);
@@ -215,7 +217,11 @@ namespace GP38Scripts.F11GUI
             }
         }
 
-        public void OnGUI()
+        /// <summary>
+        /// Drawn from F11MenuMain's OnGUI, before the windows; not named OnGUI, which Unity would
+        /// call as well and so lay the toolbar out twice.
+        /// </summary>
+        public void DrawToolbar()
         {
             if (!showMenu || selectedLocomotive == null) return;
 

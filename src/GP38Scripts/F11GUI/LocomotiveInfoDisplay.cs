@@ -64,15 +64,8 @@ namespace GP38Scripts.F11GUI
             // checking it.
             if (!manager.ShowLocoStats || manager.SelectedLocomotive == null) return;
 
-            if (manager.IsSteamEngine)
-            {
-                DisplaySteamLocoInfo();
-            }
-            else
-            {
-                DisplayLocoInfo();
-            }
-            
+            // The caches are brought up to date before drawing, so the layout and repaint events
+            // of one frame draw the same controls, all for the selected locomotive.
             // Update engine temperature data
             UpdateEngineTemperatureData();
             
@@ -84,6 +77,15 @@ namespace GP38Scripts.F11GUI
             
             // Update realistic prime mover data
             UpdateRealisticPrimeMoverData();
+            
+            if (manager.IsSteamEngine)
+            {
+                DisplaySteamLocoInfo();
+            }
+            else
+            {
+                DisplayLocoInfo();
+            }
             
             // Remembered only after the four Update methods have run, since each of them compares
             // it against the current selection to decide whether to drop its cached component.
