@@ -68,8 +68,9 @@ public class LocomotivePartsUIBuilder : AbstractLocomotiveCustomization
             return false;
 
         // The type name must resolve through Type.GetType from this assembly's context, or be
-        // assembly-qualified; if it doesn't resolve, the lookup gets a null type.
-        return car.GetComponentInChildren(System.Type.GetType(locomotiveScriptTypeName)) != null;
+        // assembly-qualified; if it doesn't resolve, the car cannot be customised.
+        var scriptType = System.Type.GetType(locomotiveScriptTypeName);
+        return scriptType != null && car.GetComponentInChildren(scriptType) != null;
     }
 
     /// <summary>

@@ -169,6 +169,11 @@ public class MPHChangeDisplay : MonoBehaviour
         {
             Destroy(blankTexture);
         }
+        // The per-renderer material instances made in InitializeComponents go with the component.
+        foreach (var material in new[] { tensMaterial, onesMaterial, tenthsMaterial, hundredsMaterial, negativeMaterial })
+        {
+            if (material != null) Destroy(material);
+        }
     }
 
     private void OnEngineRunChanged(Value value)

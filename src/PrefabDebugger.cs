@@ -103,8 +103,9 @@ public class PrefabDebugger : MonoBehaviour
         try
         {
             // The store is opened under a fixed name for each location; any failure in opening it,
-            // reading its catalog or its container lands in the catch below.
-            var store = new AssetPackRuntimeStore("test1", location);
+            // reading its catalog or its container lands in the catch below. The using declaration
+            // disposes of an opened store on success and on failure alike.
+            using var store = new AssetPackRuntimeStore("test1", location);
 
             var catalog = store.Catalog();
 
@@ -122,10 +123,6 @@ public class PrefabDebugger : MonoBehaviour
                 foreach (var obj in container.Objects)
                     _logger.Verbose("PrefabDebugger: Container Item: {ItemIdentifier}", obj.Identifier);
             }
-
-            // Dispose is reached only on success; if an earlier step throws, the store is not
-            // disposed.
-            store.Dispose();
         }
         catch (System.Exception ex)
         {

@@ -124,6 +124,11 @@ namespace GP38Scripts
             {
                 Object.Destroy(blankTexture);
             }
+
+            // The per-renderer material copies made in InitializeComponents go with the component.
+            if (digit1Material != null) Object.Destroy(digit1Material);
+            if (digit2Material != null) Object.Destroy(digit2Material);
+            if (decimalMaterial != null) Object.Destroy(decimalMaterial);
         }
 
         void Update()

@@ -74,8 +74,8 @@ namespace RollingStock
             // skips any redraw.
             var number = value.IntValueOrDefault(_currentNumber);
 
-            // Clamp to valid 4-digit range
-            number = Mathf.Clamp(number, 0, 9999);
+            // Clamp to valid 4-digit range; a kept -1 is left as it is, so nothing is drawn yet.
+            if (number != _currentNumber) number = Mathf.Clamp(number, 0, 9999);
 
             // -1 as the starting value makes the first real number, including 0, always redraw.
             if (number == _currentNumber) return;

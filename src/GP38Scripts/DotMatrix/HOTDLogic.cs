@@ -308,6 +308,8 @@ namespace GP38Scripts.DotMatrix
             {
                 yield return new WaitForSeconds(0.1f);
             }
+            // A disconnect while waiting clears rearCar; nothing is attached then.
+            if (rearCar == null) yield break;
             
             // The free end of the rear car takes the device, and end B is used when end A is
             // coupled. The same choice is made in AttachDeviceToRearCoupler, so both agree on
@@ -319,14 +321,14 @@ namespace GP38Scripts.DotMatrix
             float elapsed = 0f;
             // The coupler may not exist yet right after the car becomes visible. Polling goes on
             // for up to 5 s of frame time, and stops early if the car is culled again.
-            while (coupler == null && elapsed < timeout && rearCar.IsVisible)
+            while (coupler == null && elapsed < timeout && rearCar != null && rearCar.IsVisible)
             {
                 elapsed += Time.deltaTime;
                 coupler = endAUncoupled ? rearCar.EndGearA.Coupler : rearCar.EndGearB.Coupler;
                 yield return null;
             }
             
-            if (coupler != null && rearCar.IsVisible)
+            if (coupler != null && rearCar != null && rearCar.IsVisible)
             {
                 AttachDeviceToRearCoupler();
                 _logger.Verbose("HOTDLogic: EOT device respawned on {RearCarDisplayName}", rearCar.DisplayName);
