@@ -47,6 +47,7 @@ namespace GP38Scripts
         
         // Used Onenable & OnDisable for the new input system
         private InputAction toggleMenuAction;
+        private Coroutine updateKeyValuesCoroutine;
 
         void OnEnable()
         {
@@ -55,18 +56,16 @@ namespace GP38Scripts
             toggleMenuAction.Enable();
             
             
-            markerLightButtonStyle = new GUIStyle(GUI.skin.button);
-            markerLightButtonStyle.normal.textColor = Color.white;
-            markerLightButtonStyle.fontSize = 12;
-
-            StartCoroutine(UpdateKeyValuesPeriodically());
+            // The handle is kept so OnDisable stops exactly this loop.
+            updateKeyValuesCoroutine = StartCoroutine(UpdateKeyValuesPeriodically());
         }
 
         void OnDisable()
         {
             toggleMenuAction.Disable();
-            // StopCoroutine with a fresh enumerator does not match the one started in OnEnable.
-            StopCoroutine(UpdateKeyValuesPeriodically());
+            // OnEnable makes a new action each time, so this one is released.
+            toggleMenuAction.Dispose();
+            StopCoroutine(updateKeyValuesCoroutine);
         }
 
         void Update()
@@ -231,6 +230,14 @@ namespace GP38Scripts
 
         void OnGUI()
         {
+            // GUI.skin can be read only inside OnGUI, so the style is made on the first pass.
+            if (markerLightButtonStyle == null)
+            {
+                markerLightButtonStyle = new GUIStyle(GUI.skin.button);
+                markerLightButtonStyle.normal.textColor = Color.white;
+                markerLightButtonStyle.fontSize = 12;
+            }
+
             // Nothing is drawn while the menu is closed, even if a sub-window flag is still set.
             if (!showMenu) return;
 
