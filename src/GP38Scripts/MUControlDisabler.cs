@@ -19,6 +19,7 @@ namespace GP38Scripts
         private LocomotiveAirSystem locomotiveAirSystem;
         private RadialAnimatedControl throttleControl;
         private Collider throttleCollider;
+        private System.Func<bool> originalCheckAuthorized;
         private bool wasLastMUEnabled = false;
         private Car car;
 
@@ -43,6 +44,7 @@ namespace GP38Scripts
                 throttleControl = cabControls.throttle as RadialAnimatedControl;
                 if (throttleControl != null)
                 {
+                    originalCheckAuthorized = throttleControl.CheckAuthorized;
                     throttleCollider = throttleControl.GetComponent<Collider>();
                     if (throttleCollider == null)
                     {
@@ -109,7 +111,7 @@ namespace GP38Scripts
                 {
                     // Enable both control and collider
                     throttleControl.enabled = true;
-                    throttleControl.CheckAuthorized = () => true;
+                    throttleControl.CheckAuthorized = originalCheckAuthorized;
                     throttleCollider.enabled = true;
                 }
             }

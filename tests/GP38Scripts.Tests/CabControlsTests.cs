@@ -400,10 +400,16 @@ namespace GP38Scripts.Tests
             var gp38 = new Gp38Prefab(customizable: false);
             var air = (LocomotiveAirSystem)gp38.Loco.air;
             var throttle = Part<RadialAnimatedControl>(gp38.Loco, t => t.gameObject.AddComponent<BoxCollider>());
+            // The game's own check: this player may not drive until authorized.
+            bool authorized = false;
+            throttle.CheckAuthorized = () => authorized;
             var cab = Part<LocomotiveCabControlsHookup>(gp38.Loco, h => h.throttle = throttle);
             Part<MUControlDisabler>(cab);
             Engine.Step(0.05f);
-            Assert.True(throttle.enabled && throttle.CheckAuthorized());
+            Assert.True(throttle.enabled);
+            Assert.False(throttle.CheckAuthorized());
+            authorized = true;
+            Assert.True(throttle.CheckAuthorized());
 
             air.IsMuEnabled = true;
             Engine.Step(0.05f);
@@ -412,6 +418,8 @@ namespace GP38Scripts.Tests
             air.IsMuEnabled = false;
             Engine.Step(0.05f);
             Assert.True(throttle.enabled && throttle.CheckAuthorized() && throttle.GetComponent<Collider>().enabled);
+            authorized = false;
+            Assert.False(throttle.CheckAuthorized());
         }
     }
 }
