@@ -63,7 +63,7 @@ public class IsolationController : MonoBehaviour
         else
         {
             // Isolation is loaded before engine run. With both stored as 1, the engine-run step
-            // then sets running back to true while isolation stays flagged active.
+            // leaves running false while isolation stays active.
             LoadIsolationState();
             LoadEngineRunState();
         }
@@ -226,9 +226,8 @@ public class IsolationController : MonoBehaviour
             // Disable tractive effort by disabling the PrimeMover
             if (primeMover != null)
             {
-                // Isolation and engine-run both write primeMover.running. The last switch to
-                // change wins, so clearing isolation sets running true even while the engine-run
-                // switch is down.
+                // Isolation and engine-run both write primeMover.running. The engine runs only
+                // with the engine-run switch up and isolation off, whichever changes last.
                 primeMover.running = false;
             }
             
@@ -242,8 +241,8 @@ public class IsolationController : MonoBehaviour
         if (!isEngRunActive)
         {
             isEngRunActive = true;
-            // Enable tractive effort by enabling the PrimeMover
-            if (primeMover != null)
+            // Enable tractive effort by enabling the PrimeMover, unless the unit is isolated
+            if (primeMover != null && !isIsolationActive)
             {
                 primeMover.running = true;
             }
@@ -255,8 +254,8 @@ public class IsolationController : MonoBehaviour
     {
         if (isIsolationActive)
         {
-            // Enable PrimeMover power generation
-            if (primeMover != null)
+            // Enable PrimeMover power generation, if the engine-run switch is up
+            if (primeMover != null && isEngRunActive)
             {
                 primeMover.running = true;
             }

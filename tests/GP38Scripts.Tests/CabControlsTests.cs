@@ -392,6 +392,22 @@ namespace GP38Scripts.Tests
             trail.Keys["CSER"] = false;
             Engine.Step(0.05f);
             Assert.False(engine.running);
+
+            // Each switch alone does not start it: isolation cleared with the engine-run switch
+            // down, then the engine-run switch raised while isolated.
+            trail.Keys["isoswitchkv"] = true;
+            Engine.Step(0.05f);
+            trail.Keys["isoswitchkv"] = false;
+            Engine.Step(0.05f);
+            Assert.False(engine.running);
+            trail.Keys["isoswitchkv"] = true;
+            Engine.Step(0.05f);
+            trail.Keys["CSER"] = true;
+            Engine.Step(0.05f);
+            Assert.False(engine.running);
+            trail.Keys["isoswitchkv"] = false;
+            Engine.Step(0.05f);
+            Assert.True(engine.running);
         }
 
         [Fact]
