@@ -29,6 +29,8 @@ namespace GP38Scripts{
         private float currentRotationAngle = 0f;
         private bool isActivated = false;
         private bool isIncreasing = false;
+        // Pressure while the knob is held, before rounding, so small per-frame changes add up
+        private float heldPressure;
 
         // Initial rotation as set in the editor
         private Quaternion initialEditorRotation;
@@ -132,6 +134,7 @@ namespace GP38Scripts{
             {
                 isActivated = true;
                 isIncreasing = evt.IsShiftDown; // Shift click to increase, regular click to decrease
+                heldPressure = locomotiveAirSystem.brakeFeedValvePressure;
             }
         }
 
@@ -145,10 +148,10 @@ namespace GP38Scripts{
         {
             // At 10 PSI per second and 60 frames per second each frame moves about 0.17 PSI.
             float changeAmount = (isIncreasing ? 1 : -1) * pressureChangeRate * Time.deltaTime;
-            float newPressure = Mathf.Clamp(locomotiveAirSystem.brakeFeedValvePressure + changeAmount, minPressure, maxPressure);
+            heldPressure = Mathf.Clamp(heldPressure + changeAmount, minPressure, maxPressure);
 
             // Round to nearest increment
-            newPressure = Mathf.Round(newPressure * 10f) / 10f;
+            float newPressure = Mathf.Round(heldPressure * 10f) / 10f;
 
             // Snap to default if close
             if (Mathf.Abs(newPressure - defaultPressure) < 0.05f)

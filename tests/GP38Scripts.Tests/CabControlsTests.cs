@@ -205,6 +205,12 @@ namespace GP38Scripts.Tests
             Assert.Equal(70f, air.brakeFeedValvePressure, 3);
             knob.Activate(new PickableActivateEvent { IsControlDown = true });
             Assert.Equal(90f, gp38.Keys["FeedValvePSI"].FloatValue, 3);
+
+            // At 250 frames a second the knob still moves 10 PSI a second.
+            knob.Activate(ShiftClick);
+            Engine.Step(0.004f, 250);
+            knob.Deactivate();
+            Assert.Equal(100f, air.brakeFeedValvePressure, 3);
         }
 
         [Fact]
