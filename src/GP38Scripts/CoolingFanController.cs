@@ -170,7 +170,7 @@ namespace GP38Scripts
             }
 
             // Every frame writes RPM and status to the shared store, and those writes can come
-            // back through the observers, which call UpdateFanState and restart the ramp.
+            // back through the observers; the RPM observer ignores the fan's own speed.
             SaveState(); // Save state every frame
         }
 
@@ -331,7 +331,9 @@ namespace GP38Scripts
 
         private void OnRPMChange(Value value)
         {
-            // A received RPM replaces the local speed and restarts the ramp from that value.
+            // A received RPM replaces the local speed and restarts the ramp from that value; the
+            // fan's own write of its current speed is not news and leaves the ramp running.
+            if (value.FloatValueOrDefault(0f) == currentSpeedRPM) return;
             currentSpeedRPM = value.FloatValueOrDefault(0f);
             UpdateFanState();
         }

@@ -281,7 +281,9 @@ namespace GP38Scripts
 
         private void OnRPMChange(KeyValue.Runtime.Value value)
         {
-            // Stored RPM becomes the new starting point for a fresh ramp.
+            // Stored RPM becomes the new starting point for a fresh ramp, unless it is the fan's
+            // own current speed written back by SaveState.
+            if (value.FloatValueOrDefault(0f) == _currentSpeedFan2RPM) return;
             _currentSpeedFan2RPM = value.FloatValueOrDefault(0f);
             UpdateFanState();
         }

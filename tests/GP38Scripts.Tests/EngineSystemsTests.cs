@@ -99,10 +99,12 @@ namespace GP38Scripts.Tests
             keys["CoolingFanStatus_Fan2"] = true;
             loco.primeMover.rpms = 900f;
 
-            Engine.Step(0.1f, 300);
+            // Both fans reach the engine's 900 / 3.8 rpm in their five-second spin-up.
+            Engine.Step(0.1f, 55);
+            Assert.Equal(900f / 3.8f, keys["CoolingFanRPM_Fan1"].FloatValue, 2);
+            Assert.Equal(900f / 3.8f, fan2.CurrentSpeedFan2RPM, 2);
+            Engine.Step(0.1f, 245);
             Assert.True(keys["CoolingFanStatus_Fan1"].BoolValue);
-            Assert.InRange(keys["CoolingFanRPM_Fan1"].FloatValue, 230f, 237f);
-            Assert.InRange(fan2.CurrentSpeedFan2RPM, 230f, 237f);
             foreach (var source in new[] { fan.audioSource, fan2.audioSource })
             {
                 Assert.True(source.isPlaying && source.loop);
