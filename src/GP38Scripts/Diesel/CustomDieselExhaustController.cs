@@ -14,7 +14,7 @@ namespace GP38Scripts.Diesel {
             // These handlers are removed in OnDisable, so repeated enable/disable cycles do not
             // stack subscriptions.
             _locomotive.OnIdleDidChange += UpdatePlayStop; _locomotive.OnHasFuelDidChange += UpdatePlayStop;
-            UpdatePlayStop(); _smoke.Rate = 0f;
+            UpdatePlayStop(); if (_smoke != null) _smoke.Rate = 0f;
         }
         private void SetupVisualEffect() {
             // A new child is created on every enable and destroyed in OnDisable, so only one
@@ -62,6 +62,8 @@ namespace GP38Scripts.Diesel {
             UpdateSmoke();
         }
         private void UpdateSmoke() {
+            // Without the smoke asset there is no wrapper to drive.
+            if (_smoke == null) return;
             _smoke.Rate = profile.rateCurve.Evaluate(_value); _smoke.Velocity = profile.velocityCurve.Evaluate(_value);
             _smoke.Color = SmokeStartColor(); _smoke.Lifetime = profile.lifetimeCurve.Evaluate(_value);
             _smoke.Size0 = profile.sizeCurve.Evaluate(_value); _smoke.Size1 = profile.sizeCurve.Evaluate(_value) * 10f;
