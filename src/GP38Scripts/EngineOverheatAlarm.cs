@@ -134,10 +134,12 @@ public class EngineOverheatAlarm : MonoBehaviour
 
     private void SetupTrainlineAlarmObservers()
     {
-        // Clear existing trainline observers
+        // Clear existing trainline observers, and the alarms only they could clear; the new
+        // observers report the alarms still on at once.
         foreach (var observer in trainlineObservers)
             observer.Dispose();
         trainlineObservers.Clear();
+        activeTrainlineAlarms.Clear();
 
         // Set up observers for coupled locomotive alarms
         foreach (var coupledLoco in coupledLocomotives)
@@ -162,6 +164,8 @@ public class EngineOverheatAlarm : MonoBehaviour
                 Logger.Debug("Setup trainline observers for locomotive: {LocoName}", coupledLoco.DisplayName);
             }
         }
+
+        UpdateAlarmAudio();
     }
 
     private void SetupAudioSource()

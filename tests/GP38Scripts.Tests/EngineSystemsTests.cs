@@ -75,6 +75,29 @@ namespace GP38Scripts.Tests
         }
 
         [Fact]
+        public void AlarmBell_AUnitCutFromTheConsistStopsRingingTheBellOnRefresh()
+        {
+            EngineOverheatAlarm alarm = null;
+            var lead = Diesel("Lead", out _, go =>
+            {
+                alarm = Part<EngineOverheatAlarm>(go, "AlarmBell");
+                Serialized(alarm, "overheatAudioClip", Clip("bell"));
+            });
+            var unit = Diesel("Unit", out var unitKeys, go => Part<EngineOverheatAlarm>(go, "AlarmBell"));
+            Car.Couple(lead, Car.LogicalEnd.B, unit, Car.LogicalEnd.A);
+            unitKeys["CSER"] = true;
+            unitKeys["MILGSD"] = true;
+            Engine.Step(0.1f, 11);
+            var bell = alarm.GetComponent<AudioSource>();
+            Assert.True(bell.isPlaying);
+
+            // The faulty unit is cut off and a boxcar takes its place.
+            Car.Couple(lead, Car.LogicalEnd.B, new GameObject("Boxcar").AddComponent<Car>(), Car.LogicalEnd.A);
+            alarm.RefreshTrainlineConnections();
+            Assert.False(bell.isPlaying);
+        }
+
+        [Fact]
         public void CoolingFans_SpinAndSoundWithEngineRpmAndCoolTheEngine()
         {
             CoolingFanController fan = null;
