@@ -60,8 +60,8 @@ namespace GP38Scripts
 
             if (keyValueObject != null)
             {
-                // Observing with initial true may already fire OnKeyValueChanged here, which
-                // animates and plays a sound before InitializeState snaps the position.
+                // Observing with initial true may already fire OnKeyValueChanged here; until
+                // InitializeState has run it only snaps the position, silently.
                 keyValueObserver = keyValueObject.Observe(keyValue, OnKeyValueChanged, true);
                 InitializeState();
             }
@@ -92,9 +92,9 @@ namespace GP38Scripts
             {
                 if (!hasInitialized)
                 {
+                    keyValueObject.Set(keyValue, false);
                     hasInitialized = true;
                     UpdateSwitchPosition(false, true);
-                    keyValueObject.Set(keyValue, false);
                 }
             }
             else
@@ -109,12 +109,12 @@ namespace GP38Scripts
         }
 
         /// <summary>
-        /// Non-boolean or null values read as off.
+        /// Non-boolean or null values read as off. Before InitializeState the move is immediate.
         /// </summary>
         void OnKeyValueChanged(Value value)
         {
             bool state = value.BoolValueOrDefault(false);
-            UpdateSwitchPosition(state, false);
+            UpdateSwitchPosition(state, !hasInitialized);
         }
 
         /// <summary>
