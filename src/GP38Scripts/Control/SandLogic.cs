@@ -236,14 +236,13 @@ namespace GP38Scripts.Control
         }
         
         /// <summary>
-        /// Sets the switch directly, without writing "sandswitch", so the follower's own observer
-        /// does not fire and propagation does not cascade.
+        /// Recomputes the follower's sand, which takes the lead's switch, without writing
+        /// "sandswitch", so the follower's own observer does not fire and propagation does not
+        /// cascade. The follower's own switch is kept for when it leaves MU.
         /// </summary>
         private void SetMuSandSwitch(bool muSandSwitchState)
         {
             Log.Debug("SandLogic: Locomotive {LocomotiveId} received MU sand switch command: {State}", locomotive.id, muSandSwitchState);
-            sandSwitch = muSandSwitchState;
-            Log.Debug("SandLogic: Set local sandSwitch to {State} for locomotive {LocomotiveId}", sandSwitch, locomotive.id);
             UpdateSandState();
         }
         
