@@ -35,6 +35,8 @@ using System.Collections;
         
         // Startup synchronization with retry logic
         private Coroutine initializationCoroutine;
+        private IDisposable switchObserver;
+        private IDisposable fieldObserver;
 
         private static readonly Serilog.ILogger _logger = Log.ForContext<GeneratorField>();
 
@@ -59,19 +61,21 @@ using System.Collections;
             // Keys are filled in before the observers are added, so seeding them does not fire the
             // change handlers.
             InitializeKeys();
-            keyValueObject.Observe(GeneratorFieldSwitchKey, OnGeneratorFieldSwitchChanged);
-            keyValueObject.Observe(GeneratorFieldKey, OnGeneratorFieldChanged);
+            switchObserver = keyValueObject.Observe(GeneratorFieldSwitchKey, OnGeneratorFieldSwitchChanged);
+            fieldObserver = keyValueObject.Observe(GeneratorFieldKey, OnGeneratorFieldChanged);
             
             // Start initialization coroutine with retry logic
             initializationCoroutine = StartCoroutine(InitializationLoop());
         }
 
         /// <summary>
-        /// Disposes the observers on other locomotives, or they would keep calling into this
-        /// destroyed component.
+        /// Disposes the observers on this and other locomotives, or they would keep calling into
+        /// this destroyed component.
         /// </summary>
         private void OnDestroy()
         {
+            switchObserver?.Dispose();
+            fieldObserver?.Dispose();
             if (initializationCoroutine != null)
             {
                 StopCoroutine(initializationCoroutine);

@@ -412,7 +412,7 @@ namespace GP38Scripts.RealisticPrimeMover
             observers.Add(keyValueObject.Observe("isoswitchkv", (KeyValue.Runtime.Value value) => {
                 isoswitchkv = value.BoolValue;
             }, initialUpdate: true));
-            observers.Add(keyValueObject.Observe("isoswitchkv", (KeyValue.Runtime.Value value) => {
+            observers.Add(keyValueObject.Observe("sandwheelslipcontrol", (KeyValue.Runtime.Value value) => {
                 sandwheelslipcontrol = value.BoolValue;
             }, initialUpdate: true));
         }
@@ -1347,6 +1347,8 @@ namespace GP38Scripts.RealisticPrimeMover
         
         private void OnDestroy()
         {
+            foreach (var observer in observers) observer?.Dispose();
+            observers.Clear();
             _logger.Information("Simplified PrimeMover component destroyed");
         }
         
