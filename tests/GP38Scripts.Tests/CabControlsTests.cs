@@ -205,6 +205,12 @@ namespace GP38Scripts.Tests
             Assert.Equal(70f, air.brakeFeedValvePressure, 3);
             knob.Activate(new PickableActivateEvent { IsControlDown = true });
             Assert.Equal(90f, gp38.Keys["FeedValvePSI"].FloatValue, 3);
+
+            // At 250 frames a second the knob still moves 10 PSI a second.
+            knob.Activate(ShiftClick);
+            Engine.Step(0.004f, 250);
+            knob.Deactivate();
+            Assert.Equal(100f, air.brakeFeedValvePressure, 3);
         }
 
         [Fact]
@@ -392,6 +398,22 @@ namespace GP38Scripts.Tests
             trail.Keys["CSER"] = false;
             Engine.Step(0.05f);
             Assert.False(engine.running);
+
+            // Each switch alone does not start it: isolation cleared with the engine-run switch
+            // down, then the engine-run switch raised while isolated.
+            trail.Keys["isoswitchkv"] = true;
+            Engine.Step(0.05f);
+            trail.Keys["isoswitchkv"] = false;
+            Engine.Step(0.05f);
+            Assert.False(engine.running);
+            trail.Keys["isoswitchkv"] = true;
+            Engine.Step(0.05f);
+            trail.Keys["CSER"] = true;
+            Engine.Step(0.05f);
+            Assert.False(engine.running);
+            trail.Keys["isoswitchkv"] = false;
+            Engine.Step(0.05f);
+            Assert.True(engine.running);
         }
 
         [Fact]
@@ -400,10 +422,16 @@ namespace GP38Scripts.Tests
             var gp38 = new Gp38Prefab(customizable: false);
             var air = (LocomotiveAirSystem)gp38.Loco.air;
             var throttle = Part<RadialAnimatedControl>(gp38.Loco, t => t.gameObject.AddComponent<BoxCollider>());
+            // The game's own check: this player may not drive until authorized.
+            bool authorized = false;
+            throttle.CheckAuthorized = () => authorized;
             var cab = Part<LocomotiveCabControlsHookup>(gp38.Loco, h => h.throttle = throttle);
             Part<MUControlDisabler>(cab);
             Engine.Step(0.05f);
-            Assert.True(throttle.enabled && throttle.CheckAuthorized());
+            Assert.True(throttle.enabled);
+            Assert.False(throttle.CheckAuthorized());
+            authorized = true;
+            Assert.True(throttle.CheckAuthorized());
 
             air.IsMuEnabled = true;
             Engine.Step(0.05f);
@@ -412,6 +440,8 @@ namespace GP38Scripts.Tests
             air.IsMuEnabled = false;
             Engine.Step(0.05f);
             Assert.True(throttle.enabled && throttle.CheckAuthorized() && throttle.GetComponent<Collider>().enabled);
+            authorized = false;
+            Assert.False(throttle.CheckAuthorized());
         }
     }
 }

@@ -75,6 +75,29 @@ namespace GP38Scripts.Tests
         }
 
         [Fact]
+        public void AlarmBell_AUnitCutFromTheConsistStopsRingingTheBellOnRefresh()
+        {
+            EngineOverheatAlarm alarm = null;
+            var lead = Diesel("Lead", out _, go =>
+            {
+                alarm = Part<EngineOverheatAlarm>(go, "AlarmBell");
+                Serialized(alarm, "overheatAudioClip", Clip("bell"));
+            });
+            var unit = Diesel("Unit", out var unitKeys, go => Part<EngineOverheatAlarm>(go, "AlarmBell"));
+            Car.Couple(lead, Car.LogicalEnd.B, unit, Car.LogicalEnd.A);
+            unitKeys["CSER"] = true;
+            unitKeys["MILGSD"] = true;
+            Engine.Step(0.1f, 11);
+            var bell = alarm.GetComponent<AudioSource>();
+            Assert.True(bell.isPlaying);
+
+            // The faulty unit is cut off and a boxcar takes its place.
+            Car.Couple(lead, Car.LogicalEnd.B, new GameObject("Boxcar").AddComponent<Car>(), Car.LogicalEnd.A);
+            alarm.RefreshTrainlineConnections();
+            Assert.False(bell.isPlaying);
+        }
+
+        [Fact]
         public void CoolingFans_SpinAndSoundWithEngineRpmAndCoolTheEngine()
         {
             CoolingFanController fan = null;
@@ -99,10 +122,12 @@ namespace GP38Scripts.Tests
             keys["CoolingFanStatus_Fan2"] = true;
             loco.primeMover.rpms = 900f;
 
-            Engine.Step(0.1f, 300);
+            // Both fans reach the engine's 900 / 3.8 rpm in their five-second spin-up.
+            Engine.Step(0.1f, 55);
+            Assert.Equal(900f / 3.8f, keys["CoolingFanRPM_Fan1"].FloatValue, 2);
+            Assert.Equal(900f / 3.8f, fan2.CurrentSpeedFan2RPM, 2);
+            Engine.Step(0.1f, 245);
             Assert.True(keys["CoolingFanStatus_Fan1"].BoolValue);
-            Assert.InRange(keys["CoolingFanRPM_Fan1"].FloatValue, 230f, 237f);
-            Assert.InRange(fan2.CurrentSpeedFan2RPM, 230f, 237f);
             foreach (var source in new[] { fan.audioSource, fan2.audioSource })
             {
                 Assert.True(source.isPlaying && source.loop);
@@ -185,6 +210,15 @@ namespace GP38Scripts.Tests
         [Fact]
         public void SmokeAndExhaust_StartupSmokeAndPlumeFollowTheEngine()
         {
+            // Before the smoke asset is loaded an exhaust has nothing to drive, and raises nothing.
+            int exceptions = 0;
+            Application.LogCallback count = (text, trace, type) => { if (type == LogType.Exception) exceptions++; };
+            Application.logMessageReceived += count;
+            Diesel("Bare", out _, go => Part<CustomDieselExhaustController>(go, "Exhaust"));
+            Engine.Step(0.1f);
+            Application.logMessageReceived -= count;
+            Assert.Equal(0, exceptions);
+
             new VisualEffectAsset { name = "Smoke VFX Graph" };
             var profile = ScriptableObject.CreateInstance<CustomSmokeEffectProfile>();
             profile.rateCurve = AnimationCurve.Linear(0f, 0f, 1f, 100f);
