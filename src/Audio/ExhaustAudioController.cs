@@ -17,7 +17,7 @@ namespace Audio
         /// Crossfades between two sources so one can play the current loop or transition while the
         /// other fades in the next clip.
         /// </summary>
-        private static readonly ILogger _logger = Log.ForContext<ExhaustAudioController>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<ExhaustAudioController>();
 
         // Exposed audio assets for each notch
         [Header("Exhaust Audio Clips")] public AudioClip[] notchLoops;

@@ -70,7 +70,7 @@ namespace GP38Scripts
             }
         }
 
-        private static readonly ILogger _logger = Log.ForContext<DoubleActingRotationBasedAudio>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<DoubleActingRotationBasedAudio>();
     }
 
 }

@@ -12,7 +12,7 @@ namespace GP38Scripts
     /// </summary>
     public class RandomSoundPlayer : MonoBehaviour
     {
-        private static readonly ILogger _logger = Log.ForContext<RandomSoundPlayer>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<RandomSoundPlayer>();
 
         public AudioClip[] clips; // Array of audio clips to choose from
         private AudioSource audioSource;

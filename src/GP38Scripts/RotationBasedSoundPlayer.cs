@@ -9,7 +9,7 @@ namespace GP38Scripts
     /// </summary>
     public class RotationBasedSoundPlayer : MonoBehaviour
     {
-        private static readonly ILogger _logger = Log.ForContext<RotationBasedSoundPlayer>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<RotationBasedSoundPlayer>();
 
         public AudioSource audioSource; // The AudioSource component
         public Vector3 targetLocalEulerAngles; // The target local Euler angles
