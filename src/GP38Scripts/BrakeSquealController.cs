@@ -28,6 +28,7 @@ namespace GP38Scripts
 
         private bool isAudioPlaying = false;
         private bool isAboveMinSpeed = false;
+        private Coroutine fadeCoroutine;
 
         void Start()
         {
@@ -52,7 +53,7 @@ namespace GP38Scripts
             speedometer = FindGaugeForCurrentLocomotive("speedometer");
             brakeCylinder = FindGaugeForCurrentLocomotive("brakeCylinder");
 
-            // On this early return the gauges stay null, so Update will throw on the first frame.
+            // On this early return the gauges stay null, so Update does nothing.
             if (speedometer == null || brakeCylinder == null || audioSource == null)
             {
                 Debug.LogError("Necessary components are missing from the GameObject.");
@@ -67,6 +68,8 @@ namespace GP38Scripts
 
         void Update()
         {
+            if (speedometer == null || brakeCylinder == null) return;
+
             float currentSpeed = speedometer.Value;
             float currentBrakePressure = brakeCylinder.Value;
 
@@ -123,7 +126,8 @@ namespace GP38Scripts
                 audioSource.volume = 0;
                 audioSource.Play();
                 isAudioPlaying = true;
-                StartCoroutine(FadeAudioSource(audioSource, fadeInDuration, 1f));
+                if (fadeCoroutine != null) StopCoroutine(fadeCoroutine);
+                fadeCoroutine = StartCoroutine(FadeAudioSource(audioSource, fadeInDuration, 1f));
             }
         }
 
@@ -131,9 +135,10 @@ namespace GP38Scripts
         {
             if (isAudioPlaying)
             {
-                StartCoroutine(FadeAudioSource(audioSource, fadeOutDuration, 0f));
-                // The flag clears at once, so a new PlayPressureSound can start while the fade-out
-                // coroutine is still running and later stops the source.
+                if (fadeCoroutine != null) StopCoroutine(fadeCoroutine);
+                fadeCoroutine = StartCoroutine(FadeAudioSource(audioSource, fadeOutDuration, 0f));
+                // The flag clears at once, so a new PlayPressureSound can start during the fade-out;
+                // each new fade cancels the one still running.
                 isAudioPlaying = false;
             }
         }

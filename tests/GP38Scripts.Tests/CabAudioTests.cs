@@ -488,6 +488,13 @@ namespace GP38Scripts.Tests
             Assert.Equal(0.5f, squealing.volume, 3);
             Assert.True(Plays(independent, brake));
 
+            // Brakes released and set again within the squeal's fade-out: it sounds on.
+            brakeCylinder.Value = 0f;
+            Engine.Step(0.1f, 3);
+            brakeCylinder.Value = 36f;
+            Engine.Step(0.1f, 12);
+            Assert.True(Plays(squealing, squeal));
+
             loco.primeMover.notch = 5;
             speedometer.Value = 1.5f;
             Engine.Step(0.1f, 20);
@@ -510,9 +517,15 @@ namespace GP38Scripts.Tests
             var leakStart = air.MainReservoir.Pressure;
             Engine.Step(0.01f, 6000);
             Assert.InRange(leakStart - air.MainReservoir.Pressure, 0.55f, 0.61f);
-            Spawn(out var unsaved, go => go.AddComponent<AirLeakageController>());
+            // A car without cab gauges: the squeal stays quiet and nothing throws.
+            Spawn(out var unsaved, go =>
+            {
+                go.AddComponent<AirLeakageController>();
+                Part<BrakeSquealController>(go, "Squeal");
+            });
             Engine.Step(0.5f, 8);
             Assert.InRange(unsaved["airleakagerate"].FloatValue, 0.1f, 1f);
+            Assert.Empty(exceptions);
         }
 
         [Fact]
