@@ -260,6 +260,8 @@ namespace GP38Scripts{
                 else
                 {
                     AudioClip clip = DownloadHandlerAudioClip.GetContent(www);
+                    // The clip it replaces was loaded here too; destroying it frees its audio data.
+                    if (audioSource.clip != null) Destroy(audioSource.clip);
                     audioSource.clip = clip;
 
                     // The start position is set before the data load and play, so a restored track
@@ -390,13 +392,13 @@ namespace GP38Scripts{
                 float savedTime = timeValue.FloatValueOrDefault(0f);
 
                 // Verify that the current track index is within the correct range
-                if (currentTrackIndex >= 0 && currentTrackIndex < shuffledPlaylist.Count)
+                if (shuffledPlaylist.Count == musicFiles.Length && currentTrackIndex >= 0 && currentTrackIndex < shuffledPlaylist.Count)
                 {
                     PlayCurrentTrack(savedTime);
                 }
                 else
                 {
-                    _logger.Warning("Boombox: Saved track index out of range. Playback will start from the beginning.");
+                    _logger.Warning("Boombox: Saved track order or index does not match the music files. Playback will start from the beginning.");
                     currentTrackIndex = 0;
                     ShuffleMusicFiles();
                     PlayCurrentTrack(0f); // If index is invalid, start from the beginning

@@ -123,14 +123,17 @@ namespace GP38Scripts.Tests
             Assert.Equal(first, source.clip.name);
             Assert.Equal("Current Track: " + first, play.TooltipInfo.Text);
 
-            // A skip keeps the music playing: the next track, then back again.
+            // A skip keeps the music playing: the next track, then back again. The clip it
+            // replaces is freed.
             var next = forward.TooltipInfo.Text.Replace("Next Track: ", "");
+            var firstClip = source.clip;
             forward.Activate(default);
             Engine.Step(0.1f);
             forward.Deactivate();
             Engine.Step(0.1f, 2);
             Assert.True(source.isPlaying);
             Assert.Equal(next, source.clip.name);
+            Assert.True(firstClip == null);
             Assert.Equal("Previous Track: " + first, backward.TooltipInfo.Text);
             backward.Activate(default);
             Engine.Step(0.1f, 3);
@@ -191,6 +194,14 @@ namespace GP38Scripts.Tests
 
             Assert.Null(silent.audioSource.clip);
             Assert.Equal("No track available", silentKeys["CurrentTrackName"].StringValue);
+
+            // A file removed since the order was saved: the files left play in a new order.
+            MusicFolder("a.mp3", "b.mp3");
+            var stale = SpawnBoombox(out var staleKeys, Saved(0));
+            Engine.Step(0.1f, 3);
+            Assert.Empty(exceptions);
+            Assert.True(stale.audioSource.isPlaying);
+            Assert.Equal(2, staleKeys["ShuffledTrackOrder"].ArrayValue.Count);
         }
 
         [Fact]
