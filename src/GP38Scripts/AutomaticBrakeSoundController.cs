@@ -20,6 +20,7 @@ namespace GP38Scripts {
         private Queue<float> flowReadings;
         private int smoothingLength = 30;
         private bool isPlaying = false;
+        private bool isFadingOut = false;
 
         private float pressureEqualityThreshold = 0.05f;
         
@@ -92,11 +93,11 @@ namespace GP38Scripts {
                 if (avgFlowRate > 0.1f && !isPlaying) {
                     audioSource.Play();
                     isPlaying = true;
-                    StartCoroutine(FadeVolume(1f, true));
+                    StartCoroutine(FadeVolume(volume, true));
                 } else if (avgFlowRate <= 0.1f && isPlaying) {
-                    // This starts a new fade-out every frame while flow stays low until the fade
-                    // finishes and clears isPlaying.
-                    StartCoroutine(FadeVolume(0f, false));
+                    // One fade-out runs while flow stays low, until it finishes and clears
+                    // isPlaying.
+                    StopAudio();
                 }
             } else {
                 StopAudio();
@@ -133,11 +134,13 @@ namespace GP38Scripts {
             if (newVolume == 0f) {
                 audioSource.Stop();
                 isPlaying = false;
+                isFadingOut = false;
             }
         }
 
         private void StopAudio() {
-            if (isPlaying) {
+            if (isPlaying && !isFadingOut) {
+                isFadingOut = true;
                 StartCoroutine(FadeVolume(0f, false));
             }
         }

@@ -494,7 +494,7 @@ namespace GP38Scripts.Tests
             Assert.True(Plays(compressor, loops[2]) && compressor.loop);
             Assert.Equal(0.8f, air.compressorRate);
             Assert.True(Plays(automatic, release));
-            Assert.InRange(automatic.volume, 0.5f, 0.75f);
+            Assert.Equal(0.5f, automatic.volume, 3);
             Assert.True(Plays(squealing, squeal));
             Assert.Equal(0.5f, squealing.volume, 3);
             Assert.True(Plays(independent, brake));
@@ -520,7 +520,11 @@ namespace GP38Scripts.Tests
             air.locomotiveBrakePressure = 5f;
             Engine.Step(0.1f);
             Assert.True(Plays(compressor, compressorEnd) && !compressor.loop);
-            Engine.Step(0.1f, 42);
+            // The brake's fade-out from half volume takes half a second.
+            Engine.Step(0.1f, 2);
+            Assert.True(Plays(automatic, release));
+            Assert.Equal(0.2f, automatic.volume, 3);
+            Engine.Step(0.1f, 40);
             Assert.DoesNotContain(new[] { compressor, automatic, squealing, independent }, s => s.isPlaying);
             Assert.Equal(1f, squealing.pitch);
 
