@@ -31,6 +31,7 @@ public class HornAudioManager : MonoBehaviour
     private HornProfile customProfile;
     private bool customHornEnabled = false;
     private bool isInitialized = false;
+    private bool hasStarted = false;
     private IDisposable hornTypeObserver;
     private IDisposable enabledObserver;
     
@@ -39,6 +40,7 @@ public class HornAudioManager : MonoBehaviour
 
     void Start()
     {
+        hasStarted = true;
         StartCoroutine(CheckEnabledStateAndInitialize());
     }
     
@@ -50,8 +52,9 @@ public class HornAudioManager : MonoBehaviour
             // OnDisable put back the original profile.
             StartCoroutine(ReinitializeAudio());
         }
-        else
+        else if (hasStarted)
         {
+            // The first enable runs before Start, which does the first initialisation.
             StartCoroutine(CheckEnabledStateAndInitialize());
         }
     }
@@ -173,8 +176,8 @@ public class HornAudioManager : MonoBehaviour
             originalProfile = hornPlayer.profile;
         }
         
-        // Subscribed on every successful call; reinitialising runs this again while earlier
-        // subscriptions remain.
+        // Subscribed on every successful call; each path that runs this again has disposed the
+        // earlier subscription first.
         hornTypeObserver = keyValueObject.Observe(keyValue, OnHornTypeChanged, true);
         
         if (enabledObserver == null)

@@ -208,6 +208,7 @@ namespace GP38Scripts.Tests
         public void Horn_HornTypePutsItsClipPairIntoTheHornPlayer_AndCustomHornEnabledKeepsTheStockHorn()
         {
             HornPlayer horn = null;
+            HornAudioManager manager = null;
             AudioClip stockLow = Clip("stock low", 2f), stockHigh = Clip("stock high", 2f);
             var low = new[] { Clip("low 0", 2f), Clip("low 1", 2f), Clip("low 2", 2f) };
             var high = new[] { Clip("high 0", 2f), Clip("high 1", 2f), Clip("high 2", 2f) };
@@ -221,7 +222,7 @@ namespace GP38Scripts.Tests
                     new HornProfile.Layer { clip = stockHigh, volumeCurve = AnimationCurve.Linear(0f, 0f, 1f, 0.8f) }
                 };
                 go.AddComponent<LocomotiveAudio>().horn = horn;
-                var manager = Child(go, "Horn Audio").AddComponent<HornAudioManager>();
+                manager = Child(go, "Horn Audio").AddComponent<HornAudioManager>();
                 manager.lowHornClips = low;
                 manager.highHornClips = high;
             });
@@ -247,6 +248,13 @@ namespace GP38Scripts.Tests
             Engine.Step(0.1f);
             Assert.True(Plays(sources[0], low[1]));
             Assert.True(Plays(sources[1], high[1]));
+
+            // Disabled, the manager gives the horn back its own profile and no longer follows
+            // the horn type.
+            manager.enabled = false;
+            keys["horntype"] = 2;
+            Engine.Step(0.1f);
+            Assert.Equal(stockLow, horn.profile.layers[0].clip);
         }
 
         [Fact]
