@@ -157,7 +157,7 @@ public class KeyValueAudioEmitterEnhanced : MonoBehaviour
             primaryAudioSource.Play();
             
             // Fade in primary audio
-            yield return StartCoroutine(FadeIn(primaryAudioSource, fadeInDuration));
+            yield return FadeIn(primaryAudioSource, fadeInDuration);
             
             // Wait for start clip to finish (minus crossfade time)
             yield return new WaitForSeconds(startClip.length - fadeInDuration - crossfadeDuration);
@@ -178,12 +178,12 @@ public class KeyValueAudioEmitterEnhanced : MonoBehaviour
             if (startClip != null)
             {
                 // Crossfade from primary to secondary
-                yield return StartCoroutine(Crossfade(primaryAudioSource, secondaryAudioSource, crossfadeDuration));
+                yield return Crossfade(primaryAudioSource, secondaryAudioSource, crossfadeDuration);
             }
             else
             {
                 // Just fade in secondary
-                yield return StartCoroutine(FadeIn(secondaryAudioSource, fadeInDuration));
+                yield return FadeIn(secondaryAudioSource, fadeInDuration);
             }
 
             // Keep loop playing while state remains true
@@ -205,24 +205,24 @@ public class KeyValueAudioEmitterEnhanced : MonoBehaviour
             primaryAudioSource.Play();
 
             // Crossfade from loop to end clip
-            yield return StartCoroutine(Crossfade(secondaryAudioSource, primaryAudioSource, crossfadeDuration));
+            yield return Crossfade(secondaryAudioSource, primaryAudioSource, crossfadeDuration);
 
             // Wait for end clip to finish
             yield return new WaitForSeconds(endClip.length - crossfadeDuration - fadeOutDuration);
             
             // Fade out primary audio
-            yield return StartCoroutine(FadeOut(primaryAudioSource, fadeOutDuration));
+            yield return FadeOut(primaryAudioSource, fadeOutDuration);
         }
         else
         {
             // Fade out currently playing audio
             if (secondaryAudioSource.isPlaying)
             {
-                yield return StartCoroutine(FadeOut(secondaryAudioSource, fadeOutDuration));
+                yield return FadeOut(secondaryAudioSource, fadeOutDuration);
             }
             else if (primaryAudioSource.isPlaying)
             {
-                yield return StartCoroutine(FadeOut(primaryAudioSource, fadeOutDuration));
+                yield return FadeOut(primaryAudioSource, fadeOutDuration);
             }
         }
 

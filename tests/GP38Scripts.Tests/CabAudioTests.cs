@@ -311,6 +311,13 @@ namespace GP38Scripts.Tests
             Engine.Step(0.1f, 30);
             Assert.DoesNotContain(new[] { fans, dynamic.primaryAudioSource, dynamic.secondaryAudioSource, blowerStart, blowerLoop },
                 s => s.isPlaying);
+
+            // Turned off during the crossfade into the loop: the end clip plays out.
+            keys["dynbrake"] = true;
+            Engine.Step(0.1f, 17);
+            keys["dynbrake"] = false;
+            Engine.Step(0.1f, 6);
+            Assert.True(Plays(dynamic.primaryAudioSource, end));
         }
 
         [Fact]
