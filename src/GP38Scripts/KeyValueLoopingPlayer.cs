@@ -235,6 +235,7 @@ namespace GP38Scripts
             audioSource2.Stop();
             isPlaying = false;
             currentState = AudioPlaybackState.Stopped;
+            InitializeAudioSources();
         }
     }
 }

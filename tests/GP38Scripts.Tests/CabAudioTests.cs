@@ -263,6 +263,7 @@ namespace GP38Scripts.Tests
             AudioClip fan = Clip("fan", 2f), start = Clip("start", 2f), loop = Clip("loop", 1f), end = Clip("end", 2f);
             AudioSource fans = null, blowerStart = null, blowerLoop = null;
             KeyValueAudioEmitterEnhanced dynamic = null;
+            KeyValueLoopingPlayer player = null;
             Spawn(out var keys, go =>
             {
                 var fanPart = Child(go, "Fans");
@@ -281,7 +282,7 @@ namespace GP38Scripts.Tests
                 var blower = Child(go, "Blower");
                 blowerStart = Source(blower);
                 blowerLoop = Source(blower);
-                var player = blower.AddComponent<KeyValueLoopingPlayer>();
+                player = blower.AddComponent<KeyValueLoopingPlayer>();
                 Serialized(player, "keyValueBoolKey", "blower");
                 Serialized(player, "startClip", start);
                 Serialized(player, "loopClip", loop);
@@ -318,6 +319,18 @@ namespace GP38Scripts.Tests
             keys["dynbrake"] = false;
             Engine.Step(0.1f, 6);
             Assert.True(Plays(dynamic.primaryAudioSource, end));
+
+            // Disabled during its end clip and enabled again with the key on: the blower starts
+            // over with its start clip.
+            keys["blower"] = true;
+            Engine.Step(0.1f, 25);
+            keys["blower"] = false;
+            Engine.Step(0.1f, 2);
+            player.enabled = false;
+            keys["blower"] = true;
+            player.enabled = true;
+            Engine.Step(0.1f);
+            Assert.True(Plays(blowerStart, start));
         }
 
         [Fact]
