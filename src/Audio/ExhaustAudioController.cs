@@ -148,6 +148,7 @@ namespace Audio
                 source.loop = true;
                 source.playOnAwake = false;
                 source.rolloffMode = AudioRolloffMode.Custom;
+                source.SetCustomCurve(AudioSourceCurveType.CustomRolloff, rolloffCurve);
                 source.minDistance = 50f;
                 source.maxDistance = 500f;
 

@@ -48,7 +48,8 @@ namespace GP38Scripts
 
             // Reuses an existing AudioSource so the clip, loop and volume settings land on the one
             // already on the object.
-            audioSource = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>();
+            audioSource = GetComponent<AudioSource>();
+            if (audioSource == null) audioSource = gameObject.AddComponent<AudioSource>();
 
             speedometer = FindGaugeForCurrentLocomotive("speedometer");
             brakeCylinder = FindGaugeForCurrentLocomotive("brakeCylinder");

@@ -129,10 +129,12 @@ public class KeyValueAudioEmitter : MonoBehaviour
     private IEnumerator FadeOutAudio()
     {
         float elapsedTime = 0.0f;
+        // Starts from the current volume, so a fade-in cut short fades down from where it was.
+        float startVolume = audioSource.volume;
 
         while (elapsedTime < fadeDuration)
         {
-            audioSource.volume = Mathf.Lerp(1.0f, 0.0f, elapsedTime / fadeDuration);
+            audioSource.volume = Mathf.Lerp(startVolume, 0.0f, elapsedTime / fadeDuration);
             elapsedTime += Time.deltaTime;
             yield return null;
         }

@@ -108,8 +108,9 @@ namespace GP38Scripts
         }
 
         /// <summary>
-        /// Example with a 4 s start clip and fadeTime 0.5: the wait is (4 - 0.5) - 0.5 = 3 s after
-        /// the ramp-up. A start clip shorter than twice fadeTime gives a zero or negative wait.
+        /// Example with a 4 s start clip, fadeTime and volumeRampUpTime 0.5: the wait is (4 - 0.5) -
+        /// 0.5 = 3 s after the ramp-up. A start clip shorter than fadeTime plus volumeRampUpTime
+        /// gives a zero or negative wait.
         /// </summary>
         private IEnumerator PlaybackSequence()
         {
@@ -126,7 +127,7 @@ namespace GP38Scripts
             float startFadeTime = startClip.length - fadeTime;
 
             // Wait until it's time to start the fade and loop
-            yield return new WaitForSeconds(startFadeTime - fadeTime);
+            yield return new WaitForSeconds(startFadeTime - volumeRampUpTime);
 
             // Start the loop clip on AudioSource2
             audioSource2.Play();

@@ -104,7 +104,7 @@ namespace GP38Scripts
                 // straight on to the shutdown clip.
                 int clipIndex = startNotch - 2;
                 if (clipIndex >= 0 && clipIndex < throttleToShutdownClips.Length && 
-                    throttleToShutdownClips[clipIndex] != null)
+                    throttleToShutdownClips[clipIndex] != null && audioSource != null)
                 {
                     audioSource.clip = throttleToShutdownClips[clipIndex];
                     audioSource.Play();

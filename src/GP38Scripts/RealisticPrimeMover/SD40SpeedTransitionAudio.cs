@@ -168,7 +168,8 @@ namespace GP38Scripts.RealisticPrimeMover {
             }
 
             // Play the audio clip
-            audioSource.PlayOneShot(clipToPlay, audioVolume);
+            // The source's volume already carries audioVolume.
+            audioSource.PlayOneShot(clipToPlay);
 
             if (enableDebugLogging)
                 _logger.Information("SD40SpeedTransitionAudio: Playing transition {Direction} audio: {ClipName}", 
