@@ -26,7 +26,8 @@ public class KeyValueAudioEmitter : MonoBehaviour
     void Start()
     {
         // Try to get the KeyValueObject and AudioSource components
-        keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>();
+        keyValueObject = GetComponent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>();
         audioSource = GetComponent<AudioSource>();
         
         // Ensure the AudioSource component is assigned
