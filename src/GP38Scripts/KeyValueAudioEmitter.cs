@@ -26,7 +26,8 @@ public class KeyValueAudioEmitter : MonoBehaviour
     void Start()
     {
         // Try to get the KeyValueObject and AudioSource components
-        keyValueObject = GetComponent<KeyValueObject>() ?? GetComponentInChildren<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>();
+        keyValueObject = GetComponent<KeyValueObject>();
+        if (keyValueObject == null) keyValueObject = GetComponentInChildren<KeyValueObject>() ?? GetComponentInParent<KeyValueObject>();
         audioSource = GetComponent<AudioSource>();
         
         // Ensure the AudioSource component is assigned
@@ -129,10 +130,12 @@ public class KeyValueAudioEmitter : MonoBehaviour
     private IEnumerator FadeOutAudio()
     {
         float elapsedTime = 0.0f;
+        // Starts from the current volume, so a fade-in cut short fades down from where it was.
+        float startVolume = audioSource.volume;
 
         while (elapsedTime < fadeDuration)
         {
-            audioSource.volume = Mathf.Lerp(1.0f, 0.0f, elapsedTime / fadeDuration);
+            audioSource.volume = Mathf.Lerp(startVolume, 0.0f, elapsedTime / fadeDuration);
             elapsedTime += Time.deltaTime;
             yield return null;
         }

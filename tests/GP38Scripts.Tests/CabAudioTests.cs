@@ -123,14 +123,17 @@ namespace GP38Scripts.Tests
             Assert.Equal(first, source.clip.name);
             Assert.Equal("Current Track: " + first, play.TooltipInfo.Text);
 
-            // A skip keeps the music playing: the next track, then back again.
+            // A skip keeps the music playing: the next track, then back again. The clip it
+            // replaces is freed.
             var next = forward.TooltipInfo.Text.Replace("Next Track: ", "");
+            var firstClip = source.clip;
             forward.Activate(default);
             Engine.Step(0.1f);
             forward.Deactivate();
             Engine.Step(0.1f, 2);
             Assert.True(source.isPlaying);
             Assert.Equal(next, source.clip.name);
+            Assert.True(firstClip == null);
             Assert.Equal("Previous Track: " + first, backward.TooltipInfo.Text);
             backward.Activate(default);
             Engine.Step(0.1f, 3);
@@ -191,12 +194,21 @@ namespace GP38Scripts.Tests
 
             Assert.Null(silent.audioSource.clip);
             Assert.Equal("No track available", silentKeys["CurrentTrackName"].StringValue);
+
+            // A file removed since the order was saved: the files left play in a new order.
+            MusicFolder("a.mp3", "b.mp3");
+            var stale = SpawnBoombox(out var staleKeys, Saved(0));
+            Engine.Step(0.1f, 3);
+            Assert.Empty(exceptions);
+            Assert.True(stale.audioSource.isPlaying);
+            Assert.Equal(2, staleKeys["ShuffledTrackOrder"].ArrayValue.Count);
         }
 
         [Fact]
         public void Horn_HornTypePutsItsClipPairIntoTheHornPlayer_AndCustomHornEnabledKeepsTheStockHorn()
         {
             HornPlayer horn = null;
+            HornAudioManager manager = null;
             AudioClip stockLow = Clip("stock low", 2f), stockHigh = Clip("stock high", 2f);
             var low = new[] { Clip("low 0", 2f), Clip("low 1", 2f), Clip("low 2", 2f) };
             var high = new[] { Clip("high 0", 2f), Clip("high 1", 2f), Clip("high 2", 2f) };
@@ -210,7 +222,7 @@ namespace GP38Scripts.Tests
                     new HornProfile.Layer { clip = stockHigh, volumeCurve = AnimationCurve.Linear(0f, 0f, 1f, 0.8f) }
                 };
                 go.AddComponent<LocomotiveAudio>().horn = horn;
-                var manager = Child(go, "Horn Audio").AddComponent<HornAudioManager>();
+                manager = Child(go, "Horn Audio").AddComponent<HornAudioManager>();
                 manager.lowHornClips = low;
                 manager.highHornClips = high;
             });
@@ -236,6 +248,13 @@ namespace GP38Scripts.Tests
             Engine.Step(0.1f);
             Assert.True(Plays(sources[0], low[1]));
             Assert.True(Plays(sources[1], high[1]));
+
+            // Disabled, the manager gives the horn back its own profile and no longer follows
+            // the horn type.
+            manager.enabled = false;
+            keys["horntype"] = 2;
+            Engine.Step(0.1f);
+            Assert.Equal(stockLow, horn.profile.layers[0].clip);
         }
 
         [Fact]
@@ -244,6 +263,7 @@ namespace GP38Scripts.Tests
             AudioClip fan = Clip("fan", 2f), start = Clip("start", 2f), loop = Clip("loop", 1f), end = Clip("end", 2f);
             AudioSource fans = null, blowerStart = null, blowerLoop = null;
             KeyValueAudioEmitterEnhanced dynamic = null;
+            KeyValueLoopingPlayer player = null;
             Spawn(out var keys, go =>
             {
                 var fanPart = Child(go, "Fans");
@@ -262,7 +282,7 @@ namespace GP38Scripts.Tests
                 var blower = Child(go, "Blower");
                 blowerStart = Source(blower);
                 blowerLoop = Source(blower);
-                var player = blower.AddComponent<KeyValueLoopingPlayer>();
+                player = blower.AddComponent<KeyValueLoopingPlayer>();
                 Serialized(player, "keyValueBoolKey", "blower");
                 Serialized(player, "startClip", start);
                 Serialized(player, "loopClip", loop);
@@ -292,6 +312,25 @@ namespace GP38Scripts.Tests
             Engine.Step(0.1f, 30);
             Assert.DoesNotContain(new[] { fans, dynamic.primaryAudioSource, dynamic.secondaryAudioSource, blowerStart, blowerLoop },
                 s => s.isPlaying);
+
+            // Turned off during the crossfade into the loop: the end clip plays out.
+            keys["dynbrake"] = true;
+            Engine.Step(0.1f, 17);
+            keys["dynbrake"] = false;
+            Engine.Step(0.1f, 6);
+            Assert.True(Plays(dynamic.primaryAudioSource, end));
+
+            // Disabled during its end clip and enabled again with the key on: the blower starts
+            // over with its start clip.
+            keys["blower"] = true;
+            Engine.Step(0.1f, 25);
+            keys["blower"] = false;
+            Engine.Step(0.1f, 2);
+            player.enabled = false;
+            keys["blower"] = true;
+            player.enabled = true;
+            Engine.Step(0.1f);
+            Assert.True(Plays(blowerStart, start));
         }
 
         [Fact]
@@ -483,10 +522,17 @@ namespace GP38Scripts.Tests
             Assert.True(Plays(compressor, loops[2]) && compressor.loop);
             Assert.Equal(0.8f, air.compressorRate);
             Assert.True(Plays(automatic, release));
-            Assert.InRange(automatic.volume, 0.5f, 0.75f);
+            Assert.Equal(0.5f, automatic.volume, 3);
             Assert.True(Plays(squealing, squeal));
             Assert.Equal(0.5f, squealing.volume, 3);
             Assert.True(Plays(independent, brake));
+
+            // Brakes released and set again within the squeal's fade-out: it sounds on.
+            brakeCylinder.Value = 0f;
+            Engine.Step(0.1f, 3);
+            brakeCylinder.Value = 36f;
+            Engine.Step(0.1f, 12);
+            Assert.True(Plays(squealing, squeal));
 
             loco.primeMover.notch = 5;
             speedometer.Value = 1.5f;
@@ -502,7 +548,11 @@ namespace GP38Scripts.Tests
             air.locomotiveBrakePressure = 5f;
             Engine.Step(0.1f);
             Assert.True(Plays(compressor, compressorEnd) && !compressor.loop);
-            Engine.Step(0.1f, 42);
+            // The brake's fade-out from half volume takes half a second.
+            Engine.Step(0.1f, 2);
+            Assert.True(Plays(automatic, release));
+            Assert.Equal(0.2f, automatic.volume, 3);
+            Engine.Step(0.1f, 40);
             Assert.DoesNotContain(new[] { compressor, automatic, squealing, independent }, s => s.isPlaying);
             Assert.Equal(1f, squealing.pitch);
 
@@ -510,9 +560,15 @@ namespace GP38Scripts.Tests
             var leakStart = air.MainReservoir.Pressure;
             Engine.Step(0.01f, 6000);
             Assert.InRange(leakStart - air.MainReservoir.Pressure, 0.55f, 0.61f);
-            Spawn(out var unsaved, go => go.AddComponent<AirLeakageController>());
+            // A car without cab gauges: the squeal stays quiet and nothing throws.
+            Spawn(out var unsaved, go =>
+            {
+                go.AddComponent<AirLeakageController>();
+                Part<BrakeSquealController>(go, "Squeal");
+            });
             Engine.Step(0.5f, 8);
             Assert.InRange(unsaved["airleakagerate"].FloatValue, 0.1f, 1f);
+            Assert.Empty(exceptions);
         }
 
         [Fact]
