@@ -11,7 +11,7 @@ using Serilog;
 /// </summary>
 public class MPHChangeDisplay : MonoBehaviour
 {
-    private static readonly ILogger _logger = Log.ForContext<MPHChangeDisplay>();
+    private static readonly Serilog.ILogger _logger = Log.ForContext<MPHChangeDisplay>();
     [Tooltip("Control Button Keyvalue")]
     public string controlButton = "digitalsbutton";
     [Tooltip("Unique KeyValues for State Saving")]

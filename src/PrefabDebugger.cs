@@ -9,7 +9,7 @@ using UnityEngine;
 
 public class PrefabDebugger : MonoBehaviour
 {
-    private static readonly ILogger _logger = Log.ForContext<PrefabDebugger>();
+    private static readonly Serilog.ILogger _logger = Log.ForContext<PrefabDebugger>();
 
     /// <summary>
     /// Writes only at Verbose level, so nothing appears unless the logger's minimum level allows

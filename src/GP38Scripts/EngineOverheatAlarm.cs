@@ -23,7 +23,7 @@ public class EngineOverheatAlarm : MonoBehaviour
     /// </summary>
     private readonly HashSet<IDisposable> trainlineObservers = new HashSet<IDisposable>();
 
-    private static readonly ILogger Logger =
+    private static readonly Serilog.ILogger Logger =
         Log.ForContext<EngineOverheatAlarm>();
 
     // Key value paths for this locomotive

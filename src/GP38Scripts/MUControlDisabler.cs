@@ -13,7 +13,7 @@ namespace GP38Scripts
     /// </summary>
     public class MUControlDisabler : MonoBehaviour
     {
-        private static readonly ILogger _logger = Log.ForContext<MUControlDisabler>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<MUControlDisabler>();
 
         private LocomotiveCabControlsHookup cabControls;
         private LocomotiveAirSystem locomotiveAirSystem;

@@ -10,7 +10,7 @@ namespace GP38Scripts
     /// </summary>
     public class ParentHierarchyLogger : MonoBehaviour
     {
-        private static readonly ILogger _logger = Log.ForContext<ParentHierarchyLogger>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<ParentHierarchyLogger>();
 
         private void Start()
         {

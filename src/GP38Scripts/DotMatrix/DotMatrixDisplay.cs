@@ -7,7 +7,7 @@ namespace GP38Scripts.DotMatrix;
 
 public class DotMatrixDisplay : MonoBehaviour
 {
-    private static readonly ILogger _logger = Log.ForContext<DotMatrixDisplay>();
+    private static readonly Serilog.ILogger _logger = Log.ForContext<DotMatrixDisplay>();
     
     public int width = 50;
     public int height = 7;

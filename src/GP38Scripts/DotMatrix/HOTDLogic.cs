@@ -15,7 +15,7 @@ namespace GP38Scripts.DotMatrix
 {
     public class HOTDLogic : MonoBehaviour
     {
-        private static readonly ILogger _logger = Log.ForContext<HOTDLogic>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<HOTDLogic>();
 
         public GameObject digit1;
         public GameObject digit2;

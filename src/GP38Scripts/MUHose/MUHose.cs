@@ -10,7 +10,7 @@ namespace GP38Scripts.MUHose
 {
     public class MUHose : MonoBehaviour, CullingManager.ICullingEventHandler
     {
-        private static readonly ILogger _logger = Log.ForContext<MUHose>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<MUHose>();
 
         [Header("References")]
         public MeshRenderer meshRenderer;
