@@ -240,19 +240,16 @@ namespace GP38Scripts.Tests
             gp38.Keys["a1 Cab"] = Value.String("#FF0000");
             GP38PresetManager.SavePreset(gp38.Loco, "Red");
             gp38.Keys["a1 Cab"] = Value.String("#00FF00");
-            var errors = 0;
-            Application.logMessageReceived += (text, trace, type) => { if (type == LogType.Exception) errors++; };
-
             GP38PresetManager.LoadPreset(gp38.Loco, "Red");
             Engine.Step(0.1f, 15);
-            Assert.Equal(0, errors);
+            Assert.Empty(Exceptions);
             Assert.Equal("#FF0000", gp38.Keys["a1 Cab"].StringValue);
 
             // The shop keeps the sync manager the preset load added.
             gp38.Keys["_colorScheme"] = new CarColorScheme("#0000FF", "#FFFFFF").ToValue();
             ShowTab(OpenBuildShop(gp38.Loco), "paint", "SyncOptions").Find("Sync All Parts to Base Color").Click();
             Engine.Step(0.1f, 10);
-            Assert.Equal(0, errors);
+            Assert.Empty(Exceptions);
             Assert.Equal(Color.blue, Gp38Prefab.BaseColor(gp38.Cab));
         }
 

@@ -15,24 +15,6 @@ namespace GP38Scripts.Tests
 {
     public class CabAudioTests : World
     {
-        private readonly List<string> exceptions = new List<string>();
-
-        public CabAudioTests()
-        {
-            Application.logMessageReceived += OnLog;
-        }
-
-        public override void Dispose()
-        {
-            Application.logMessageReceived -= OnLog;
-            base.Dispose();
-        }
-
-        private void OnLog(string text, string trace, LogType type)
-        {
-            if (type == LogType.Exception) exceptions.Add(text);
-        }
-
         private sealed class Gauge : IGauge
         {
             public float Value { get; set; }
@@ -187,7 +169,7 @@ namespace GP38Scripts.Tests
             Assert.InRange(resumed.audioSource.time, 1.5f, 1.8f);
             Assert.Equal(1, keys["CurrentTrackIndex"].IntValue);
 
-            Assert.Empty(exceptions);
+            Assert.Empty(Exceptions);
             Assert.True(reset.audioSource.isPlaying);
             Assert.Equal(Path.GetFileName(files[2]), reset.audioSource.clip.name);
             Assert.Equal(reset.audioSource.clip.name, resetKeys["CurrentTrackName"].StringValue);
@@ -199,7 +181,7 @@ namespace GP38Scripts.Tests
             MusicFolder("a.mp3", "b.mp3");
             var stale = SpawnBoombox(out var staleKeys, Saved(0));
             Engine.Step(0.1f, 3);
-            Assert.Empty(exceptions);
+            Assert.Empty(Exceptions);
             Assert.True(stale.audioSource.isPlaying);
             Assert.Equal(2, staleKeys["ShuffledTrackOrder"].ArrayValue.Count);
         }
@@ -568,7 +550,7 @@ namespace GP38Scripts.Tests
             });
             Engine.Step(0.5f, 8);
             Assert.InRange(unsaved["airleakagerate"].FloatValue, 0.1f, 1f);
-            Assert.Empty(exceptions);
+            Assert.Empty(Exceptions);
         }
 
         [Fact]

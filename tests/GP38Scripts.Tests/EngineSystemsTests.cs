@@ -211,13 +211,9 @@ namespace GP38Scripts.Tests
         public void SmokeAndExhaust_StartupSmokeAndPlumeFollowTheEngine()
         {
             // Before the smoke asset is loaded an exhaust has nothing to drive, and raises nothing.
-            int exceptions = 0;
-            Application.LogCallback count = (text, trace, type) => { if (type == LogType.Exception) exceptions++; };
-            Application.logMessageReceived += count;
             Diesel("Bare", out _, go => Part<CustomDieselExhaustController>(go, "Exhaust"));
             Engine.Step(0.1f);
-            Application.logMessageReceived -= count;
-            Assert.Equal(0, exceptions);
+            Assert.Empty(Exceptions);
 
             new VisualEffectAsset { name = "Smoke VFX Graph" };
             var profile = ScriptableObject.CreateInstance<CustomSmokeEffectProfile>();

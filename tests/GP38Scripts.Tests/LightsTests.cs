@@ -129,17 +129,13 @@ namespace GP38Scripts.Tests
             Assert.Equal(29.5f, Emission(bulb), 3);
 
             // A bulb that starts with its key already on lights from its start, with no error.
-            int errors = 0;
-            Application.LogCallback onLog = (text, trace, type) => { if (type == LogType.Exception) errors++; };
-            Application.logMessageReceived += onLog;
             var lateBulb = Part<MeshRenderer>(keys, "DitchBulb2");
             lateBulb.sharedMaterial = Mat("Bulb");
             var late = lateBulb.gameObject.AddComponent<KeyValueDitchLightEmission>();
             late.keyValueName = "lights";
             late.intensityCurve = ditch.intensityCurve;
             Engine.Step(0.1f);
-            Application.logMessageReceived -= onLog;
-            Assert.Equal(0, errors);
+            Assert.Empty(Exceptions);
             Assert.Equal(29.5f, Emission(lateBulb), 3);
 
             // Zooming in (field of view 20) halves the distance; from 45 degrees off the beam only

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using GP38Scripts;
 using HarmonyLib;
@@ -18,6 +19,9 @@ namespace GP38Scripts.Tests
     {
         protected UnityModManager.ModEntry Mod;
 
+        /// <summary>The exceptions the engine logged during this test.</summary>
+        protected readonly List<string> Exceptions = new List<string>();
+
         static World()
         {
             // Runs and tests write their game data to a folder of their own.
@@ -28,6 +32,12 @@ namespace GP38Scripts.Tests
         protected World()
         {
             Engine.Reset();
+            Application.logMessageReceived += RecordException;
+        }
+
+        private void RecordException(string text, string trace, LogType type)
+        {
+            if (type == LogType.Exception) Exceptions.Add(text);
         }
 
         protected static string NewModFolder()
@@ -72,6 +82,7 @@ namespace GP38Scripts.Tests
         public virtual void Dispose()
         {
             if (Mod != null && Mod.Enabled) UnityModManager.SetEnabled(Mod, false);
+            Application.logMessageReceived -= RecordException;
             Engine.Reset();
         }
     }
