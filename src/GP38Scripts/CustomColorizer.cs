@@ -84,8 +84,8 @@ namespace GP38Scripts
 
             CarColorScheme initialColorScheme = CarColorScheme.From(keyValueObject["_colorScheme"]);
             // Remembers the base colour so a later scheme change can tell whether this part still
-            // follows it.
-            previousBaseColorHex = initialColorScheme.BaseHex;
+            // follows it; an unset part remembers the colour it took, grey included.
+            previousBaseColorHex = string.IsNullOrEmpty(initialColorHex) ? keyValueObject.GetString(colorizerName) : initialColorScheme.BaseHex;
         }
 
         private void OnColorValueChanged(Value value)

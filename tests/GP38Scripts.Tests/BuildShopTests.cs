@@ -293,6 +293,13 @@ namespace GP38Scripts.Tests
             // Linked to the car colour again, it takes the base colour.
             gp38.Hood.LinkToCarColor();
             Assert.Equal(Color.blue, Gp38Prefab.BaseColor(gp38.Hood));
+
+            // A part started on a car with no colour scheme is grey until the car is painted.
+            var unpainted = new Gp38Prefab("3001");
+            unpainted.Keys["_colorScheme"] = Value.Null();
+            Engine.Step(0.02f);
+            unpainted.Keys["_colorScheme"] = new CarColorScheme("#00FF00", "#FFFFFF").ToValue();
+            Assert.Equal(Color.green, Gp38Prefab.BaseColor(unpainted.Cab));
         }
 
         [Fact]

@@ -3,7 +3,7 @@ using HarmonyLib; using RollingStock; using RollingStock.Controls; using KeyValu
 namespace GP38Scripts.Control {
     [HarmonyPatch(typeof(HeadlightToggleLogic), "SetHeadlightStateOffset")]
     public class EMDHeadlightHarmonyPatch {
-        private static readonly ILogger _logger = Log.ForContext<EMDHeadlightHarmonyPatch>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<EMDHeadlightHarmonyPatch>();
         /// <summary>
         /// Returning false skips the game's hotkey handler. __result is set to the current state so
         /// the lights stay as they are. Returning true runs the original for other locomotives and
@@ -19,7 +19,7 @@ namespace GP38Scripts.Control {
         }
     }
     public class EMDHeadlightInputHandler : MonoBehaviour {
-        private static readonly ILogger _logger = Log.ForContext<EMDHeadlightInputHandler>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<EMDHeadlightInputHandler>();
         private BaseLocomotive _locomotive; private EMDHeadlightSelector _emdSelector;
         private bool _lastJState = false; private bool _lastShiftJState = false;
         private void Start() {

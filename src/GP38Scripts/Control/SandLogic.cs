@@ -78,6 +78,8 @@ namespace GP38Scripts.Control
             locomotive.KeyValueObject.Observe("sandswitch", OnSandSwitchChanged, true);
             locomotive.KeyValueObject.Observe("sandleadaxle", OnSandLeadAxleChanged, true);
             locomotive.KeyValueObject.Observe("sandwheelslipcontrol", OnSandWheelslipControlChanged, true);
+            // Joining or leaving MU changes which switch this unit follows.
+            locomotive.KeyValueObject.Observe("mu", _ => UpdateSandState(), false);
             
             Log.Debug("SandLogic: Initialized for locomotive {LocomotiveId}", locomotive.id);
         }

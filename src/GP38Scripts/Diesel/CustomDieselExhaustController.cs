@@ -2,7 +2,7 @@ using UnityEngine; using System.Linq; using Serilog;
 using UnityEngine.VFX;
 namespace GP38Scripts.Diesel {
     public class CustomDieselExhaustController : MonoBehaviour {
-        private static readonly ILogger _logger = Log.ForContext<CustomDieselExhaustController>();
+        private static readonly Serilog.ILogger _logger = Log.ForContext<CustomDieselExhaustController>();
         private static bool ParticlesEnabled => Game.Preferences.GraphicsParticleLevel > Game.Preferences.ParticleLevel.None;
         public CustomSmokeEffectProfile profile; private float _value, _accel;
         public float NormalizedExhaustOutput { get; set; } = 0f;
