@@ -36,11 +36,10 @@ namespace GP38Scripts.RealisticPrimeMover {
         private BaseLocomotive locomotive;
         private KeyValueObject keyValueObject;
         
-        // Observer references following codebase patterns
+        // Observer references
         private IDisposable sandObserver;
         private IDisposable sandLevelObserver;
         
-        // Logger following actual codebase pattern
         private static readonly Serilog.ILogger _logger = Log.ForContext<LocomotiveSandSystem>();
         
         public bool IsSanding { get; private set; } = false;
@@ -65,20 +64,20 @@ namespace GP38Scripts.RealisticPrimeMover {
                 return;
             }
 
-            // Initialize sand level and set up observers following codebase patterns
+            // Initialize sand level and set up observers
             currentSandLevel = keyValueObject.Get("sandLevel").FloatValueOrDefault(maxSandCapacity);
             
-            // Observer for sanding state following codebase pattern
+            // Observer for sanding state
             sandObserver = keyValueObject.Observe("sand", OnSandingChanged, true);
             
-            // Observer for sand level changes following codebase pattern
+            // Observer for sand level changes
             sandLevelObserver = keyValueObject.Observe("sandLevel", OnSandLevelChanged, true);
             
             _logger.Information("LocomotiveSandSystem: Initialized on {LocomotiveName}", locomotive.DisplayName);
         }
 
         private void OnDestroy() {
-            // Clean up observers following codebase patterns
+            // Clean up observers
             sandObserver?.Dispose();
             // Both observers capture this component, so they are disposed here. If Start returned
             // early, both are still null and the null-conditional calls do nothing.

@@ -107,7 +107,7 @@ namespace GP38Scripts.RealisticPrimeMover
         private float notchStartTractiveEffort = 0f;
         private float notchStartAmps = 0f;
 
-        // NEW: Speed-based transition system - ENHANCED
+        // Speed-based transition system
         private bool inSpeedTransition = false;
         private float speedTransitionStartTime = 0f;
         private SpeedTransitionPhase speedTransitionPhase = SpeedTransitionPhase.None;
@@ -124,7 +124,7 @@ namespace GP38Scripts.RealisticPrimeMover
         private const float TRANSITION_DOWN_SPEED = 20f;     // Speed for downward transition (REENGAGE)
         private const float TRANSITION_HYSTERESIS = 1f;      // Prevent multiple triggers
         
-        // ENHANCED: Prevent cascading transitions during wheelslip
+        // Prevent cascading transitions during wheelslip
         private bool hasTransitionedUp = false;
         private bool hasTransitionedDown = false;
 
@@ -155,7 +155,7 @@ namespace GP38Scripts.RealisticPrimeMover
         // Reflection field for wheel velocity
         private FieldInfo wheelVelocityField;
 
-        // KeyValue change observers - replaces manual reading
+        // KeyValue change observers
         private KeyValueObject keyValueObject;
         
         // Variables for AET
@@ -220,7 +220,7 @@ namespace GP38Scripts.RealisticPrimeMover
                 yield break;
             }
             
-            // Setup KeyValue observers - much more efficient than polling!
+            // Setup KeyValue observers
             if (keyValueObject != null)
             {
                 SetupKeyValueObservers();
@@ -230,7 +230,7 @@ namespace GP38Scripts.RealisticPrimeMover
                 _logger.Error("SD40EnhancedPrimeMover: KeyValueObject not found!");
             }
 
-            // SIMPLIFIED: Get wheel velocity field only
+            // Get wheel velocity field
             wheelVelocityField = typeof(BaseLocomotive).GetField("_wheelVelocity",
                 BindingFlags.NonPublic | BindingFlags.Instance);
 
@@ -287,7 +287,7 @@ namespace GP38Scripts.RealisticPrimeMover
                     notchChanged = true;
                 }
 
-                // Check for speed transitions and ENHANCED wheelslip detection
+                // Check for speed transitions
                 float currentSpeed = GetWheelVelocity();
                 // Wheel velocity is taken as metres per second. For example, 10 m/s * 2.23694 =
                 // 22.37 mph. The absolute value makes reverse running use the same tables.
@@ -302,7 +302,7 @@ namespace GP38Scripts.RealisticPrimeMover
 
                 if (enableWheelslipControl)
                 {
-                    // ENHANCED: Handle wheelslip control with progressive recovery
+                    // Handle wheelslip control with progressive recovery
                     UpdateEnhancedWheelslipControl(deltaTime, currentSpeedMPH);
                 }
 
@@ -361,7 +361,7 @@ namespace GP38Scripts.RealisticPrimeMover
                 currentlyGameSlipping = locomotive.WheelState == CarWheelState.LocalSkid;
             }
 
-            // ENHANCED: Detect SUSTAINED slip state, not just initial slip
+            // Detect sustained slip state, not just initial slip
             // This ensures we catch ongoing wheelslip even after initial detection
             bool shouldBeSlipping = currentlyGameSlipping;
 
@@ -421,7 +421,7 @@ namespace GP38Scripts.RealisticPrimeMover
         
         #region Private Methods
         
-        // ENHANCED: Progressive wheelslip recovery for EMD locomotives
+        // Progressive wheelslip recovery for EMD locomotives
         private void UpdateAdhesionEstimate(float currentSpeed)
         {
             float baseAdhesion = 0.25f;
@@ -436,21 +436,21 @@ namespace GP38Scripts.RealisticPrimeMover
             switch (wheelslipState)
             {
                 case WheelslipControlState.Normal:
-                    // IMPROVED: Don't interfere with normal transitions unless actually needed
+                    // Don't interfere with normal transitions unless actually needed
                     break;
 
                 case WheelslipControlState.InitialReduction:
-                    // ENHANCED: Very aggressive initial reduction for strict gauge EMD locomotives
+                    // Very aggressive initial reduction for strict gauge EMD locomotives
                     float reductionTime = Time.time - slipStartTime;
-                    float reductionProgress = Mathf.Clamp01(reductionTime / 1.5f); // Even faster reduction
+                    float reductionProgress = Mathf.Clamp01(reductionTime / 1.5f);
 
-                    // IMPROVED: Gentler reduction that prevents lurching - from 25% TE to 15% TE for smoother response
+                    // Gentler reduction that prevents lurching - from 25% TE to 15% TE for smoother response
                     float reducedTE = Mathf.Min(maxSafeTE * 0.25f, preSlipTE * 0.15f);
 
                     // Apply reduction
                     currentTractiveEffort = Mathf.Lerp(preSlipTE, reducedTE, reductionProgress);
 
-                    // ENHANCED: Start sanding immediately and persistently
+                    // Start sanding immediately and persistently
                     if (!isSanding)
                     {
                         StartSanding();
@@ -463,7 +463,7 @@ namespace GP38Scripts.RealisticPrimeMover
                     break;
 
                 case WheelslipControlState.Controlled:
-                    // ENHANCED: Stay in controlled slip state until game confirms recovery
+                    // Stay in controlled slip state until game confirms recovery
                     // No arbitrary time limits - prevent cascading issues on long trains
 
                     // Check if we should start recovery (both game and mod agree slip has ended)
@@ -480,7 +480,7 @@ namespace GP38Scripts.RealisticPrimeMover
                     }
                     else
                     {
-                        // ENHANCED: Maintain very aggressive reduction while slipping continues
+                        // Maintain very aggressive reduction while slipping continues
                         float maintainedReduction = Mathf.Min(maxSafeTE * 0.25f, preSlipTE * 0.15f);
                         // The ceiling only lowers TE, never raises it. A TE already below it is
                         // left where it is.
@@ -489,7 +489,7 @@ namespace GP38Scripts.RealisticPrimeMover
                     break;
 
                 case WheelslipControlState.Recovery:
-                    // ENHANCED: Progressive recovery designed for strict gauge EMD wheel dynamics
+                    // Progressive recovery designed for strict gauge EMD wheel dynamics
                     float recoveryTime = Time.time - recoveryStartTime;
                     float recoveryProgress = Mathf.Clamp01(recoveryTime / slipRecoveryTime);
 
@@ -517,7 +517,7 @@ namespace GP38Scripts.RealisticPrimeMover
                     // Apply recovery with progressive smooth step
                     currentTractiveEffort = Mathf.Lerp(recoveryStartTE, recoveryTargetTE, SmoothStep(recoveryProgress));
 
-                    // IMPROVED: Check for immediate re-slip during recovery
+                    // Check for immediate re-slip during recovery
                     if (gameSlipDetected)
                     {
                         // Immediate re-assessment if wheels start slipping during recovery
@@ -744,14 +744,14 @@ namespace GP38Scripts.RealisticPrimeMover
             engineRPM = Mathf.MoveTowards(engineRPM, targetRPM, maxRPMChange);
         }
         
-        // Check for speed transitions - ENHANCED to prevent cascading
+        // Check for speed transitions without cascading
         private void CheckSpeedTransitions(float currentSpeed)
         {
             // Only check for speed transitions (no wheelslip interference)
             if (inSpeedTransition || inNotchTransition || wheelslipState != WheelslipControlState.Normal)
                 return;
 
-            // CRITICAL FIX: Prevent cascading transitions with state tracking
+            // Prevent cascading transitions with state tracking
             // Detect upward hysteresis crossing through 23 mph boundary (once only)
             if (!hasTransitionedUp && lastSpeed < TRANSITION_UP_SPEED && currentSpeed >= TRANSITION_UP_SPEED)
             {
@@ -799,7 +799,7 @@ namespace GP38Scripts.RealisticPrimeMover
             }
         }
         
-        // IMPROVED: Update speed-based transition with wheelslip conflict awareness
+        // Update speed-based transition with wheelslip conflict awareness
         private void UpdateSpeedTransition()
         {
             float transitionTime = Time.time - speedTransitionStartTime;
@@ -807,7 +807,7 @@ namespace GP38Scripts.RealisticPrimeMover
             switch (speedTransitionPhase)
             {
                 case SpeedTransitionPhase.Dropping:
-                    // FIXED: Smooth 0.5 second drop instead of instant - prevents jarring transitions
+                    // Smooth 0.5 second drop - prevents jarring transitions
                     float dropProgress = Mathf.Clamp01(transitionTime / 0.5f);
                     currentAmps = Mathf.Lerp(currentAmps, 0f, dropProgress);
                     // While slip control is active, TE is left to the wheelslip machine and only
@@ -842,7 +842,7 @@ namespace GP38Scripts.RealisticPrimeMover
                     break;
 
                 case SpeedTransitionPhase.Rebuilding:
-                    // IMPROVED: Faster 3 second rebuild for better responsiveness
+                    // Rebuild over 3 seconds
                     float rebuildProgress = Mathf.Clamp01(transitionTime / 3.0f);
                     float smoothProgress = SmoothStep(rebuildProgress);
 
@@ -908,7 +908,7 @@ namespace GP38Scripts.RealisticPrimeMover
                 float progress = Mathf.Clamp01(transitionTime / notchTransitionDuration);
                 float smoothProgress = SmoothStep(progress);
 
-                // FIXED: Always update amps to target - never affected by wheelslip
+                // Always update amps to target - never affected by wheelslip
                 // Only update TE if not in wheelslip control
                 if (wheelslipState == WheelslipControlState.Normal)
                 {
@@ -955,7 +955,7 @@ namespace GP38Scripts.RealisticPrimeMover
         
         private float CalculateTractiveEffortFromChart(int notch, float speed)
         {
-            // TE Table - UNTOUCHED, EXACT GP38-2 VALUES
+            // TE Table - EXACT GP38-2 VALUES
             // Notch: 0=Idle,        1=N1,      2=N2,      3=N3,      4=N4,      5=N5,      6=N6,      7=N7,      8=N8
             float[,] teTable = {
                 { 0f, 0f, 0f, 0f, 0f, 0f, 0f },                             // Idle
@@ -969,7 +969,7 @@ namespace GP38Scripts.RealisticPrimeMover
                 { 135000f, 95000f, 70000f, 55000f, 46000f, 40000f, 35000f } // N8
             };
             
-            // UNTOUCHED, EXACT GP38-2 SPEED POINTS
+            // EXACT GP38-2 SPEED POINTS
             float[] speedPoints = { 0f, 10f, TRANSITION_DOWN_SPEED, 30f, 40f, 50f, 60f };
             
             float[] teValues = new float[7];
@@ -985,7 +985,7 @@ namespace GP38Scripts.RealisticPrimeMover
             // idle.
             if (notch == 0 || !originalPrimeMover.running) return 0f;
 
-            // Amps TABLE - UNTOUCHED, EXACT GP38-2 VALUES
+            // Amps TABLE - EXACT GP38-2 VALUES
             // Notch: 0=Idle, 1=N1, 2=N2, 3=N3, 4=N4, 5=N5, 6=N6, 7=N7, 8=N8
             // Speed (mph): 0, 10, 15, 20, 25, 30, 35, 40, 50, 60
             float[,] ampsTable = {
@@ -1038,7 +1038,7 @@ namespace GP38Scripts.RealisticPrimeMover
             return currentAmps;
         }
         
-        // IMPROVED: Based on research - function now handles extreme speeds properly
+        // Handles speeds beyond the last table point as well
         private float InterpolateSmooth(float speed, float[] speedPoints, float[] values)
         {
             // Handle edge cases
@@ -1049,7 +1049,7 @@ namespace GP38Scripts.RealisticPrimeMover
             {
                 float lastValue = values[values.Length - 1];
 
-                // IMPROVED: Adjusted scaling for smooth 60+ mph curves with better physics
+                // Scaling for smooth 60+ mph curves
                 float lastSpeed = speedPoints[speedPoints.Length - 1]; // 60 mph
                 // Above 60 mph the 60 mph value is scaled by 60 / speed, floored at 0.3. For
                 // example, 80 mph gives 0.75x, and 200 mph or more gives 0.3x.
@@ -1068,7 +1068,7 @@ namespace GP38Scripts.RealisticPrimeMover
                     // Calculate interpolation factor
                     float t = (speed - speedPoints[i]) / (speedPoints[i + 1] - speedPoints[i]);
 
-                    // FIXED: Use direct Lerp to preserve table values
+                    // Use direct Lerp to preserve table values
                     float linearResult = Mathf.Lerp(values[i], values[i + 1], t);
 
                     return linearResult;
@@ -1171,7 +1171,7 @@ namespace GP38Scripts.RealisticPrimeMover
         {
             try
             {
-                // Apply EMD 645E3 RPM values (matching original mod)
+                // Apply EMD 645E3 RPM values
                 FieldInfo rpmField = typeof(PrimeMover).GetField("_notchToRpm",
                     BindingFlags.NonPublic | BindingFlags.Instance);
                 if (rpmField != null)

@@ -46,7 +46,6 @@ namespace GP38Scripts.RealisticPrimeMover
         // Reference to the locomotive this component is attached to
         private BaseLocomotive targetLocomotive;
         
-        // Logger following codebase patterns
         private static readonly Serilog.ILogger Log = Serilog.Log.ForContext("SourceContext", "TractiveEffortOverride");
 
         /// <summary>
@@ -192,7 +191,6 @@ namespace GP38Scripts.RealisticPrimeMover
             {
                 // Check the actual Multiple Unit Link control (control index 15)
                 // This is the real-time control state that determines MU connections
-                // Using the proper PropertyChange control namespace
                 bool muLinkState = locomotive.KeyValueObject[PropertyChange.KeyForControl(PropertyChange.Control.MultipleUnit)].BoolValue;
                 
                 return muLinkState;
