@@ -281,10 +281,8 @@ namespace GP38Scripts.RealisticPrimeMover
         private static void CalculateMotorPerformance(PrimeMover original, EnhancedLocomotiveData loco)
         {
             // Determine motor connection based on speed
-            bool motorsInParallel = DetermineMotorConnection(loco);
-            // The stored flag is true for series-parallel; the local name reads the other way, so
-            // keep the two consistent when editing either.
-            loco.motorsInSeriesParallel = motorsInParallel;
+            bool motorsInSeriesParallel = DetermineMotorConnection(loco);
+            loco.motorsInSeriesParallel = motorsInSeriesParallel;
             
             // Calculate back EMF (counter electromotive force) based on motor speed
             // Simplified calculation using approximate wheel speed from mph
@@ -294,7 +292,7 @@ namespace GP38Scripts.RealisticPrimeMover
             // Apply Ohm's law: Current = (Applied Voltage - Back EMF) / Resistance
             // This ensures motor current decreases as motors spin faster
             float netVoltage;
-            if (motorsInParallel) {
+            if (motorsInSeriesParallel) {
                 // Series-parallel: generator voltage is split across 2 motors
                 netVoltage = loco.mainGeneratorVoltage / MOTORS_PER_AXLE - backEMF;
             } else {
@@ -313,7 +311,7 @@ namespace GP38Scripts.RealisticPrimeMover
             baseMotorCurrent = Mathf.Clamp(baseMotorCurrent, 0f, MAX_THEORETICAL_MOTOR_CURRENT);
 
             // Calculate total generator current 
-            if (motorsInParallel) {
+            if (motorsInSeriesParallel) {
                 // Series-parallel: 3 parallel paths, so total current = baseMotorCurrent × 3
                 loco.mainGeneratorCurrent = baseMotorCurrent * SERIES_PARALLEL_MOTOR_DIVISOR;
             } else {
@@ -327,7 +325,7 @@ namespace GP38Scripts.RealisticPrimeMover
             {
                 loco.mainGeneratorCurrent = MAX_GENERATOR_CURRENT;
                 // Recalculate motor current based on the 4000A generator maximum
-                baseMotorCurrent = motorsInParallel ? MAX_GENERATOR_CURRENT / SERIES_PARALLEL_MOTOR_DIVISOR : MAX_GENERATOR_CURRENT / PARALLEL_MOTOR_MULTIPLIER; // limited by generator
+                baseMotorCurrent = motorsInSeriesParallel ? MAX_GENERATOR_CURRENT / SERIES_PARALLEL_MOTOR_DIVISOR : MAX_GENERATOR_CURRENT / PARALLEL_MOTOR_MULTIPLIER; // limited by generator
             }
 
             // Total for 6 motors = motorCurrent * 6
@@ -527,21 +525,20 @@ namespace GP38Scripts.RealisticPrimeMover
         /// </summary>
         public static float CalculateMaxTractiveEffort(float speedMPH, int startingTractiveEffort)
         {
-            // The returned local is a gear ratio, not locomotive data; an unmatched input falls
-            // back to the index 0 gear.
-            GearRatio loco = GetGearRatioFromStartingTE(startingTractiveEffort);
+            // An unmatched input falls back to the index 0 gear.
+            GearRatio gear = GetGearRatioFromStartingTE(startingTractiveEffort);
 
-            if (speedMPH <= loco.minContinuousSpeed)
+            if (speedMPH <= gear.minContinuousSpeed)
             {
                 // The 0.1 mph cutoff returns the full starting effort and avoids blending from a
                 // near-zero speed.
-                if (speedMPH < 0.1f) return loco.tractiveEffortAtMinSpeed;
-                float t = Mathf.Clamp01(speedMPH / loco.minContinuousSpeed);
-                float tAtMin = CalculateContinuousTractiveEffort(loco.minContinuousSpeed);
+                if (speedMPH < 0.1f) return gear.tractiveEffortAtMinSpeed;
+                float t = Mathf.Clamp01(speedMPH / gear.minContinuousSpeed);
+                float continuousTEAtMinSpeed = CalculateContinuousTractiveEffort(gear.minContinuousSpeed);
                 // Example for the first gear: 1125000 / 11.1 is about 101351, so at 5.55 mph the
                 // blend gives about 92226. This is higher than the starting value, so the curve
                 // rises with speed up to the continuous point.
-                return Mathf.Lerp(loco.tractiveEffortAtMinSpeed, tAtMin, t);
+                return Mathf.Lerp(gear.tractiveEffortAtMinSpeed, continuousTEAtMinSpeed, t);
             }
 
             return CalculateContinuousTractiveEffort(speedMPH);
