@@ -638,15 +638,15 @@ namespace GP38Scripts.MUHose
                 var vector = before.Position + (before.Position - backwards).normalized *
                             Vector3.Distance(current.Position, before.Position);
 
-                var targetAngle = current.Position - before.Position;
+                var currentEdge = current.Position - before.Position;
                 var want = vector - before.Position;
-                var angle = Vector3.Angle(targetAngle, want);
+                var angle = Vector3.Angle(currentEdge, want);
 
                 // The bend is only corrected past maxDegreesDelta, and at most by maxDegreesMove
                 // per pass, so the hose can curve freely up to that limit and straightens
                 // gradually beyond it.
                 _points[n].Position = before.Position + Vector3.RotateTowards(
-                    targetAngle,
+                    currentEdge,
                     want,
                     Mathf.Clamp(angle - maxDegreesAdjust, 0f, maxDegreesMove) * Mathf.Deg2Rad,
                     profile.maxMagnitudeDelta

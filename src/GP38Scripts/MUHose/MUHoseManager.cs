@@ -282,7 +282,7 @@ namespace GP38Scripts.MUHose
             hoseObj.transform.localPosition = Vector3.zero;
             hoseObj.transform.localRotation = Quaternion.identity;
 
-            MeshRenderer hoseMRenderer = null;
+            MeshRenderer hoseMeshRenderer = null;
             if (setup.hoseMeshPrefab != null)
             {
                 var meshObj = new GameObject("MeshRenderer");
@@ -293,14 +293,14 @@ namespace GP38Scripts.MUHose
                 // Only the material is copied from the shared renderer; the MeshFilter is added
                 // without a mesh assigned here.
                 var meshFilter = meshObj.AddComponent<MeshFilter>();
-                hoseMRenderer = meshObj.AddComponent<MeshRenderer>();
-                hoseMRenderer.sharedMaterial = setup.hoseMeshPrefab.sharedMaterial;
+                hoseMeshRenderer = meshObj.AddComponent<MeshRenderer>();
+                hoseMeshRenderer.sharedMaterial = setup.hoseMeshPrefab.sharedMaterial;
             }
 
             var hoseComponent = hoseObj.AddComponent<MUHose>();
             hoseComponent.hoseType = setup.hoseType;
             hoseComponent.isLeftSide = isLeft;
-            hoseComponent.meshRenderer = hoseMRenderer;
+            hoseComponent.meshRenderer = hoseMeshRenderer;
             hoseComponent.profile = setup.hoseProfile;
 
             // The anchor's local position relative to its own parent is passed, not its world
@@ -321,8 +321,8 @@ namespace GP38Scripts.MUHose
             {
                 _nextUpdateTime = Time.time + updateInterval;
 
-                var coupler = _locomotive.locomotiveControl.air;
-                if (coupler == null) return;
+                var airSystem = _locomotive.locomotiveControl.air;
+                if (airSystem == null) return;
             }
         }
     }
