@@ -1050,10 +1050,10 @@ namespace GP38Scripts.RealisticPrimeMover
                 float lastValue = values[values.Length - 1];
 
                 // Scaling for smooth 60+ mph curves
-                float lastSpeed = speedPoints[speedPoints.Length - 1]; // 60 mph
+                float lastSpeedPoint = speedPoints[speedPoints.Length - 1]; // 60 mph
                 // Above 60 mph the 60 mph value is scaled by 60 / speed, floored at 0.3. For
                 // example, 80 mph gives 0.75x, and 200 mph or more gives 0.3x.
-                float scalingFactor = Mathf.Max(0.3f, lastSpeed / speed); // Prevent excessive scaling
+                float scalingFactor = Mathf.Max(0.3f, lastSpeedPoint / speed); // Prevent excessive scaling
 
                 return lastValue * scalingFactor; // Scale down AND smooth at high speeds
             }
