@@ -44,7 +44,7 @@ namespace GP38Scripts
         private string fanStatusKeyBase;
         private IDisposable _stateObserverRPM;
         private IDisposable _stateObserverFanStatus;
-        private bool _CoolingFan2;
+        private bool _receivedFanStatus;
 
         void Start()
         {
@@ -126,7 +126,7 @@ namespace GP38Scripts
                 UpdateFanState();
             }
 
-            bool newIsCoolingFan2On = _CoolingFan2;
+            bool newIsCoolingFan2On = _receivedFanStatus;
             if (newIsCoolingFan2On != isCoolingFan2On)
             {
                 isCoolingFan2On = newIsCoolingFan2On;
@@ -290,7 +290,7 @@ namespace GP38Scripts
 
         private void OnFanStatusChange(KeyValue.Runtime.Value value)
         {
-            isCoolingFan2On = _CoolingFan2 = value.BoolValueOrDefault(false);
+            isCoolingFan2On = _receivedFanStatus = value.BoolValueOrDefault(false);
             InitializeAudio();
             UpdateFanState();
         }
