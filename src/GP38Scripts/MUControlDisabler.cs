@@ -63,7 +63,7 @@ namespace GP38Scripts
             {
                 // The air system is read through Car.air. It must be a LocomotiveAirSystem, or the
                 // MU flag cannot be read.
-                locomotiveAirSystem = ((Car)locomotive).air as LocomotiveAirSystem;
+                locomotiveAirSystem = locomotive.air as LocomotiveAirSystem;
             }
 
             if (locomotiveAirSystem == null)
