@@ -305,8 +305,7 @@ namespace GP38Scripts.MUHose
 
             // The anchor's local position relative to its own parent is passed, not its world
             // position.
-            var worldPosition = position.localPosition;
-            hoseComponent.Configure(worldPosition);
+            hoseComponent.Configure(position.localPosition);
             _createdHoses.Add(hoseComponent);
 
             _logger.Information("MUHoseManager: Created hose of type {HoseType} on {Side} side", setup.hoseType, isLeft ? "left" : "right");

@@ -363,9 +363,7 @@ namespace GP38Scripts.RealisticPrimeMover
 
             // Detect sustained slip state, not just initial slip
             // This ensures we catch ongoing wheelslip even after initial detection
-            bool shouldBeSlipping = currentlyGameSlipping;
-
-            if (shouldBeSlipping && !gameSlipDetected)
+            if (currentlyGameSlipping && !gameSlipDetected)
             {
                 // New slip detected (or continuing after recovery)
                 gameSlipDetected = true;
@@ -383,7 +381,7 @@ namespace GP38Scripts.RealisticPrimeMover
                             preSlipTE, Mathf.Min(maxSafeTE * 0.25f, preSlipTE * 0.15f));
                 }
             }
-            else if (!shouldBeSlipping && gameSlipDetected)
+            else if (!currentlyGameSlipping && gameSlipDetected)
             {
                 gameSlipDetected = false;
                 slipEndTime = Time.time;
