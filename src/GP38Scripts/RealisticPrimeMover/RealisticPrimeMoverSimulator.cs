@@ -378,7 +378,7 @@ namespace GP38Scripts.RealisticPrimeMover
                 if (original.notch > 0)
                 {
                     // Fuel consumption directly proportional to notch setting
-                    float fuelConsumptionRate = notchToFuelGPH[original.notch] * Time.deltaTime / 3600f; // Convert from GPH to fuel per second
+                    float fuelConsumptionRate = notchToFuelGPH[original.notch] * Time.deltaTime / SECONDS_PER_HOUR; // Convert from GPH to fuel per second
                     // Example: notch 8 at 285 GPH is 0.0792 gallons per second, about 0.00247 % of
                     // a 3200 gallon tank per second, so a full tank lasts roughly 11.2 hours.
                     loco.fuelLevel -= (fuelConsumptionRate / DEFAULT_FUEL_TANK_CAPACITY_GALLONS) * 100f; // Convert to percentage
