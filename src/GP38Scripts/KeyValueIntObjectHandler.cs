@@ -1,7 +1,6 @@
 using KeyValue.Runtime;
 using UnityEngine;
 using System.Collections.Generic;
-using KeyValue.Runtime;
 using Serilog;
 using System;
 
