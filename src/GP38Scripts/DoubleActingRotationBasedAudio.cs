@@ -44,7 +44,7 @@ namespace GP38Scripts
         private void Update()
         {
             // Check angle difference between current and target rotations
-            Quaternion currentRotation = base.transform.localRotation;
+            Quaternion currentRotation = transform.localRotation;
             float angleDifference = Quaternion.Angle(currentRotation, targetLocalRotation);
 
             // Check if we're entering the target rotation
@@ -55,7 +55,7 @@ namespace GP38Scripts
                     // Just entered target rotation - play enter sound
                     audioSourceEnter.Play();
                     isInTargetRotation = true;
-                    DoubleActingRotationBasedAudio._logger.Verbose("DoubleActingRotationBasedAudio: Playing enter sound");
+                    _logger.Verbose("DoubleActingRotationBasedAudio: Playing enter sound");
                 }
             }
             else
@@ -65,7 +65,7 @@ namespace GP38Scripts
                     // Just exited target rotation - play exit sound
                     audioSourceExit.Play();
                     isInTargetRotation = false;
-                    DoubleActingRotationBasedAudio._logger.Verbose("DoubleActingRotationBasedAudio: Playing exit sound");
+                    _logger.Verbose("DoubleActingRotationBasedAudio: Playing exit sound");
                 }
             }
         }
