@@ -74,12 +74,12 @@ namespace GP38Scripts {
             
             // True here means the pressures differ by more than 0.05, which is when sound should
             // play.
-            bool arePressuresEqual = Mathf.Abs(locomotiveAirSystem.trainBrakePressure - locomotiveAirSystem.brakeFeedValvePressure) > pressureEqualityThreshold;
+            bool pressuresDiffer = Mathf.Abs(locomotiveAirSystem.trainBrakePressure - locomotiveAirSystem.brakeFeedValvePressure) > pressureEqualityThreshold;
 
-            if (arePressuresEqual) {
-                float absCurrentFlowRate = Mathf.Abs(carAirSystem.anglecockFlowA);
+            if (pressuresDiffer) {
+                float absCurrentFlowRateA = Mathf.Abs(carAirSystem.anglecockFlowA);
                 float absCurrentFlowRateB = Mathf.Abs(carAirSystem.anglecockFlowB);
-                float maxFlowRate = Mathf.Max(absCurrentFlowRate, absCurrentFlowRateB);
+                float maxFlowRate = Mathf.Max(absCurrentFlowRateA, absCurrentFlowRateB);
 
                 AddToFlowReadings(maxFlowRate);
                 float avgFlowRate = CalculateAverageFlow();
