@@ -122,7 +122,6 @@ namespace GP38Scripts {
             // fadeSpeed is seconds per full unit of volume: fade-in takes 0.5 s from 0 to 1,
             // fade-out 1 s from 1 to 0.
             float fadeSpeed = fadeIn ? 0.5f : 1f;
-            float startVolume = audioSource.volume;
 
             while (fadeIn ? audioSource.volume < newVolume : audioSource.volume > newVolume) {
                 audioSource.volume += fadeIn ? (Time.deltaTime / fadeSpeed) : (-Time.deltaTime / fadeSpeed);
