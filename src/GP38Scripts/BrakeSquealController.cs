@@ -37,14 +37,14 @@ namespace GP38Scripts
 
         void InitializeComponents()
         {
-            var _car = GetComponentInParent<Model.Car>();
-            if (_car == null)
+            var car = GetComponentInParent<Model.Car>();
+            if (car == null)
             {
                 Debug.LogError("BrakeSquealController is not attached to a Car!");
                 return;
             }
 
-            carId = _car.id;
+            carId = car.id;
 
             // Reuses an existing AudioSource so the clip, loop and volume settings land on the one
             // already on the object.
