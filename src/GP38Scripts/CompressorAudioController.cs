@@ -30,7 +30,7 @@ namespace GP38Scripts
         private PrimeMover primeMover;
         private LocomotiveAirSystem locomotiveAirSystem;
 
-        private bool previousCompressorState = false;
+        private bool isCompressorOn = false;
         private int lastNotch = -1;
 
         private Coroutine startCoroutine;
@@ -81,7 +81,7 @@ namespace GP38Scripts
 
         void Update()
         {
-            if (previousCompressorState && primeMover != null)
+            if (isCompressorOn && primeMover != null)
             {
                 int currentNotch = primeMover.notch;
                 // Notch changes are ignored while the delayed start is pending, because
@@ -117,7 +117,7 @@ namespace GP38Scripts
             // A missing or non-bool value counts as off.
             bool isCompressorActive = value.BoolValueOrDefault(false);
 
-            if (isCompressorActive && !previousCompressorState)
+            if (isCompressorActive && !isCompressorOn)
             {
                 // Stop...
                 audioSource.Stop();
@@ -130,7 +130,7 @@ namespace GP38Scripts
                 // ...start
                 startCoroutine = StartCoroutine(DelayedLoopStart());
             }
-            else if (!isCompressorActive && previousCompressorState)
+            else if (!isCompressorActive && isCompressorOn)
             {
                 if (startCoroutine != null)
                 {
@@ -142,7 +142,7 @@ namespace GP38Scripts
 
             // This flag is the only record of compressor state; Update and the delayed start both
             // check it before playing loops.
-            previousCompressorState = isCompressorActive;
+            isCompressorOn = isCompressorActive;
         }
 
         IEnumerator DelayedLoopStart()
@@ -154,7 +154,7 @@ namespace GP38Scripts
             // off during the wait.
             yield return new WaitForSeconds(startDelay);
 
-            if (previousCompressorState)
+            if (isCompressorOn)
             {
                 if (primeMover != null)
                 {
@@ -173,7 +173,7 @@ namespace GP38Scripts
 
         void PlayLoop()
         {
-            if (!previousCompressorState)
+            if (!isCompressorOn)
                 return;
 
             // Out-of-range notches fall back to loopClips[0], so the array must not be empty.
