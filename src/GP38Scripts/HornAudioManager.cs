@@ -29,7 +29,7 @@ public class HornAudioManager : MonoBehaviour
     private HornPlayer hornPlayer;
     private HornProfile originalProfile;
     private HornProfile customProfile;
-    private bool customHornEnabled = false;
+    private bool customHornDisabled = false;
     private bool isInitialized = false;
     private bool hasStarted = false;
     private IDisposable hornTypeObserver;
@@ -75,16 +75,16 @@ public class HornAudioManager : MonoBehaviour
             // Writes an explicit false when the key is missing, so the observed value always
             // exists.
             keyValueObject[enabledKeyValue] = KeyValue.Runtime.Value.Bool(false);
-            customHornEnabled = false;
+            customHornDisabled = false;
         }
         else
         {
-            customHornEnabled = enabledValue.BoolValueOrDefault(false);
+            customHornDisabled = enabledValue.BoolValueOrDefault(false);
         }
         
         // Here a true flag means the custom horn stays off and the default horn is kept; only the
         // flag is observed until it turns false.
-        if (customHornEnabled)
+        if (customHornDisabled)
         {
             Debug.Log("HornAudioManager: Custom horn disabled for " + (parentCar != null ? parentCar.DisplayName : "unknown car") + ", leaving default horn untouched");
             enabledObserver = keyValueObject.Observe(enabledKeyValue, OnEnabledKeyValueChanged, true);
@@ -237,7 +237,7 @@ public class HornAudioManager : MonoBehaviour
     
     private IEnumerator ReinitializeAudio()
     {
-        if (customHornEnabled || !isInitialized)
+        if (customHornDisabled || !isInitialized)
         {
             yield break;
         }
@@ -254,15 +254,15 @@ public class HornAudioManager : MonoBehaviour
     
     private void OnEnabledKeyValueChanged(KeyValue.Runtime.Value value)
     {
-        var newEnabled = value.BoolValueOrDefault(false);
+        var newDisabled = value.BoolValueOrDefault(false);
         
-        if (newEnabled != customHornEnabled)
+        if (newDisabled != customHornDisabled)
         {
-            customHornEnabled = newEnabled;
+            customHornDisabled = newDisabled;
             
             // Flag false means custom horns are on; flag true restores the default and drops the
             // horn-type observer.
-            if (!customHornEnabled)
+            if (!customHornDisabled)
             {
                 if (!isInitialized)
                 {
@@ -296,7 +296,7 @@ public class HornAudioManager : MonoBehaviour
 
     void OnHornTypeChanged(KeyValue.Runtime.Value value)
     {
-        if (customHornEnabled || !isInitialized)
+        if (customHornDisabled || !isInitialized)
         {
             return;
         }
@@ -312,7 +312,7 @@ public class HornAudioManager : MonoBehaviour
 
     public void UpdateHornAudio()
     {
-        if (customHornEnabled || !isInitialized || hornPlayer == null)
+        if (customHornDisabled || !isInitialized || hornPlayer == null)
         {
             return;
         }
