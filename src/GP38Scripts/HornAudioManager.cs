@@ -23,7 +23,7 @@ public class HornAudioManager : MonoBehaviour
     public string customProfileName = "GP38CustomHornProfile";
     
     private KeyValueObject keyValueObject;
-    private int currentState = -1;
+    private int currentHornType = -1;
     private Car parentCar;
     private LocomotiveAudio locomotiveAudio;
     private HornPlayer hornPlayer;
@@ -155,7 +155,7 @@ public class HornAudioManager : MonoBehaviour
             
             // Reads the value taken before the default was written, so a missing key yields 0
             // through the default.
-            currentState = hornTypeValue.IntValueOrDefault(0);
+            currentHornType = hornTypeValue.IntValueOrDefault(0);
             UpdateHornAudio();
         }
     }
@@ -247,7 +247,7 @@ public class HornAudioManager : MonoBehaviour
         if (keyValueObject != null)
         {
             var hornTypeValue = keyValueObject.Get(keyValue);
-            currentState = hornTypeValue.IntValueOrDefault(0);
+            currentHornType = hornTypeValue.IntValueOrDefault(0);
             UpdateHornAudio();
         }
     }
@@ -271,7 +271,7 @@ public class HornAudioManager : MonoBehaviour
                 else
                 {
                     var hornTypeValue = keyValueObject.Get(keyValue);
-                    currentState = hornTypeValue.IntValueOrDefault(0);
+                    currentHornType = hornTypeValue.IntValueOrDefault(0);
                     UpdateHornAudio();
                 }
             }
@@ -301,11 +301,11 @@ public class HornAudioManager : MonoBehaviour
             return;
         }
 
-        int newState = value.IntValueOrDefault(0);
+        int newHornType = value.IntValueOrDefault(0);
 
-        if (newState != currentState)
+        if (newHornType != currentHornType)
         {
-            currentState = newState;
+            currentHornType = newHornType;
             UpdateHornAudio();
         }
     }
@@ -319,10 +319,10 @@ public class HornAudioManager : MonoBehaviour
         
         // Any horn type outside both clip arrays, including negative values, falls back to the
         // original horn.
-        if (currentState >= 0 && currentState < lowHornClips.Length && currentState < highHornClips.Length)
+        if (currentHornType >= 0 && currentHornType < lowHornClips.Length && currentHornType < highHornClips.Length)
         {
-            customProfile.layers[0].clip = lowHornClips[currentState];
-            customProfile.layers[1].clip = highHornClips[currentState];
+            customProfile.layers[0].clip = lowHornClips[currentHornType];
+            customProfile.layers[1].clip = highHornClips[currentHornType];
             
             hornPlayer.profile = customProfile;
             
