@@ -86,9 +86,9 @@ namespace GP38Scripts
         /// <summary>
         /// Writes the stored pitch to both loop sources and to every child AudioSource.
         /// </summary>
-        private static void ApplyStoredPitch(PrimeMoverAudioPlayer __instance)
+        private static void ApplyStoredPitch(PrimeMoverAudioPlayer player)
         {
-            var pitchHolder = __instance.gameObject.GetComponent<RandomPitchHolder>();
+            var pitchHolder = player.gameObject.GetComponent<RandomPitchHolder>();
             if (pitchHolder == null)
             {
                 _logger.Warning("SpecialPrimeMoverModifier: RandomPitchHolder not found, cannot apply stored pitch");
@@ -97,8 +97,8 @@ namespace GP38Scripts
 
             float storedPitch = pitchHolder.CurrentPitch;
 
-            var loopSourceA = GetPrivateField<IAudioSource>(__instance, "_loopSourceA");
-            var loopSourceB = GetPrivateField<IAudioSource>(__instance, "_loopSourceB");
+            var loopSourceA = GetPrivateField<IAudioSource>(player, "_loopSourceA");
+            var loopSourceB = GetPrivateField<IAudioSource>(player, "_loopSourceB");
 
             if (loopSourceA != null)
             {
@@ -109,7 +109,7 @@ namespace GP38Scripts
                 loopSourceB.pitch = storedPitch;
             }
 
-            var audioSources = __instance.GetComponentsInChildren<AudioSource>();
+            var audioSources = player.GetComponentsInChildren<AudioSource>();
             foreach (var audioSource in audioSources)
             {
                 audioSource.pitch = storedPitch;
@@ -200,9 +200,9 @@ namespace GP38Scripts
             }
         }
 
-        public static void StopAllAudioSources(PrimeMoverAudioPlayer __instance)
+        public static void StopAllAudioSources(PrimeMoverAudioPlayer player)
         {
-            var audioSources = __instance.GetComponentsInChildren<AudioSource>();
+            var audioSources = player.GetComponentsInChildren<AudioSource>();
             foreach (var audioSource in audioSources)
             {
                 if (audioSource.isPlaying)
