@@ -135,18 +135,18 @@ namespace GP38Scripts.RealisticPrimeMover {
 
         private void HandleTransitionStart(SD40EnhancedPrimeMover.SpeedTransitionPhase phase) {
             // Access the car's velocity to determine transition direction and current speed
-            var baseLocomotive = primeMover.GetComponentInParent<Model.Car>();
-            if (baseLocomotive == null) {
+            var car = primeMover.GetComponentInParent<Model.Car>();
+            if (car == null) {
                 // Try to find Car component through different paths
-                baseLocomotive = primeMover.GetComponent<Model.Car>();
+                car = primeMover.GetComponent<Model.Car>();
             }
             
-            if (baseLocomotive == null) {
+            if (car == null) {
                 _logger.Warning("SD40SpeedTransitionAudio: Could not find Car component to determine transition direction");
                 return;
             }
 
-            float currentSpeedMph = baseLocomotive.VelocityMphAbs;
+            float currentSpeedMph = car.VelocityMphAbs;
 
             // Determine transition direction based on current speed
             // UP transition: Speed increasing from Series-Parallel (RPM) to Parallel (MPH)
