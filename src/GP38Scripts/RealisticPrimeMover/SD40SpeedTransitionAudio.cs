@@ -46,7 +46,6 @@ namespace GP38Scripts.RealisticPrimeMover {
         private SD40EnhancedPrimeMover.SpeedTransitionPhase lastTransitionPhase = SD40EnhancedPrimeMover.SpeedTransitionPhase.None;
 
         
-        // Logger following codebase pattern
         private static readonly Serilog.ILogger _logger = Log.ForContext<SD40SpeedTransitionAudio>();
 
         #region Unity Lifecycle
