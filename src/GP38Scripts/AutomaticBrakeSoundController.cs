@@ -74,12 +74,12 @@ namespace GP38Scripts {
             
             // True here means the pressures differ by more than 0.05, which is when sound should
             // play.
-            bool arePressuresEqual = Mathf.Abs(locomotiveAirSystem.trainBrakePressure - locomotiveAirSystem.brakeFeedValvePressure) > pressureEqualityThreshold;
+            bool pressuresDiffer = Mathf.Abs(locomotiveAirSystem.trainBrakePressure - locomotiveAirSystem.brakeFeedValvePressure) > pressureEqualityThreshold;
 
-            if (arePressuresEqual) {
-                float absCurrentFlowRate = Mathf.Abs(carAirSystem.anglecockFlowA);
+            if (pressuresDiffer) {
+                float absCurrentFlowRateA = Mathf.Abs(carAirSystem.anglecockFlowA);
                 float absCurrentFlowRateB = Mathf.Abs(carAirSystem.anglecockFlowB);
-                float maxFlowRate = Mathf.Max(absCurrentFlowRate, absCurrentFlowRateB);
+                float maxFlowRate = Mathf.Max(absCurrentFlowRateA, absCurrentFlowRateB);
 
                 AddToFlowReadings(maxFlowRate);
                 float avgFlowRate = CalculateAverageFlow();
@@ -122,7 +122,6 @@ namespace GP38Scripts {
             // fadeSpeed is seconds per full unit of volume: fade-in takes 0.5 s from 0 to 1,
             // fade-out 1 s from 1 to 0.
             float fadeSpeed = fadeIn ? 0.5f : 1f;
-            float startVolume = audioSource.volume;
 
             while (fadeIn ? audioSource.volume < newVolume : audioSource.volume > newVolume) {
                 audioSource.volume += fadeIn ? (Time.deltaTime / fadeSpeed) : (-Time.deltaTime / fadeSpeed);

@@ -23,13 +23,13 @@ public class HornAudioManager : MonoBehaviour
     public string customProfileName = "GP38CustomHornProfile";
     
     private KeyValueObject keyValueObject;
-    private int currentState = -1;
+    private int currentHornType = -1;
     private Car parentCar;
     private LocomotiveAudio locomotiveAudio;
     private HornPlayer hornPlayer;
     private HornProfile originalProfile;
     private HornProfile customProfile;
-    private bool customHornEnabled = false;
+    private bool customHornDisabled = false;
     private bool isInitialized = false;
     private bool hasStarted = false;
     private IDisposable hornTypeObserver;
@@ -75,16 +75,16 @@ public class HornAudioManager : MonoBehaviour
             // Writes an explicit false when the key is missing, so the observed value always
             // exists.
             keyValueObject[enabledKeyValue] = KeyValue.Runtime.Value.Bool(false);
-            customHornEnabled = false;
+            customHornDisabled = false;
         }
         else
         {
-            customHornEnabled = enabledValue.BoolValueOrDefault(false);
+            customHornDisabled = enabledValue.BoolValueOrDefault(false);
         }
         
         // Here a true flag means the custom horn stays off and the default horn is kept; only the
         // flag is observed until it turns false.
-        if (customHornEnabled)
+        if (customHornDisabled)
         {
             Debug.Log("HornAudioManager: Custom horn disabled for " + (parentCar != null ? parentCar.DisplayName : "unknown car") + ", leaving default horn untouched");
             enabledObserver = keyValueObject.Observe(enabledKeyValue, OnEnabledKeyValueChanged, true);
@@ -155,7 +155,7 @@ public class HornAudioManager : MonoBehaviour
             
             // Reads the value taken before the default was written, so a missing key yields 0
             // through the default.
-            currentState = hornTypeValue.IntValueOrDefault(0);
+            currentHornType = hornTypeValue.IntValueOrDefault(0);
             UpdateHornAudio();
         }
     }
@@ -237,7 +237,7 @@ public class HornAudioManager : MonoBehaviour
     
     private IEnumerator ReinitializeAudio()
     {
-        if (customHornEnabled || !isInitialized)
+        if (customHornDisabled || !isInitialized)
         {
             yield break;
         }
@@ -247,22 +247,22 @@ public class HornAudioManager : MonoBehaviour
         if (keyValueObject != null)
         {
             var hornTypeValue = keyValueObject.Get(keyValue);
-            currentState = hornTypeValue.IntValueOrDefault(0);
+            currentHornType = hornTypeValue.IntValueOrDefault(0);
             UpdateHornAudio();
         }
     }
     
     private void OnEnabledKeyValueChanged(KeyValue.Runtime.Value value)
     {
-        var newEnabled = value.BoolValueOrDefault(false);
+        var newDisabled = value.BoolValueOrDefault(false);
         
-        if (newEnabled != customHornEnabled)
+        if (newDisabled != customHornDisabled)
         {
-            customHornEnabled = newEnabled;
+            customHornDisabled = newDisabled;
             
             // Flag false means custom horns are on; flag true restores the default and drops the
             // horn-type observer.
-            if (!customHornEnabled)
+            if (!customHornDisabled)
             {
                 if (!isInitialized)
                 {
@@ -271,7 +271,7 @@ public class HornAudioManager : MonoBehaviour
                 else
                 {
                     var hornTypeValue = keyValueObject.Get(keyValue);
-                    currentState = hornTypeValue.IntValueOrDefault(0);
+                    currentHornType = hornTypeValue.IntValueOrDefault(0);
                     UpdateHornAudio();
                 }
             }
@@ -296,33 +296,33 @@ public class HornAudioManager : MonoBehaviour
 
     void OnHornTypeChanged(KeyValue.Runtime.Value value)
     {
-        if (customHornEnabled || !isInitialized)
+        if (customHornDisabled || !isInitialized)
         {
             return;
         }
 
-        int newState = value.IntValueOrDefault(0);
+        int newHornType = value.IntValueOrDefault(0);
 
-        if (newState != currentState)
+        if (newHornType != currentHornType)
         {
-            currentState = newState;
+            currentHornType = newHornType;
             UpdateHornAudio();
         }
     }
 
     public void UpdateHornAudio()
     {
-        if (customHornEnabled || !isInitialized || hornPlayer == null)
+        if (customHornDisabled || !isInitialized || hornPlayer == null)
         {
             return;
         }
         
         // Any horn type outside both clip arrays, including negative values, falls back to the
         // original horn.
-        if (currentState >= 0 && currentState < lowHornClips.Length && currentState < highHornClips.Length)
+        if (currentHornType >= 0 && currentHornType < lowHornClips.Length && currentHornType < highHornClips.Length)
         {
-            customProfile.layers[0].clip = lowHornClips[currentState];
-            customProfile.layers[1].clip = highHornClips[currentState];
+            customProfile.layers[0].clip = lowHornClips[currentHornType];
+            customProfile.layers[1].clip = highHornClips[currentHornType];
             
             hornPlayer.profile = customProfile;
             
