@@ -148,14 +148,14 @@ namespace GP38Scripts
             var consist = GetConsist();
             int currentLocoIndex = consist.IndexOf(locomotive);
             // A locomotive counts as facing front when FrontIsA is false.
-            bool isCurrentLocoFront = !((Car)locomotive).FrontIsA;
+            bool isCurrentLocoFront = !locomotive.FrontIsA;
 
             for (int i = 0; i < consist.Count; i++)
             {
                 var otherLoco = consist[i];
                 if (otherLoco != locomotive && IsControlledLocomotive(otherLoco))
                 {
-                    bool isOtherLocoFront = !((Car)otherLoco).FrontIsA;
+                    bool isOtherLocoFront = !otherLoco.FrontIsA;
                     int headlightState = 0;
 
                     if (currentMUHLSState == 1) // Facing Fwd
@@ -200,12 +200,12 @@ namespace GP38Scripts
 
                 // The controlling unit must already hold all three keys. InitializeMUHLSState and
                 // InitializeHeadlightStates write them for any unit running this controller.
-                int controllingLocoMUState = ((Car)controllingLoco).KeyValueObject[MUHLSKey].IntValue;
-                int controllingFrontState = ((Car)controllingLoco).KeyValueObject[HLSFKey].IntValue;
-                int controllingRearState = ((Car)controllingLoco).KeyValueObject[HLSRKey].IntValue;
+                int controllingLocoMUState = controllingLoco.KeyValueObject[MUHLSKey].IntValue;
+                int controllingFrontState = controllingLoco.KeyValueObject[HLSFKey].IntValue;
+                int controllingRearState = controllingLoco.KeyValueObject[HLSRKey].IntValue;
 
-                bool isCurrentLocoFront = !((Car)locomotive).FrontIsA;
-                bool isControllingLocoFront = !((Car)controllingLoco).FrontIsA;
+                bool isCurrentLocoFront = !locomotive.FrontIsA;
+                bool isControllingLocoFront = !controllingLoco.FrontIsA;
 
                 int headlightState = 0;
 
@@ -255,13 +255,13 @@ namespace GP38Scripts
 
         private bool IsControllingLocomotive(BaseLocomotive loco)
         {
-            int muhlsValue = ((Car)loco).KeyValueObject[MUHLSKey].IntValue;
+            int muhlsValue = loco.KeyValueObject[MUHLSKey].IntValue;
             return muhlsValue == 1 || muhlsValue == 2;
         }
 
         private bool IsControlledLocomotive(BaseLocomotive loco)
         {
-            return ((Car)loco).KeyValueObject[MUHLSKey].IntValue == 3;
+            return loco.KeyValueObject[MUHLSKey].IntValue == 3;
         }
 
         private BaseLocomotive FindControllingLocomotive()
@@ -280,9 +280,9 @@ namespace GP38Scripts
                 int headlightState = HeadlightStateToInt(frontState, rearState);
                 // Writing only on change avoids firing observers of "headlight" again every half
                 // second.
-                if (((Car)loco).KeyValueObject[HeadlightKey].IntValue != headlightState)
+                if (loco.KeyValueObject[HeadlightKey].IntValue != headlightState)
                 {
-                    ((Car)loco).KeyValueObject[HeadlightKey] = Value.Int(headlightState);
+                    loco.KeyValueObject[HeadlightKey] = Value.Int(headlightState);
                 }
             }
         }
