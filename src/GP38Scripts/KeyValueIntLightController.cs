@@ -1,6 +1,5 @@
 using KeyValue.Runtime;
 using UnityEngine;
-using KeyValue.Runtime;
 using Serilog;
 using System;
 using System.Collections;
