@@ -225,8 +225,7 @@ namespace GP38Scripts {
 
         private void UpdateAudioState(float pressure) {
             bool shouldBeOn = pressure > minPressureThreshold;
-            float newSpeed = CalculatePlaybackSpeed(pressure);
-            basePlaybackSpeed = newSpeed;
+            basePlaybackSpeed = CalculatePlaybackSpeed(pressure);
 
             if (shouldBeOn != isAudioPlaying) {
                 if (shouldBeOn) {
@@ -243,8 +242,7 @@ namespace GP38Scripts {
             // pressure of 65 gives 0.5, so pitch 0.625 at the default minimum of 0.25.
             float normalizedPressure = Mathf.Clamp01((pressure - minPressureThreshold) /
                 (maxPressureThreshold - minPressureThreshold));
-            float targetSpeed = Mathf.Lerp(minPlaybackSpeed, 1f, normalizedPressure);
-            return targetSpeed;
+            return Mathf.Lerp(minPlaybackSpeed, 1f, normalizedPressure);
         }
 
         private void UpdateCurrentPlaybackSpeed() {

@@ -251,12 +251,10 @@ namespace GP38Scripts
 
         private void OnDitchLightHornToggleChanged(Value value)
         {
-            bool isToggleOn = value.BoolValueOrDefault(false);
         }
 
         private void OnDitchLightFlashButtonChanged(Value value)
         {
-            bool isFlashButtonPressed = value.BoolValueOrDefault(false);
         }
     }
 }

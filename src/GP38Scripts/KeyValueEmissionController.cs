@@ -99,8 +99,7 @@ public class KeyValueEmissionController : MonoBehaviour
     {
         if (keyValueObject != null)
         {
-            var valueOr = keyValueObject[keyValueName].BoolValueOrDefault(false);
-            return valueOr;
+            return keyValueObject[keyValueName].BoolValueOrDefault(false);
         }
         return false;
     }

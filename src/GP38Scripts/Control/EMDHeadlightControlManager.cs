@@ -34,7 +34,7 @@ namespace GP38Scripts.Control {
         private void Update() { if (!IsPlayerControlledLocomotive()) return; HandleHeadlightInput(); }
         private bool IsPlayerControlledLocomotive() {
             var ctrl = TrainController.Shared; if (ctrl == null) return false;
-            var selected = ctrl.SelectedLocomotive; return selected == _locomotive;
+            return ctrl.SelectedLocomotive == _locomotive;
         }
         private void HandleHeadlightInput() {
             bool jPressed = Input.GetKeyDown(KeyCode.J); bool jHeld = Input.GetKey(KeyCode.J);

@@ -703,9 +703,7 @@ namespace GP38Scripts.Control
                             locomotive.id, state);
                 
                 // Convert HeadlightToggleLogic.State to EMD switch settings
-                var newSettings = ConvertStateToEMDSettings(state);
-                int frontSetting = newSettings.frontSetting;
-                int rearSetting = newSettings.rearSetting;
+                var (frontSetting, rearSetting) = ConvertStateToEMDSettings(state);
                 
                 // Update the EMD selector switches directly (this drives our logic)
                 emdSelector.SetFrontHeadlight(frontSetting);
