@@ -60,7 +60,7 @@ public class KeyValueDitchLightEmission : MonoBehaviour
     public AnimationCurve angleScaleCurve = AnimationCurve.Constant(0f, 1000f, 1f);
 
     private bool targetState = false;
-    private float currentParameter = 0f;
+    private float fadeLevel = 0f;
     /// <summary>
     /// The shader property IDs are computed once and shared by all instances, so the string lookup
     /// is not repeated every frame.
@@ -74,7 +74,7 @@ public class KeyValueDitchLightEmission : MonoBehaviour
     private Material filamentMaterial;
     private MaterialPropertyBlock materialPropertyBlock;
     private Camera mainCamera;
-    private float reflectorScale0;
+    private float baseReflectorScale;
     private IDisposable emissionObserver;
 
     private void Start()
@@ -89,7 +89,7 @@ public class KeyValueDitchLightEmission : MonoBehaviour
 
         // The reflector's x scale is stored as the base for every later uniform rescale. Any
         // non-uniform starting scale is lost once the first rescale runs.
-        if (reflector != null) { reflectorScale0 = reflector.localScale.x; }
+        if (reflector != null) { baseReflectorScale = reflector.localScale.x; }
 
         keyValueObject = GetComponent<KeyValueObject>();
         if (keyValueObject == null) keyValueObject = GetComponentInParent<KeyValueObject>();
@@ -102,7 +102,7 @@ public class KeyValueDitchLightEmission : MonoBehaviour
         // fade on spawn. A lit lamp needs the camera; without one yet, Update lights it later.
         bool initial = GetKeyValueState();
         targetState = initial;
-        currentParameter = initial ? 1f : 0f;
+        fadeLevel = initial ? 1f : 0f;
         mainCamera = Camera.main;
         if (mainCamera != null || !initial) UpdateEmission();
     }
@@ -115,12 +115,12 @@ public class KeyValueDitchLightEmission : MonoBehaviour
         if (mainCamera == null) { mainCamera = Camera.main; if (mainCamera == null) return; }
 
         float target = targetState ? 1f : 0f;
-        if (Mathf.Abs(currentParameter - target) > 0.001f)
+        if (Mathf.Abs(fadeLevel - target) > 0.001f)
         {
             // A fade duration of zero gives an infinite speed, and MoveTowards then jumps straight
             // to the target.
             float speed = targetState ? (1f / fadeInDuration) : (1f / fadeOutDuration);
-            currentParameter = Mathf.MoveTowards(currentParameter, target, speed * Time.deltaTime);
+            fadeLevel = Mathf.MoveTowards(fadeLevel, target, speed * Time.deltaTime);
         }
         UpdateEmission();
     }
@@ -129,7 +129,7 @@ public class KeyValueDitchLightEmission : MonoBehaviour
     {
         // Below the threshold the emission keyword is removed and GI is told the surface is black,
         // so a dark lamp costs no emissive work.
-        if (currentParameter <= 0.001f)
+        if (fadeLevel <= 0.001f)
         {
             filamentMaterial.DisableKeyword(EmissionKeyword);
             filamentMaterial.globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
@@ -139,7 +139,7 @@ public class KeyValueDitchLightEmission : MonoBehaviour
             materialPropertyBlock.SetColor(ColorProperty, emissionColor);
             rendererComponent.SetPropertyBlock(materialPropertyBlock);
 
-            if (reflector != null) { reflector.localScale = Vector3.one * reflectorScale0; }
+            if (reflector != null) { reflector.localScale = Vector3.one * baseReflectorScale; }
             return;
         }
 
@@ -168,7 +168,7 @@ public class KeyValueDitchLightEmission : MonoBehaviour
 
         // Beam Inclination Multiplier
         float beamMultiplier = Mathf.SmoothStep(minimumMultiplier, 1f, normalizedAngle);
-        beamMultiplier *= currentParameter; // BIND TO FADE
+        beamMultiplier *= fadeLevel; // BIND TO FADE
 
         // Distance falloff
         float dist = delta.magnitude;
@@ -178,11 +178,11 @@ public class KeyValueDitchLightEmission : MonoBehaviour
         float distanceFalloff = intensityCurve.Evaluate(dist);
         beamMultiplier *= distanceFalloff;
 
-        Color finalEmissionColor = emissionColor * currentParameter; // SCALABLE RGB
+        Color finalEmissionColor = emissionColor * fadeLevel; // SCALABLE RGB
         float finalIntensityMultiplier = intensity * beamMultiplier;
 
         // The 1 + keeps the base colour visible when the multiplier is 0. Example: intensity 57
-        // and beamMultiplier 0.5 give a colour × currentParameter × 29.5.
+        // and beamMultiplier 0.5 give a colour × fadeLevel × 29.5.
         materialPropertyBlock.SetColor(EmissionColorProperty, finalEmissionColor * (1 + finalIntensityMultiplier));
         materialPropertyBlock.SetColor(ColorProperty, emissionColor);
         rendererComponent.SetPropertyBlock(materialPropertyBlock);
@@ -194,7 +194,7 @@ public class KeyValueDitchLightEmission : MonoBehaviour
             // brightness, so bloom tracks the beam. It ignores the fade, so the bloom stays full
             // size until the lamp is fully off.
             float bloomScale = scaleCurve.Evaluate(dist) * angleScaleCurve.Evaluate(normalizedAngle);
-            reflector.localScale = Vector3.one * (reflectorScale0 * bloomScale);
+            reflector.localScale = Vector3.one * (baseReflectorScale * bloomScale);
         }
     }
 
