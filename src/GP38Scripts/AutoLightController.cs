@@ -71,7 +71,7 @@ namespace GP38Scripts {
                 return;
             }
 
-            // Initialize lightFlare to off state
+            // Initialize the lens flares to off state
             UpdateLensFlareState(false);
 
             SetupSchedule();
