@@ -1,6 +1,5 @@
 using KeyValue.Runtime;
 using UnityEngine;
-using KeyValue.Runtime;
 using Serilog;
 using System;
 
@@ -100,8 +99,7 @@ public class KeyValueEmissionController : MonoBehaviour
     {
         if (keyValueObject != null)
         {
-            var valueOr = keyValueObject[keyValueName].BoolValueOrDefault(false);
-            return valueOr;
+            return keyValueObject[keyValueName].BoolValueOrDefault(false);
         }
         return false;
     }
