@@ -5,9 +5,9 @@ using System.Reflection;
 using UI.Builder;
 using UI.CarInspector;
 using UnityEngine;
-using GP38Scripts.GameUI; // Added for BasicWindow access
+using GP38Scripts.GameUI;
 
-// PART 1: THE PATCH - Add Build button to equipment panel
+// Add Build button to equipment panel
 [HarmonyPatch(typeof(UI.CarInspector.CarInspector), "PopulateEquipmentPanel")]
 public static class CarInspector_PopulateEquipmentPanel_Patch
 {

@@ -747,7 +747,7 @@ namespace GP38Scripts
             GUILayout.BeginVertical("box");
             if (hasCustomizableGP38Base)
             {
-                #region Block 3 : Light Shadow Settings
+                #region Light Shadow Settings
                 //Light Shadow Section
                 GUILayout.BeginHorizontal();
                 GUILayout.FlexibleSpace();
@@ -1174,7 +1174,6 @@ namespace GP38Scripts
 
         void RenderHeadlightButton(string label, bool isForward)
         {
-            // Added this to ensure no funny business
             if (keyValueObject == null) return;
         
             // Decodes the same packed value: front reads the low part (0/4/8 all mean front off),
