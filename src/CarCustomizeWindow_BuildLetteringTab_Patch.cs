@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -582,10 +581,10 @@ using Value = KeyValue.Runtime.Value;
                     UIBuilderAssets assets = builder.Assets();
                     
                     RectTransformSetRect.DestroyChildren(container);
-                    UIPanel.Create(container, assets, (Action<UIPanelBuilder>)((newBuilder) => 
+                    UIPanel.Create(container, assets, (newBuilder) => 
                     {
                         rebuildMethod.Invoke(customizeWindow, new object[] { newBuilder });
-                    }));
+                    });
                 }
             }
             

@@ -45,9 +45,9 @@ namespace GP38Scripts.F11GUI
         public void OnGUI()
         {
             // Both checks are needed because every button passes KeyValueObject through, so the
-            // window is skipped while it is null. The (Object) casts force Unity's overloaded
-            // equality, which also treats a destroyed object as null.
-            if (!manager.ShowLocoControls || (Object)manager.KeyValueObject == (Object)null)
+            // window is skipped while it is null. Unity's overloaded equality also treats a
+            // destroyed object as null.
+            if (!manager.ShowLocoControls || manager.KeyValueObject == null)
                 return;
 
             // The window ID 2 must stay unique among the GUILayout.Window calls made in the same
@@ -120,8 +120,8 @@ namespace GP38Scripts.F11GUI
             {
                 GUILayout.BeginVertical("box", GUILayout.ExpandWidth(true), GUILayout.ExpandHeight(true));
                 // A null DisplayName becomes an empty label, so the header row keeps its layout
-                // slot. The cast to Model.Car is what gives access to DisplayName.
-                GUILayout.Label(((Model.Car)manager.SelectedLocomotive).DisplayName ?? "", new GUIStyle(GUI.skin.label)
+                // slot.
+                GUILayout.Label(manager.SelectedLocomotive.DisplayName ?? "", new GUIStyle(GUI.skin.label)
                 {
                     alignment = TextAnchor.MiddleCenter,
                     fontStyle = FontStyle.Bold

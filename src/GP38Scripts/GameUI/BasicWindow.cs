@@ -225,7 +225,7 @@ namespace GP38Scripts.GameUI
                 .Select(h => new HandlerInfo { 
                     Order = h.displayOrder, 
                     Section = h.sectionHeader, 
-                    Handler = h as UnityEngine.Component,
+                    Handler = h,
                     Type = "dropdown"
                 })
                 .Concat(_selectedCar.GetComponentsInChildren<KeyValueObjectHandler>()
@@ -233,7 +233,7 @@ namespace GP38Scripts.GameUI
                     .Select(h => new HandlerInfo { 
                         Order = h.displayOrder, 
                         Section = h.sectionHeader, 
-                        Handler = h as UnityEngine.Component,
+                        Handler = h,
                         Type = "toggle"
                     }))
                 .Concat(_selectedCar.GetComponentsInChildren<KeyValuePositionHandler>()
@@ -241,7 +241,7 @@ namespace GP38Scripts.GameUI
                     .Select(h => new HandlerInfo { 
                         Order = h.displayOrder, 
                         Section = h.sectionHeader, 
-                        Handler = h as UnityEngine.Component,
+                        Handler = h,
                         Type = "position"
                     }))
                 .OrderBy(h => h.Order)
