@@ -55,7 +55,7 @@ public class MPHChangeDisplay : MonoBehaviour
 
     private string carId;
 
-    private Texture blankTexture;
+    private Texture2D blankTexture;
 
     private void Start()
     {
@@ -122,8 +122,8 @@ public class MPHChangeDisplay : MonoBehaviour
 
             // Create blank texture for clearing display
             blankTexture = new Texture2D(1, 1);
-            ((Texture2D)blankTexture).SetPixel(0, 0, Color.clear);
-            ((Texture2D)blankTexture).Apply();
+            blankTexture.SetPixel(0, 0, Color.clear);
+            blankTexture.Apply();
 
             // The gauge is matched by car id because every cab in the scene has its own
             // LocomotiveCabControlsHookup.

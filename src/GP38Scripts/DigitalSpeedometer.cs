@@ -28,7 +28,7 @@ namespace GP38Scripts
         private KeyValue.Runtime.KeyValueObject keyValueObject;
         private IDisposable engineRunObserver;
         private bool engineRunning = false;
-        private Texture blankTexture;
+        private Texture2D blankTexture;
         private Material digit1Material;
         private Material digit2Material;
         private Material decimalMaterial;
@@ -82,8 +82,8 @@ namespace GP38Scripts
 
                 // A 1x1 clear texture used to blank the digits; it is destroyed in OnDestroy.
                 blankTexture = new Texture2D(1, 1);
-                ((Texture2D)blankTexture).SetPixel(0, 0, Color.clear);
-                ((Texture2D)blankTexture).Apply();
+                blankTexture.SetPixel(0, 0, Color.clear);
+                blankTexture.Apply();
             }
             catch (Exception e)
             {

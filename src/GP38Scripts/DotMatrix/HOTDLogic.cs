@@ -40,7 +40,7 @@ namespace GP38Scripts.DotMatrix
         private IDisposable connectObserver;
         private IDisposable emergencytoggleObserver;
         private IDisposable emergencyOverrideObserver;
-        private Texture blankTexture;
+        private Texture2D blankTexture;
         private IDisposable _scheduleHandle;
         private IDisposable dispTestObserver;
         private Coroutine activeTestCoroutine;
@@ -140,8 +140,8 @@ namespace GP38Scripts.DotMatrix
             // A 1×1 transparent texture blanks the digits. It is created here and destroyed in
             // OnDestroy.
             blankTexture = new Texture2D(1, 1);
-            ((Texture2D)blankTexture).SetPixel(0, 0, Color.clear);
-            ((Texture2D)blankTexture).Apply();
+            blankTexture.SetPixel(0, 0, Color.clear);
+            blankTexture.Apply();
         }
 
         bool ValidateRenderers()
