@@ -255,7 +255,7 @@ namespace GP38Scripts.DotMatrix
                     }
                     else
                     {
-                        IsArmed();
+                        ShowArmedMessage();
                     }
                     
                     if (rearCar.IsVisible)
@@ -290,7 +290,7 @@ namespace GP38Scripts.DotMatrix
             
         }
 
-        private void IsArmed()
+        private void ShowArmedMessage()
         {
             display.EnqueueMessage("armed", false, false, 1f, false, false, -1f, 1, false, 1f);
         }
@@ -577,7 +577,7 @@ namespace GP38Scripts.DotMatrix
             }
             else
             {
-                IsArmed();
+                ShowArmedMessage();
             }
         }
         void UpdateEmergencyBraking()
@@ -607,20 +607,20 @@ namespace GP38Scripts.DotMatrix
             // Splits the clamped pressure into three digit indices. For 87.6: 87.6/10 floors to 8,
             // 87.6%10 floors to 7, and 876%10 floors to 6, so the display reads 8 7 . 6. Clamping
             // to 99.9 keeps every index in the range 0..9.
-            int hundreds = Mathf.FloorToInt(pressure / 10f);
-            int tens = Mathf.FloorToInt(pressure % 10f);
-            int decimalOne = Mathf.FloorToInt(pressure * 10f % 10f);
+            int tens = Mathf.FloorToInt(pressure / 10f);
+            int units = Mathf.FloorToInt(pressure % 10f);
+            int tenths = Mathf.FloorToInt(pressure * 10f % 10f);
             
             // Each index must be inside numberTextures. If it has fewer than ten entries, some
             // pressures fail this check and the digits keep their previous textures rather than
             // going blank.
-            if (numberTextures != null && hundreds >= 0 && hundreds < numberTextures.Length &&
-                tens >= 0 && tens < numberTextures.Length &&
-                decimalOne >= 0 && decimalOne < numberTextures.Length)
+            if (numberTextures != null && tens >= 0 && tens < numberTextures.Length &&
+                units >= 0 && units < numberTextures.Length &&
+                tenths >= 0 && tenths < numberTextures.Length)
             {
-                digit1Renderer.material.mainTexture = numberTextures[hundreds];
-                digit2Renderer.material.mainTexture = numberTextures[tens];
-                digit3Renderer.material.mainTexture = numberTextures[decimalOne];
+                digit1Renderer.material.mainTexture = numberTextures[tens];
+                digit2Renderer.material.mainTexture = numberTextures[units];
+                digit3Renderer.material.mainTexture = numberTextures[tenths];
                 decimalRenderer.material.mainTexture = decimalTexture;
                 decimalPoint.SetActive(true);
             }
@@ -721,7 +721,7 @@ namespace GP38Scripts.DotMatrix
             }
             else if (isConnectedToRear && rearCar != null)
             {
-                IsArmed();
+                ShowArmedMessage();
             }
             else
             {
