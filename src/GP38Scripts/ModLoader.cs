@@ -46,7 +46,7 @@ namespace GP38Scripts
                 // PatchAll runs on every enable; disabling unpatches all with this id, so repeated
                 // toggling does not stack patches.
                 harmony.PatchAll(Assembly.GetExecutingAssembly());
-                ApplyPatches();
+                CreatePersistentObjects();
                 
                 // Initialize the headlight controller settings
                 ApplyAIHeadlightSettings();
@@ -225,7 +225,7 @@ namespace GP38Scripts
         /// Creates the persistent UI objects; the name checks keep a second enable from adding
         /// duplicate UI and menu objects.
         /// </summary>
-        private static void ApplyPatches()
+        private static void CreatePersistentObjects()
         {
             
             // Initialize our single component
