@@ -674,16 +674,16 @@ using Value = KeyValue.Runtime.Value;
             return;
         }    
 
-        string[] requiredValues = new string[] { "fendopts", "horntype", "hornrisekv", "bellkv", "plowfkv", "plowrkv", "dynbrkkv", "spakv", "airconkv", "ditch_lightf", "ditch_lightr", "strobecenter", "strobee", "strobec", "classlightkv", "stbcx", "stbcy", "stbcz", "stbz", "hornoffX", "hornoffY", "hornoffZ", "antselectkv", "sidesillstripekv", "speedokv", "revsraudio", "awwcon", "awweng", "blomtrkkv", "hotdev" };
+        string[] keysToCopy = new string[] { "fendopts", "horntype", "hornrisekv", "bellkv", "plowfkv", "plowrkv", "dynbrkkv", "spakv", "airconkv", "ditch_lightf", "ditch_lightr", "strobecenter", "strobee", "strobec", "classlightkv", "stbcx", "stbcy", "stbcz", "stbz", "hornoffX", "hornoffY", "hornoffZ", "antselectkv", "sidesillstripekv", "speedokv", "revsraudio", "awwcon", "awweng", "blomtrkkv", "hotdev" };
 
         foreach (Car coupledCar in car.EnumerateCoupled(Car.LogicalEnd.A))
         {
             if (coupledCar.IsOwnedByPlayer && coupledCar.GetComponentInChildren<CustomizableGP38Base>() != null)
             {
                 int i = 0;
-                while (i < requiredValues.Length)
+                while (i < keysToCopy.Length)
                 {
-                    string key = requiredValues[i];
+                    string key = keysToCopy[i];
                     // The value is passed through unchanged, so a key that is unset on the source
                     // is written to the target as the same empty value.
                     var value = car.KeyValueObject.Get(key);

@@ -77,12 +77,12 @@ public class ColorSyncManager : MonoBehaviour
 
             // The customize window's panel and its Rebuild method are private, so both are reached
             // by reflection; if either is absent nothing is rebuilt.
-            var rebuildMethod = typeof(CarCustomizeWindow)
+            var panelField = typeof(CarCustomizeWindow)
                 .GetField("_panel", BindingFlags.NonPublic | BindingFlags.Instance);
 
-            if (rebuildMethod != null)
+            if (panelField != null)
             {
-                var panel = rebuildMethod.GetValue(customizeWindow) as UI.Builder.UIPanel;
+                var panel = panelField.GetValue(customizeWindow) as UI.Builder.UIPanel;
 
                 if (panel != null)
                 {
