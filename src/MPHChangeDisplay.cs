@@ -405,8 +405,8 @@ public class MPHChangeDisplay : MonoBehaviour
 
         foreach (var controls in controlsInstances)
         {
-            var car = controls.GetComponentInParent<Car>()?.id;
-            if (car != carId) continue;
+            var controlsCarId = controls.GetComponentInParent<Car>()?.id;
+            if (controlsCarId != carId) continue;
 
             if (gaugeName == "speedometer" && controls.speedometer != null)
             {

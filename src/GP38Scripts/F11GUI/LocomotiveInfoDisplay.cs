@@ -139,8 +139,8 @@ namespace GP38Scripts.F11GUI
             GUILayout.Label($"Boiler Pressure: {manager.SteamEngine.pressure:F1} PSI");
             GUILayout.Label($"Max Tractive Effort: {manager.SteamEngine.MaximumTractiveEffort:F1}");
             GUILayout.Label($"Current Tractive Effort: {manager.SteamEngine.tractiveEffort:F1}");
-            float fuelFlowRate = manager.SteamEngine.NormalizedTractiveEffort * 100f;
-            string efficiency = $"{fuelFlowRate:F0}%";
+            float efficiencyPercent = manager.SteamEngine.NormalizedTractiveEffort * 100f;
+            string efficiency = $"{efficiencyPercent:F0}%";
             GUILayout.Label($"Efficiency: {efficiency}");
             GUILayout.Label($"Coal Usage: {(manager.SteamEngine.CoalConsumptionRate * 60f):F2} Lbs/Min");
             GUILayout.Label($"Water Usage: {(manager.SteamEngine.WaterConsumptionRate * 60f):F2} Gal/Min");
