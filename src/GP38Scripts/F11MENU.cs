@@ -31,7 +31,7 @@ namespace GP38Scripts
         private bool showMenu = false;
         private bool showLightControls = false;
         private bool showLocoControls = false;
-        private bool showadvancedControls = false;
+        private bool showAdvancedControls = false;
         private string[] toolbarOptions = { "Light Controls", "Locomotive Controls", "Locomotive Stats" };
         private int toolbarSelectedIndex = -1;
         private Model.BaseLocomotive selectedLocomotive;
@@ -43,7 +43,7 @@ namespace GP38Scripts
         private SteamEngine steamEngine;
         private LocomotiveAirSystem locomotiveAirSystem;
         private Model.Car car;
-        private EngineTemperatureSimulation engtemp;
+        private EngineTemperatureSimulation engineTempSim;
         
         // Used Onenable & OnDisable for the new input system
         private InputAction toggleMenuAction;
@@ -92,7 +92,7 @@ namespace GP38Scripts
                         // from being shown.
                         engineTempInitialized = false;
                         hasEngTempSim = false;
-                        engtemp = null;
+                        engineTempSim = null;
                         
                         hasValidLocomotiveType = (primeMover != null || steamEngine != null);
                         // Light and loco windows snap back to their default position for each
@@ -132,14 +132,14 @@ namespace GP38Scripts
                 showMenu = !showMenu;
                 // Refresh component checks
                 hasCustomizableGP38Base = selectedLocomotive.GetComponentInChildren<CustomizableGP38Base>() != null;
-                engtemp = selectedLocomotive.GetComponentInChildren<EngineTemperatureSimulation>();
+                engineTempSim = selectedLocomotive.GetComponentInChildren<EngineTemperatureSimulation>();
                 
                 // If we're closing the menu, make sure to close all the sub-windows
                 if (!showMenu)
                 {
                     showLightControls = false;
                     showLocoControls = false;
-                    showadvancedControls = false;
+                    showAdvancedControls = false;
                     toolbarSelectedIndex = -1;
                 }
             }
@@ -187,7 +187,7 @@ namespace GP38Scripts
             hasCustomizableGP38Base = false;
             hasValidLocomotiveType = false;
             isSteamEngine = false;
-            engtemp = null;
+            engineTempSim = null;
             hasEngTempSim = false;
             engineTempInitialized = false;
         }
@@ -197,7 +197,7 @@ namespace GP38Scripts
             showMenu = false;
             showLightControls = false;
             showLocoControls = false;
-            showadvancedControls = false;
+            showAdvancedControls = false;
             toolbarSelectedIndex = -1;
         }
 
@@ -254,7 +254,7 @@ namespace GP38Scripts
                     toolbarSelectedIndex = newSelectedIndex;
                     showLightControls = toolbarSelectedIndex == 0;
                     showLocoControls = toolbarSelectedIndex == 1;
-                    showadvancedControls = toolbarSelectedIndex == 2;
+                    showAdvancedControls = toolbarSelectedIndex == 2;
                 }
                 GUILayout.EndHorizontal();
                 GUILayout.EndArea();
@@ -270,7 +270,7 @@ namespace GP38Scripts
                 locoControlsRect = GUILayout.Window(2, locoControlsRect, DoLocoControlsWindow, "Locomotive Controls");
 
             }
-            if (showadvancedControls && keyValueObject != null)
+            if (showAdvancedControls && keyValueObject != null)
             {
                 advancedControlsRect = GUILayout.Window(3, advancedControlsRect, DoAdvancedControlsWindow, "Advanced Controls");
 
@@ -292,8 +292,8 @@ namespace GP38Scripts
                 // data on later frames.
                 if (hasCustomizableGP38Base)
                 {
-                    engtemp = selectedLocomotive?.GetComponentInChildren<EngineTemperatureSimulation>();
-                    hasEngTempSim = engtemp != null;
+                    engineTempSim = selectedLocomotive?.GetComponentInChildren<EngineTemperatureSimulation>();
+                    hasEngTempSim = engineTempSim != null;
                     engineTempInitialized = true;
                 }
             }
@@ -539,7 +539,7 @@ namespace GP38Scripts
             // Opens the advanced window alongside this one without changing the toolbar selection.
             if (GUILayout.Button("Advanced Light Options", GUILayout.ExpandWidth(true)))
             {
-                showadvancedControls = true;
+                showAdvancedControls = true;
             }
             if (GUILayout.Button("Close Window", GUILayout.ExpandWidth(true)))
             {
@@ -816,7 +816,7 @@ namespace GP38Scripts
 
             if (GUILayout.Button("Close Window"))
             {
-                showadvancedControls = false;
+                showAdvancedControls = false;
             }
             GUILayout.EndVertical();
             GUI.DragWindow();
@@ -901,14 +901,14 @@ namespace GP38Scripts
             
             // All four conditions are needed: the temperature simulation is resolved only after
             // the stats tab has been drawn at least once on a GP38-based unit.
-            if (hasCustomizableGP38Base && engineTempInitialized && hasEngTempSim && engtemp != null)
+            if (hasCustomizableGP38Base && engineTempInitialized && hasEngTempSim && engineTempSim != null)
             {
                 try
                 {
-                    GUILayout.Label("Engine Temperature: " + engtemp.engineTemperature.ToString("F1") + " °F");
+                    GUILayout.Label("Engine Temperature: " + engineTempSim.engineTemperature.ToString("F1") + " °F");
                     GUILayout.Label("Cooling Fan 1 Status: depreciated");
                     GUILayout.Label("Cooling Fan 2 Status: depreciated ");
-                    GUILayout.Label("Overheat State: " + (engtemp.Overheat
+                    GUILayout.Label("Overheat State: " + (engineTempSim.Overheat
                         ? "<color=red>Overheat! Throttle Limited to Notch 4!</color>"
                         : "Ok"));
             
@@ -923,7 +923,7 @@ namespace GP38Scripts
                     // on the next stats frame.
                     engineTempInitialized = false;
                     hasEngTempSim = false;
-                    engtemp = null;
+                    engineTempSim = null;
                 }
             }
     

@@ -24,7 +24,7 @@ namespace GP38Scripts.F11GUI
         /// cleared, so the temperature section is dropped until the Update step searches again on a
         /// later frame.
         /// </summary>
-        private object engtemp;
+        private object engineTempSim;
         /// <summary>
         /// Each Initialized flag means a search has run for the current locomotive, whether or not
         /// it found anything. This keeps the child component search from repeating every frame, and
@@ -215,22 +215,22 @@ namespace GP38Scripts.F11GUI
         private void DisplayEngineTemperatureInfo()
         {
                 // Debug info
-                if (manager.HasCustomizableGP38Base && (!(engineTempInitialized && hasEngTempSim) || engtemp == null))
+                if (manager.HasCustomizableGP38Base && (!(engineTempInitialized && hasEngTempSim) || engineTempSim == null))
                 {
                     GUILayout.Label("CustomizableGP38Base: Detected", new GUIStyle(GUI.skin.label) { fontStyle = FontStyle.Bold });
                     GUILayout.Label($"Engine Temp Init: {engineTempInitialized}");
                     GUILayout.Label($"Has Engine Temp Sim: {hasEngTempSim}");
-                    GUILayout.Label($"Engine Temp Object: {(engtemp != null ? "Found" : "None")}");
+                    GUILayout.Label($"Engine Temp Object: {(engineTempSim != null ? "Found" : "None")}");
                 }
             
             // The same four conditions as the debug block, negated, so exactly one of the two
             // blocks shows.
-            if (manager.HasCustomizableGP38Base && engineTempInitialized && hasEngTempSim && engtemp != null)
+            if (manager.HasCustomizableGP38Base && engineTempInitialized && hasEngTempSim && engineTempSim != null)
             {
                 try
                 {
                     // Use reflection to access EngineTemperatureSimulation members
-                    var engTempType = engtemp.GetType();
+                    var engTempType = engineTempSim.GetType();
                     var engineTemperatureField = engTempType.GetField("engineTemperature");
                     var overheatProp = engTempType.GetProperty("Overheat");
                     
@@ -241,15 +241,15 @@ namespace GP38Scripts.F11GUI
                         // The unboxing casts throw InvalidCastException when the member is not
                         // exactly float or bool. The catch below then clears the cache, and the
                         // object is found again on the next frame.
-                        float engineTemperature = (float)engineTemperatureField.GetValue(engtemp);
-                        bool overheat = (bool)overheatProp.GetValue(engtemp);
+                        float engineTemperature = (float)engineTemperatureField.GetValue(engineTempSim);
+                        bool overheat = (bool)overheatProp.GetValue(engineTempSim);
                         
                         GUILayout.Label($"Engine Temperature: {engineTemperature:F1} °F");
                         
                         var coolingFansField = engTempType.GetField("coolingFans");
                         if (coolingFansField != null)
                         {
-                            object coolingFans = coolingFansField.GetValue(engtemp);
+                            object coolingFans = coolingFansField.GetValue(engineTempSim);
                             if (coolingFans != null)
                             {
                                 var coolingFansType = coolingFans.GetType();
@@ -311,7 +311,7 @@ namespace GP38Scripts.F11GUI
                     Serilog.Log.Warning($"Error accessing engine temperature data: {ex.Message}");
                     engineTempInitialized = false;
                     hasEngTempSim = false;
-                    engtemp = null;
+                    engineTempSim = null;
                 }
             }
         }
@@ -324,7 +324,7 @@ namespace GP38Scripts.F11GUI
             {
                 engineTempInitialized = false;
                 hasEngTempSim = false;
-                engtemp = null;
+                engineTempSim = null;
             }
             
             // Unlike the other three searches, this one depends on HasCustomizableGP38Base, and
@@ -335,8 +335,8 @@ namespace GP38Scripts.F11GUI
                 {
                     // This uses the compile-time type, so only an exact
                     // EngineTemperatureSimulation or a subclass of it matches.
-                    engtemp = manager.SelectedLocomotive?.GetComponentInChildren<EngineTemperatureSimulation>();
-                    hasEngTempSim = engtemp != null;
+                    engineTempSim = manager.SelectedLocomotive?.GetComponentInChildren<EngineTemperatureSimulation>();
+                    hasEngTempSim = engineTempSim != null;
                     // The flag is set even when nothing is found, so a locomotive without the
                     // component is not searched again until the selection changes.
                     engineTempInitialized = true;
@@ -346,7 +346,7 @@ namespace GP38Scripts.F11GUI
             {
                 engineTempInitialized = false;
                 hasEngTempSim = false;
-                engtemp = null;
+                engineTempSim = null;
             }
         }
 
