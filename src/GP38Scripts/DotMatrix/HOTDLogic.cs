@@ -38,7 +38,7 @@ namespace GP38Scripts.DotMatrix
         private DotMatrixDisplay display;
         private KeyValueObject keyValueObject;
         private IDisposable connectObserver;
-        private IDisposable emergencytoggleObserver;
+        private IDisposable emergencyToggleObserver;
         private IDisposable emergencyOverrideObserver;
         private Texture2D blankTexture;
         private IDisposable _scheduleHandle;
@@ -223,8 +223,8 @@ namespace GP38Scripts.DotMatrix
     
             AttachDeviceToRearCoupler();
             
-            var emergencytoggleValue = keyValueObject["hotdemergsw"];
-            if (!emergencytoggleValue.IsNull || !keyValueObject["hotdemergOR"].IsNull)
+            var emergencyToggleValue = keyValueObject["hotdemergsw"];
+            if (!emergencyToggleValue.IsNull || !keyValueObject["hotdemergOR"].IsNull)
             {
                 HandleEmergencyToggle(GetEmergencyState());
             }
@@ -459,7 +459,7 @@ namespace GP38Scripts.DotMatrix
             // The key observers are disposed first, so that no callback runs while the rest is
             // being torn down.
             connectObserver?.Dispose();
-            emergencytoggleObserver?.Dispose();
+            emergencyToggleObserver?.Dispose();
             emergencyOverrideObserver?.Dispose();
             dispTestObserver?.Dispose();
             
@@ -533,7 +533,7 @@ namespace GP38Scripts.DotMatrix
         {
             if (keyValueObject == null) return;
 
-            emergencytoggleObserver = keyValueObject.Observe("hotdemergsw", value =>
+            emergencyToggleObserver = keyValueObject.Observe("hotdemergsw", value =>
             {
                 if (rearCar != null && isConnectedToRear)
                 {
