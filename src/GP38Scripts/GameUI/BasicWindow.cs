@@ -274,11 +274,11 @@ namespace GP38Scripts.GameUI
         {
             builder.AddSection(section.Name, partsBuilder =>
             {
-                foreach (var def in section.Handlers)
+                foreach (var handlerInfo in section.Handlers)
                 {
-                    if (def.Type == "toggle")
+                    if (handlerInfo.Type == "toggle")
                     {
-                        var toggleHandler = def.Handler as KeyValueObjectHandler;
+                        var toggleHandler = handlerInfo.Handler as KeyValueObjectHandler;
                         var toggleLabel = !string.IsNullOrEmpty(toggleHandler.toggleTitle) ? toggleHandler.toggleTitle : toggleHandler.keyValue;
                         partsBuilder.AddField(toggleLabel, 
                             partsBuilder.AddToggle(() => _selectedCar.KeyValueObject.GetBool(toggleHandler.keyValue, false),
@@ -294,9 +294,9 @@ namespace GP38Scripts.GameUI
                                 },
                                 true).Tooltip(toggleLabel, !string.IsNullOrEmpty(toggleHandler.tooltipText) ? toggleHandler.tooltipText : "Toggle " + toggleLabel));
                     }
-                    else if (def.Type == "dropdown")
+                    else if (handlerInfo.Type == "dropdown")
                     {
-                        var intHandler = def.Handler as KeyValueIntObjectHandler;
+                        var intHandler = handlerInfo.Handler as KeyValueIntObjectHandler;
                         // Build options list
                         var options = new List<string>();
                         var values = new List<int>();
@@ -335,9 +335,9 @@ namespace GP38Scripts.GameUI
                                 .Tooltip(dropdownLabel, !string.IsNullOrEmpty(intHandler.tooltipText) ? intHandler.tooltipText : "Select an option for " + dropdownLabel));
                         }
                     }
-                    else if (def.Type == "position")
+                    else if (handlerInfo.Type == "position")
                     {
-                        var positionHandler = def.Handler as KeyValuePositionHandler;
+                        var positionHandler = handlerInfo.Handler as KeyValuePositionHandler;
                         // X Value Control
                         if (!string.IsNullOrEmpty(positionHandler.keyXValue))
                         {
