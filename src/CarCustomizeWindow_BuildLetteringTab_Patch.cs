@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -582,10 +581,10 @@ using Value = KeyValue.Runtime.Value;
                     UIBuilderAssets assets = builder.Assets();
                     
                     RectTransformSetRect.DestroyChildren(container);
-                    UIPanel.Create(container, assets, (Action<UIPanelBuilder>)((newBuilder) => 
+                    UIPanel.Create(container, assets, (newBuilder) => 
                     {
                         rebuildMethod.Invoke(customizeWindow, new object[] { newBuilder });
-                    }));
+                    });
                 }
             }
             
@@ -675,16 +674,16 @@ using Value = KeyValue.Runtime.Value;
             return;
         }    
 
-        string[] requiredValues = new string[] { "fendopts", "horntype", "hornrisekv", "bellkv", "plowfkv", "plowrkv", "dynbrkkv", "spakv", "airconkv", "ditch_lightf", "ditch_lightr", "strobecenter", "strobee", "strobec", "classlightkv", "stbcx", "stbcy", "stbcz", "stbz", "hornoffX", "hornoffY", "hornoffZ", "antselectkv", "sidesillstripekv", "speedokv", "revsraudio", "awwcon", "awweng", "blomtrkkv", "hotdev" };
+        string[] keysToCopy = new string[] { "fendopts", "horntype", "hornrisekv", "bellkv", "plowfkv", "plowrkv", "dynbrkkv", "spakv", "airconkv", "ditch_lightf", "ditch_lightr", "strobecenter", "strobee", "strobec", "classlightkv", "stbcx", "stbcy", "stbcz", "stbz", "hornoffX", "hornoffY", "hornoffZ", "antselectkv", "sidesillstripekv", "speedokv", "revsraudio", "awwcon", "awweng", "blomtrkkv", "hotdev" };
 
         foreach (Car coupledCar in car.EnumerateCoupled(Car.LogicalEnd.A))
         {
             if (coupledCar.IsOwnedByPlayer && coupledCar.GetComponentInChildren<CustomizableGP38Base>() != null)
             {
                 int i = 0;
-                while (i < requiredValues.Length)
+                while (i < keysToCopy.Length)
                 {
-                    string key = requiredValues[i];
+                    string key = keysToCopy[i];
                     // The value is passed through unchanged, so a key that is unset on the source
                     // is written to the target as the same empty value.
                     var value = car.KeyValueObject.Get(key);
